@@ -18,7 +18,7 @@ public struct AnalysisResult
 public enum EndReason { None, Natural, Fade, Stop }
 
 /// <summary>Đường cong fade.</summary>
-public enum FadeCurve { Db, Power }
+public enum FadeCurve { Db, Power, Linear }
 
 /// <summary>Trạng thái output.</summary>
 public enum OutputState { Closed, Running, Lost }

@@ -99,7 +99,7 @@ public sealed record LicenseStatus(LicenseMode Mode, LicenseInfo? License = null
     DateOnly LastDay = default, DateTimeOffset EmergencyUntil = default, bool EmergencyUsed = false)
 {
     /// <summary>Chỉ không phát được khi Hết hạn/Bị khóa — mọi lúc khác phát đủ.</summary>
-    public bool Locked => Mode is LicenseMode.Expired or LicenseMode.Tampered;
+    public bool Locked => Mode is LicenseMode.Expired or LicenseMode.ClockBack;
     /// <summary>Đang Hết hạn và chưa dùng Khẩn cấp lần nào.</summary>
     public bool CanUseEmergency => Mode == LicenseMode.Expired && !EmergencyUsed;
 }

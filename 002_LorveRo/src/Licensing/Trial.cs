@@ -31,10 +31,10 @@ public static class Trial
 
         // Đồng hồ chạy lùi nhiều hơn mức cho phép → Khóa.
         if (now < rec.LastSeen - ClockSlack)
-            return (new LicenseStatus(LicenseMode.Tampered, DaysLeft: 0, LastDay: lastDay, EmergencyUsed: used), rec);
+            return (new LicenseStatus(LicenseMode.ClockBack, DaysLeft: 0, LastDay: lastDay, EmergencyUsed: used), rec);
 
         // A backward step smaller than ClockSlack is tolerated but never lowers LastSeen. A
-        // Tampered result above returns the record unchanged.
+        // ClockBack result above returns the record unchanged.
         var saved = rec with { LastSeen = now > rec.LastSeen ? now : rec.LastSeen };
 
         if (today <= lastDay)

@@ -19,7 +19,7 @@ public sealed class Player
 	public bool AutoFired;
 	public double StartedAt;
 
-	public bool Fading => Fade != FadeReason.NotFading;
+	public bool Fading => Fade != FadeReason.None;
 	public bool LoopOn => Loop == true;
 }
 

@@ -149,7 +149,7 @@ public sealed class PlayerController
         if (why is EndWhy.Stop or EndWhy.Panic || (why == EndWhy.Replace && !p.Fading))
             LastCut = new CutInfo(p.Item, p.Pos, p.Loop);   // so the undo lands exactly on this second
         // Stop, Panic and Replace cut a sounding voice and go through the drain list. Error,
-        // FadeDone and Play voices have already ended, so they are released at once.
+        // Faded and End voices have already ended, so they are released at once.
         if (why is EndWhy.Stop or EndWhy.Panic or EndWhy.Replace)
             StopThenRelease(p.Voice);
         else
@@ -571,7 +571,7 @@ public sealed class PlayerController
             if (FxFade <= 0) StopFx(o);
             else if (!o.Fading) { _engine.FadeOut(o.Voice, FxFade, FadeCurve.Db); o.Fading = true; }
         }
-        s.Voice = _engine.PlaySample(s.Sample);
+        s.Voice = _engine.PlaySample(s.Sample, 0);
         s.Pos = 0; s.Fading = false;
     }
     public void StopFx(FxSlot s)
@@ -619,10 +619,10 @@ public sealed class PlayerController
         for (int i = _draining.Count - 1; i >= 0; i--)
         {
             var dst = _engine.GetInfo(_draining[i]).State;
-            // A Stopped voice is dropped from the list with no Release call here. Done and Error
-            // voices are released.
-            if (dst == VoiceState.Stopped || dst is VoiceState.Done or VoiceState.Error)
-            { if (dst != VoiceState.Stopped) _engine.Release(_draining[i]); _draining.RemoveAt(i); }
+            // An Invalid voice (the engine no longer holds it) is dropped from the list with no
+            // Release call here. Ended and Error voices are released.
+            if (dst == VoiceState.Invalid || dst is VoiceState.Ended or VoiceState.Error)
+            { if (dst != VoiceState.Invalid) _engine.Release(_draining[i]); _draining.RemoveAt(i); }
         }
 
         // Players: follow what the engine reports.
@@ -632,7 +632,7 @@ public sealed class PlayerController
             // A non-zero FollowFired is the voice that took over. AutoFired keeps it to one
             // handling per play.
             if (vi.FollowFired != 0 && !p.AutoFired) OnFollowFired(p, vi.FollowFired);
-            if (vi.State is VoiceState.Error or VoiceState.Done or VoiceState.Stopped)
+            if (vi.State is VoiceState.Error or VoiceState.Ended or VoiceState.Invalid)
             {
                 if (vi.State == VoiceState.Error)
                 {
@@ -642,7 +642,7 @@ public sealed class PlayerController
                     Say($"Không phát được “{p.Item.Name}”", ToastKind.Warn);
                     EndPlayer(p, EndWhy.Error);
                 }
-                else EndPlayer(p, vi.End == EndReason.Fade ? EndWhy.FadeDone : EndWhy.Play);
+                else EndPlayer(p, vi.End == EndReason.Fade ? EndWhy.Faded : EndWhy.End);
             }
             else
             {
@@ -658,7 +658,7 @@ public sealed class PlayerController
         {
             if (s.Voice == 0) continue;
             var vi = _engine.GetInfo(s.Voice);
-            if (vi.State is VoiceState.Error or VoiceState.Done or VoiceState.Stopped) { _engine.Release(s.Voice); s.Voice = 0; s.Pos = 0; s.Fading = false; }
+            if (vi.State is VoiceState.Error or VoiceState.Ended or VoiceState.Invalid) { _engine.Release(s.Voice); s.Voice = 0; s.Pos = 0; s.Fading = false; }
             else s.Pos = vi.PosS;
         }
 
