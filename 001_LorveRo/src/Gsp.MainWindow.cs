@@ -151,7 +151,7 @@ public partial class MainWindow
             // reorders it, with no toast.
             bool wasQueued = C.Queue.Contains(t);
             C.PlaceInQueue(t, QueueSlotAt(e.GetPosition(QHost)));
-            if (!wasQueued) ShowToast("Đã xếp “" + t.Name + "” vào hàng chờ, thứ " + (C.Queue.IndexOf(t) + 1), ToastKind.Success);
+            if (!wasQueued) ShowToast("Đã xếp “" + t.Name + "” vào hàng chờ, thứ " + (C.Queue.IndexOf(t) + 1), ToastKind.Ok);
         };
     }
 
@@ -335,11 +335,11 @@ public partial class MainWindow
         // were.
         string? oldCopy = f.FilePath;
         var err = await LoadFxInto(idx, path);
-        if (err is not null) { ShowToast(err, ToastKind.Error); return; }
+        if (err is not null) { ShowToast(err, ToastKind.Warn); return; }
         SaveFx();
         UpdateFxLabels();
         if (oldCopy is not null) DeleteUnusedFxFiles([oldCopy]);
-        ShowToast("Đã gán “" + f.Name + "” vào phím " + f.Key, ToastKind.Success);
+        ShowToast("Đã gán “" + f.Name + "” vào phím " + f.Key, ToastKind.Ok);
     }
 
     /// <summary>

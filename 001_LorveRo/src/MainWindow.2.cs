@@ -20,7 +20,7 @@ public partial class MainWindow
     void DrawExport(bool useQueue)
     {
         if (_view.Count == 0 && C.Queue.Count == 0)
-        { ShowToast("Danh sách đang trống, chưa có gì để xuất", ToastKind.Error); return; }
+        { ShowToast("Danh sách đang trống, chưa có gì để xuất", ToastKind.Warn); return; }
         // The check above ensures both can't be empty here, so this only forces the non-empty
         // source.
         if (_view.Count == 0) useQueue = true;   // one of the two is empty; don't offer that one
@@ -37,7 +37,7 @@ public partial class MainWindow
         long bytes = PlaylistIO.EstimateBytes(tracks, C.Fx);
 
         string curName = FindGroup(_chip)?.Name
-            ?? Catalog.Chips.FirstOrDefault(c => c.Key == _chip).Value ?? "";
+            ?? Catalog.Chips.FirstOrDefault(c => c.Key == _chip).label ?? "";
         // Default name follows what is actually being shown, including a search.
         bool searching = SearchBox.Text.Trim().Length > 0;
         string viewName = searching ? "Kết quả tìm" : _chip == "all" ? "Cả kho nhạc" : curName;
@@ -79,7 +79,7 @@ public partial class MainWindow
             // The name is sanitized again on click because the user may have edited it; a name
             // that sanitizes to nothing is refused.
             string safe = Text.SafeFileName(nameBox.Text);
-            if (safe.Length == 0) { ShowToast("Chưa có tên file", ToastKind.Error); return; }
+            if (safe.Length == 0) { ShowToast("Chưa có tên file", ToastKind.Warn); return; }
             var d = new SaveFileDialog
             {
                 Title = "Lưu file danh sách phát",
@@ -143,7 +143,7 @@ public partial class MainWindow
         return b;
     }
 
-    void StartExport(string path, string name, long bytes, List<Track> tracks, PlaylistGroup? group = null)
+    async void StartExport(string path, string name, long bytes, List<Track> tracks, PlaylistGroup? group = null)
     {
         // Refuse before you wait: better to say so up front than have the
         // writer fail, possibly a hundred tracks in, with half a file left.
@@ -152,7 +152,7 @@ public partial class MainWindow
             var drv = new DriveInfo(Path.GetPathRoot(path)!);
             // Keeps a 10 MB margin over the estimate, so a 500 MB estimate needs 510 MB free.
             if (drv.AvailableFreeSpace < bytes + 10_000_000)
-            { ShowToast("Ổ đĩa này không đủ chỗ: cần khoảng " + (bytes / 1000000).ToString("N0") + " MB", ToastKind.Error); return; }
+            { ShowToast("Ổ đĩa này không đủ chỗ: cần khoảng " + (bytes / 1000000).ToString("N0") + " MB", ToastKind.Warn); return; }
         }
         catch (Exception e) when (e is IOException or ArgumentException) { }
 
@@ -183,6 +183,16 @@ public partial class MainWindow
                 ? "Đang ghép " + p.Done + "/" + p.Total
                 : "Đang ghi file…";
         });
+        try
+        {
+            await Task.Run(() => PlaylistIO.Export(path, name, tracks, fx, prog, cts.Token, group));
+        }
+        catch (OperationCanceledException)
+        { if (ModalOpen) CloseModal(); ShowToast("Đã hủy xuất file", ToastKind.Normal); return; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+        { if (ModalOpen) CloseModal(); ShowToast("Không ghi được file này: " + e.Message, ToastKind.Warn); return; }
+        if (ModalOpen) CloseModal();
+        ShowToast("Đã xuất “" + Path.GetFileName(path) + "”", ToastKind.Ok);
     }
 
     void DrawPlaylistPick()
@@ -226,11 +236,11 @@ public partial class MainWindow
         {
             var pl = await Task.Run(() => PlaylistIO.Read(path));
             Resolve(pl);
-            DrawPreview(pl, "library", fromFile: true);
+            DrawPreview(pl, "library", true);
         }
-        catch (PlaylistException e) { ShowToast(e.Message, ToastKind.Error); }
+        catch (PlaylistException e) { ShowToast(e.Message, ToastKind.Warn); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        { ShowToast("Không đọc được file này", ToastKind.Error); }
+        { ShowToast("Không đọc được file này", ToastKind.Warn); }
     }
 
     Track? FindInLib(PlaylistItem x)

@@ -59,13 +59,13 @@ public partial class MainWindow : Window
                 ShowModal(WithMargin(LorveRo.Controls.Ui.T("Đang chép " + extract.Count + " bài vào kho…", 16, "Ink", System.Windows.FontWeights.Bold), 0, 6, 0, 6), 460);
                 try
                 {
-                    await Task.Run(() => LorveRo.Library.PlaylistIO.Extract(pl.SourcePath, extract));
+                    await Task.Run(() => LorveRo.Library.PlaylistIO.Extract(pl.SourcePath, extract, null, default));
                 }
                 catch (Exception ex) when (ex is System.IO.IOException or System.IO.InvalidDataException or LorveRo.Library.PlaylistException)
                 {
                     // Returns before the queue, library params or undo are touched, so a corrupt
                     // package changes nothing.
-                    CloseModal(); ShowToast("File danh sách bị hỏng, không chép được nhạc", ToastKind.Error); return;
+                    CloseModal(); ShowToast("File danh sách bị hỏng, không chép được nhạc", ToastKind.Warn); return;
                 }
             }
         }
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
                 bool mine = entryToPath.Count > 0 && it.Entry != null && entryToPath.ContainsKey(it.Entry); // file do chính file này chép vào
                 if (mine || (overwrite && !LorveRo.Library.PlaylistIO.SameParams(t, it)))
                 {
-                    if (!mine) undo.Params.Add((t, t.InP, t.OutP, t.FadeIn, t.FadeOut, t.Vol, t.Warn, (t.Loud, t.Note, t.Edited, t.AutoTrim)));
+                    if (!mine) undo.Params.Add((t, t.InPoint, t.OutP, t.FadeIn, t.FadeOut, t.Vol, t.Warn, (t.Loud, t.Note, t.Edited, t.AutoTrim)));
                     LorveRo.Library.PlaylistIO.ApplyParams(t, it); _lib.Save(t); C.SyncItem(t);
                 }
             }
@@ -126,12 +126,12 @@ public partial class MainWindow : Window
             }
             try
             {
-                await Task.Run(() => LorveRo.Library.PlaylistIO.Extract(pl.SourcePath, extract));
+                await Task.Run(() => LorveRo.Library.PlaylistIO.Extract(pl.SourcePath, extract, null, default));
                 // Samples are loaded and saved only after extraction succeeds.
                 LoadAllFx(); SaveFx(); UpdateFxLabels(); fxChanged = true;
             }
             catch (Exception ex) when (ex is System.IO.IOException or System.IO.InvalidDataException or LorveRo.Library.PlaylistException)
-            { ShowToast("Không lấy được bảng hiệu ứng trong file", ToastKind.Error); }
+            { ShowToast("Không lấy được bảng hiệu ứng trong file", ToastKind.Warn); }
         }
         string gNote = "";
         if (useGroup && pl.Group != null && inFile.Count > 0)
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         int fresh = entryToPath.Count + onDisk.Count;
         var msg = toQueue ? "Đã xếp " + added + " bài vào hàng chờ" + (fresh > 0 ? " · " + fresh + " bài mới vào kho" : "")
             : fresh > 0 ? "Đã thêm " + fresh + " bài vào kho nhạc" : "Các bài trong file đã có sẵn trong kho";
-        ShowToast(msg + gNote + (fxChanged ? " · đã đổi bảng hiệu ứng" : "") + (lost > 0 ? " · " + lost + " bài thiếu file" : "") + ". Nhầm thì mở nút ⋯ cạnh nút Nạp để trở lại", lost > 0 ? ToastKind.Error : ToastKind.Success);
+        ShowToast(msg + gNote + (fxChanged ? " · đã đổi bảng hiệu ứng" : "") + (lost > 0 ? " · " + lost + " bài thiếu file" : "") + ". Nhầm thì mở nút ⋯ cạnh nút Nạp để trở lại", lost > 0 ? ToastKind.Warn : ToastKind.Ok);
     }
     private void PlaylistUndo()
     {
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         C.ReplaceQueue(u.Queue);
         foreach (var (t, inP, oP, fi, fo, vo, w, (loud, note, edited, at)) in u.Params)
         {
-            t.InP = inP; t.OutP = oP; t.FadeIn = fi; t.FadeOut = fo; t.Vol = vo; t.Warn = w;
+            t.InPoint = inP; t.OutP = oP; t.FadeIn = fi; t.FadeOut = fo; t.Vol = vo; t.Warn = w;
             t.Loud = loud; t.Note = note; t.Edited = edited; t.AutoTrim = at;
             _lib.Save(t); C.SyncItem(t);
         }
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         }
         // Clears the snapshot so the same undo cannot run twice.
         _plUndo = null; C.LockGo(1500); FlashNext();
-        ShowToast("Đã trở lại danh sách trước khi nhập", ToastKind.Success);
+        ShowToast("Đã trở lại danh sách trước khi nhập", ToastKind.Ok);
     }
     private void FindMissing(IEnumerable<string> names, bool folder, Action? after)
     {
@@ -203,6 +203,20 @@ public partial class MainWindow : Window
             if (dlg.ShowDialog(this) != true) return; picked = dlg.FileNames;
         }
         LinkFound(want, picked, after);
+    }
+    /// <summary>
+    /// Nạp những file đã chọn có tên trùng bài thiếu: bài cùng nội dung trong kho được trỏ lại
+    /// sang file, bài chưa có thì vào kho, rồi hàng chờ nhận lại bài theo tên. Xong thì chạy after.
+    /// </summary>
+    private async void LinkFound(HashSet<string> want, string[] picked, Action? after)
+    {
+        var found = await Task.Run(() => MusicLibrary.Expand(picked).Item1
+            .Where(f => want.Contains(Text.Vn(System.IO.Path.GetFileNameWithoutExtension(f)))).ToList());
+        if (found.Count == 0) { ShowToast("Không thấy file nào trùng tên bài thiếu", ToastKind.Warn); return; }
+        await _lib.ImportAsync(found);
+        RelinkMissing();
+        ShowToast("Đã tìm thấy " + found.Count + " file", ToastKind.Ok);
+        after?.Invoke();
     }
     private void RelinkMissing()
     {
@@ -223,14 +237,14 @@ public partial class MainWindow : Window
         var names = scope().Where(t => t.Missing || !System.IO.File.Exists(t.FilePath)).Select(t => t.FileName).Distinct().ToList();
         // A rescan that finds nothing runs the continuation if there is one; otherwise it closes
         // the dialog and reports success.
-        if (names.Count == 0) { if (then != null) then(); else { if (ModalOpen) CloseModal(); ShowToast("Đủ file nhạc, không mục nào bị thiếu", ToastKind.Success); } return; } // quét lại mà đã đủ file
+        if (names.Count == 0) { if (then != null) then(); else { if (ModalOpen) CloseModal(); ShowToast("Đủ file nhạc, không mục nào bị thiếu", ToastKind.Ok); } return; } // quét lại mà đã đủ file
         var panel = new StackPanel();
         for (int i = 0; i < names.Count; i++)
             panel.Children.Add(new DockPanel { Margin = new System.Windows.Thickness(8, 3, 8, 3),
                 Children = { LorveRo.Controls.Ui.T("THIẾU FILE", 12.5, "RedText", System.Windows.FontWeights.Bold).Dock(System.Windows.Controls.Dock.Right),
                     LorveRo.Controls.Ui.T((i + 1).ToString("00") + "  " + names[i], 13.5, "RedText", null, true) } });
         var bottom = new DockPanel { Margin = new System.Windows.Thickness(0, 12, 0, 0), Children = {
-            D.Row(8, D.Secondary("Tìm trong thư mục…", () => PickMissing(names, true)), D.Primary("Chọn file…", () => PickMissing(names, false))).Dock(System.Windows.Controls.Dock.Right),
+            D.Row(8, D.Secondary("Tìm trong thư mục…", () => FindMissing(names, true, () => DrawMissing(then, scope))), D.Primary("Chọn file…", () => FindMissing(names, false, () => DrawMissing(then, scope)))).Dock(System.Windows.Controls.Dock.Right),
             D.T("Tìm thấy file nào, mục đó tự phát được.", 13.5, "Ink2") } };
         // Caps the list at 40% of window height so the buttons stay visible.
         var scroll = new ScrollViewer { MaxHeight = ActualHeight * 0.4, Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, Focusable = false };
@@ -245,11 +259,11 @@ public partial class MainWindow : Window
     }
     private void AskFxFiles(IReadOnlyList<string> paths)
     {
-        if (_fxLoading) { ShowToast("Đang nạp hiệu ứng, chờ xong đã", ToastKind.Error); return; }
+        if (_fxLoading) { ShowToast("Đang nạp hiệu ứng, chờ xong đã", ToastKind.Warn); return; }
         var files = MusicLibrary.Expand(paths).Item1.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // Natural order, so fx2 sorts before fx10 and keys follow the numbering.
         files.Sort((a, b) => StrCmpLogicalW(a, b));
-        if (files.Count == 0) { ShowToast("Không thấy file nhạc nào ở đây (mp3, wav, m4a…)", ToastKind.Error); return; }
+        if (files.Count == 0) { ShowToast("Không thấy file nhạc nào ở đây (mp3, wav, m4a…)", ToastKind.Warn); return; }
         var free = C.Fx.Where(f => f.Empty).Select(f => f.Index).ToList();
         var all = Enumerable.Range(0, 9).ToList();
         // With all nine keys free there is nothing to overwrite, so no question is asked.
@@ -266,8 +280,8 @@ public partial class MainWindow : Window
         if (free.Count > 0) btns.Add(D.Primary("Điền vào " + free.Count + " phím trống", () => { CloseModal(); FillFxAsync(files, free, false); }));
         btns.Add(D.Btn("Danger", "Thay cả bảng hiệu ứng", () => { CloseModal(); FillFxAsync(files, all, true); }));
         ShowModal(D.Col(
-            LorveRo.Controls.Ui.T((folder != null ? "Gán hiệu ứng từ thư mục “" + folder + "”" : "Gán " + files.Count + " hiệu ứng"), 17, "Ink", System.Windows.FontWeights.Bold, wrap: true).Margin(0, 0, 0, 10),
+            WithMargin(LorveRo.Controls.Ui.T((folder != null ? "Gán hiệu ứng từ thư mục “" + folder + "”" : "Gán " + files.Count + " hiệu ứng"), 17, "Ink", System.Windows.FontWeights.Bold, wrap: true), 0, 0, 0, 10),
             LorveRo.Controls.Ui.T(body, 14, "Ink2", wrap: true),
-            D.Row(8, btns.ToArray()).End().Margin(0, 18, 0, 0)), 560);
+            WithMargin(D.Row(8, btns.ToArray()).End(), 0, 18, 0, 0)), 560);
     }
 }

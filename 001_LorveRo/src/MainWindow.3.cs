@@ -15,7 +15,6 @@ namespace LorveRo;
 
 public partial class MainWindow : Window, IComponentConnector
 {
-    private readonly PlayerController C;
     private List<Group> _groups;
 
     private void DrawPreview(Playlist pl, string target, bool useParams)
@@ -23,9 +22,9 @@ public partial class MainWindow : Window, IComponentConnector
         int cur = C.Queue.Count;
         List<PlaylistItem> miss = pl.Items.Where(x => !HasAudio(x)).ToList();
         List<PlaylistItem> known = pl.Items.Where(x => FindInLib(x) != null).ToList();
-        // Only counts distinct entries with no match by key. It is shown only for packages, as
+        // Only counts distinct entries with no match in the library. It is shown only for packages, as
         // tracks that will be copied into the library.
-        int newTrk = pl.Items.Where(x => FindByKey(x.Entry) == null).Select(x => x.Entry).Distinct().Count();
+        int newTrk = pl.Items.Where(x => x.Entry != null && FindInLib(x) == null).Select(x => x.Entry).Distinct().Count();
         List<string> line = [pl.IsPackage ? "Danh sách phát" : "Danh sách M3U"];
         // Counts distinct files, so a file listed twice counts once. The queue option below uses
         // `pl.Items.Count`, which counts it twice.
@@ -86,8 +85,8 @@ public partial class MainWindow : Window, IComponentConnector
         {
             col.Children.Add(MissBar($"Máy này chưa có {miss.Count} bài",
                 "Vẫn nhập được: bài thiếu hiện đỏ, chưa phát được tới khi có file",
-                Ui.Secondary("Tìm trong thư mục…", () => FindMissing(pl)),
-                Ui.Secondary("Chọn file…", () => PickMissing(pl))));
+                Ui.Secondary("Tìm trong thư mục…", () => FindMissing(miss.Select(x => x.File), true, () => { Resolve(pl); DrawPreview(pl, target, useParams); })),
+                Ui.Secondary("Chọn file…", () => FindMissing(miss.Select(x => x.File), false, () => { Resolve(pl); DrawPreview(pl, target, useParams); }))));
         }
 
         col.Children.Add(Ui.H3("ĐƯA VÀO ĐÂU"));
@@ -129,7 +128,7 @@ public partial class MainWindow : Window, IComponentConnector
         CheckBox? cbGroup = null;
         if (pl.Group != null)
         {
-            Group existing = _groups.FirstOrDefault(g => pl.Group.Matches(g, FindInLib));
+            Group existing = _groups.FirstOrDefault(g => string.Equals(g.Name, pl.Group.Name, StringComparison.OrdinalIgnoreCase));
             // The 12-group limit only blocks creating a new group. Updating a matching existing
             // group is still allowed.
             bool dijo = existing == null && _groups.Count >= 12;
@@ -152,22 +151,7 @@ public partial class MainWindow : Window, IComponentConnector
 
         Button go = Ui.Primary(target == "queueNew" ? "Thay hàng chờ"
             : target == "queueAdd" ? "Thêm vào hàng chờ" : "Thêm vào kho nhạc",
-            () =>
-            {
-                try
-                {
-                    Library.Unpack?.Invoke(
-                        [.. pl.Items.Select(x => new Library.ImportItem(x.File, x.Entry, x.Name))],
-                        target!, cbParams?.IsChecked == true,
-                        cbFx?.IsChecked == true, keepGroup: cbGroup?.IsChecked == true,
-                        pl.Effects, pl.Fader?.Pre, pl.Fader?.Meta, pl.Group);
-                    Log($"Nhập “{pl.Name}”: chép {pl.Items.Count} bài");
-                    Ui.Toast(pl.Name + " (" + pl.Items.Count + " bài)");
-                    CloseModal();
-                    Refresh();
-                }
-                catch (Exception e3) { Log($"Nhập “{pl.Name}” lỗi: " + e3.Message); CloseModal(); }
-            });
+            () => _ = ApplyPlaylistAsync(pl, target, cbParams?.IsChecked == true, cbFx?.IsChecked == true, cbGroup?.IsChecked == true));
         StackPanel foot = Ui.Row(8, Ui.Btn("Secondary", Ui.IconText("chev-left", "Chọn file khác"), DrawPlaylistPick), go);
         foot.HorizontalAlignment = HorizontalAlignment.Right;
         foot.Margin = new Thickness(0, 12, 0, 0);

@@ -16,12 +16,10 @@ public partial class MainWindow : Window
     private void WireChipDrop(Button b, Action<Track> drop)
     {
         b.AllowDrop = true;
-        Border? before = null;
         b.DragEnter += (_, e) =>
         {
             if (!e.Data.GetDataPresent(TrackDrag)) return;
             e.Effects = DragDropEffects.Copy;
-            before = _groups.FirstOrDefault(x => x.Key == (b.Tag as string))?.Border;
             ShowEditHint(true);
         };
         // Effects has to be set on every DragOver. Handled stops the event bubbling to the
@@ -40,6 +38,13 @@ public partial class MainWindow : Window
         };
     }
 
+    /// <summary>Trong lúc kéo bài qua một chip: dải trạng thái nhắc thả vào để xếp bài; rời chip thì trả lại.</summary>
+    void ShowEditHint(bool on)
+    {
+        if (on) StatusRight.Text = "Thả chuột để đưa bài vào chip này";
+        else UpdateImpProgress();
+    }
+
     void AddToGroup(Track t, string key)
     {
         var g = FindGroup(key);
@@ -47,7 +52,7 @@ public partial class MainWindow : Window
         // A return of 0 means the track was already in the group, so nothing is redrawn.
         if (PutInGroup(g, [t]) == 0) { ShowToast("“" + t.Name + "” đã ở nhóm " + g.Name); return; }
         RenderLib();
-        ShowToast("Đã thêm “" + t.Name + "” vào cuối nhóm " + g.Name, ToastKind.Good);
+        ShowToast("Đã thêm “" + t.Name + "” vào cuối nhóm " + g.Name, ToastKind.Ok);
     }
 
     void RemoveFromGroup(Track t, string key)
@@ -90,7 +95,7 @@ public partial class MainWindow : Window
     bool GroupsFull()
     {
         if (_groups.Count < 12) return false;
-        ShowToast("Đã đủ " + 12 + " nhóm, không tạo thêm được. Xóa nhóm không dùng nữa (chuột phải vào chip nhóm) rồi tạo nhóm mới", ToastKind.Bad);
+        ShowToast("Đã đủ " + 12 + " nhóm, không tạo thêm được. Xóa nhóm không dùng nữa (chuột phải vào chip nhóm) rồi tạo nhóm mới", ToastKind.Warn);
         return true;
     }
 
@@ -117,7 +122,7 @@ public partial class MainWindow : Window
     {
         name = name.Trim();
         if (name.Length == 0 || GroupsFull()) return null;
-        if (NameTaken(name)) { ShowToast("Đã có nhóm tên “" + name + "”", ToastKind.Bad); return null; }
+        if (NameTaken(name)) { ShowToast("Đã có nhóm tên “" + name + "”", ToastKind.Warn); return null; }
         // ưu tiên màu chưa ai dùng, hết thì xoay vòng
         var used = _groups.Select(x => x.Color).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Example: with 8 colours all taken and 10 groups, the new group gets colour index 10 % 8
@@ -128,7 +133,7 @@ public partial class MainWindow : Window
         SaveGroups();
         BuildChips();
         RenderLib();
-        ShowToast("Đã tạo nhóm " + name + ". Kéo bài thả vào chip nhóm để thêm bài", ToastKind.Good);
+        ShowToast("Đã tạo nhóm " + name + ". Kéo bài thả vào chip nhóm để thêm bài", ToastKind.Ok);
         return g;
     }
 
@@ -156,7 +161,7 @@ public partial class MainWindow : Window
                 // The comparison is ordinal, so a change of case alone still counts as a rename;
                 // passing g to NameTaken stops it clashing with itself.
                 if (v.Length == 0 || v == g.Name) return;
-                if (NameTaken(v, g)) { ShowToast("Đã có nhóm tên “" + v + "”", ToastKind.Bad); return; }
+                if (NameTaken(v, g)) { ShowToast("Đã có nhóm tên “" + v + "”", ToastKind.Warn); return; }
                 // `with` keeps Key, so tracks tagged with the group stay in it after a rename or
                 // recolour.
                 ReplaceGroup(g, g with { Name = v });
@@ -217,7 +222,7 @@ public partial class MainWindow : Window
             SaveGroups();
             BuildChips();
             RenderLib();
-            ShowToast("Đã lấy lại nhóm " + g.Name, ToastKind.Good);
+            ShowToast("Đã lấy lại nhóm " + g.Name, ToastKind.Ok);
         }, UndoMs);
     }
 
@@ -264,7 +269,7 @@ public partial class MainWindow : Window
         if (list.Count == 0)
         {
             string nt = "Nhóm " + gg.Name + " chưa có bài nào";
-            ShowToast(nt, ToastKind.Bad);
+            ShowToast(nt, ToastKind.Warn);
             return nt;
         }
         var refillable = list.Where(t => !C.IsSounding(t)).ToList();   // bỏ qua bài đang phát
@@ -276,7 +281,7 @@ public partial class MainWindow : Window
             C.LockGo(1500);
             FlashNext();
             string r0 = "Hàng chờ giờ là nhóm " + gg.Name + ", " + refillable.Count + " bài" + skip;
-            ShowToast(r0, ToastKind.Good);
+            ShowToast(r0, ToastKind.Ok);
             return r0;
         }
         var add = refillable.Where(t => !C.Queue.Contains(t)).ToList();
@@ -291,7 +296,7 @@ public partial class MainWindow : Window
         int dup = refillable.Count - add.Count;
         string r = "Đã xếp " + add.Count + " bài nhóm " + gg.Name + " vào cuối hàng chờ" +
                    (dup > 0 ? ", " + dup + " bài đã có sẵn" : "") + skip;
-        ShowToast(r, ToastKind.Good);
+        ShowToast(r, ToastKind.Ok);
         return r;
     }
 
@@ -406,7 +411,7 @@ public partial class MainWindow : Window
     {
         if (C.Silent) { C.ResumeCut(); return; }
         StartKeyHold(k, 500, C.ResumeCut,
-            () => ShowToast("Đang có nhạc: giữ ⌫ nửa giây mới phát lại bài vừa tắt", ToastKind.Bad));
+            () => ShowToast("Đang có nhạc: giữ ⌫ nửa giây mới phát lại bài vừa tắt", ToastKind.Warn));
     }
 
     void StopEscHold() { _escHold?.Stop(); _escHold = null; }
@@ -422,7 +427,7 @@ public partial class MainWindow : Window
         _escHold.Tick += (_, _) => { StopEscHold(); C.Panic(); };
         _escHold.Start();
         // The guard is cleared, so only the first Esc after leaving a text box is swallowed.
-        if (now < _escGuard) { _escGuard = 0; ShowToast("Vừa thoát ô chữ nên Esc này không tắt nhạc. Muốn tắt dần: bấm Esc lần nữa", ToastKind.Bad); return; }
+        if (now < _escGuard) { _escGuard = 0; ShowToast("Vừa thoát ô chữ nên Esc này không tắt nhạc. Muốn tắt dần: bấm Esc lần nữa", ToastKind.Warn); return; }
         if (shift) C.StopNow();
         else C.EscAction();
     }

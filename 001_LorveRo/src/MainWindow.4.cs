@@ -86,7 +86,7 @@ public partial class MainWindow : Window
                 if (key == Key.Return)
                 {
                     e.Handled = true;
-                    if (SearchBox.Text.Trim().Length == 0) { ShowToast("Gõ tên bài trước đã", ToastKind.Info); return; }
+                    if (SearchBox.Text.Trim().Length == 0) { ShowToast("Gõ tên bài trước đã", ToastKind.Normal); return; }
                     // Ctrl+Enter in the search box is consumed and does nothing.
                     if (_sel >= _view.Count || ctrl) return;
                     var t = _view[_sel];
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             {
                 _typeGuard = now + 1500;
                 // The hint toast shows at most once per 4000 ms, however many letters are typed.
-                if (now - _hintAt > 4000) { _hintAt = now; ShowToast("Gõ ngoài ô tìm nên phím lệnh khóa 1,5 giây. Muốn tìm bài: bấm vào ô tìm (hoặc phím /)", ToastKind.Info); }
+                if (now - _hintAt > 4000) { _hintAt = now; ShowToast("Gõ ngoài ô tìm nên phím lệnh khóa 1,5 giây. Muốn tìm bài: bấm vào ô tìm (hoặc phím /)", ToastKind.Normal); }
                 e.Handled = true; return;
             }
         }
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
     /// <summary>Dừng một bài từ chính dòng của nó. Nếu chưa dừng được thì báo cho người dùng biết thay vì im lặng.</summary>
     private void StopFromRow(Track t)
     {
-        if (!C.StopTrack(t)) ShowToast("Bài vừa bắt đầu phát nên chưa dừng. Muốn dừng thì bấm nút dừng lần nữa", ToastKind.Info);
+        if (!C.StopTrack(t)) ShowToast("Bài vừa bắt đầu phát nên chưa dừng. Muốn dừng thì bấm nút dừng lần nữa", ToastKind.Normal);
     }
 
     private void RowAct(Track t, RowAction a)
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
 
         var cut = C.LastCut;
         // The time is shown from the track's InP. Pos 95 with InP 5 shows 90 seconds.
-        UndoText.Text = cut is not null ? cut.Item.Name + " " + Text.Fmt(cut.Pos - cut.Item.InP) : "Phát lại chỗ vừa tắt";
+        UndoText.Text = cut is not null ? cut.Item.Name + " " + Text.Fmt(cut.Pos - cut.Item.InPoint) : "Phát lại chỗ vừa tắt";
     }
 
     private void RenderQueue()

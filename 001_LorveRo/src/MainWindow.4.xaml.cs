@@ -107,17 +107,17 @@ namespace LorveRo
             if (s.QueueAt is { } qa && _lib.FindById(qa) is { } qat) C.SetQueueAt(qat);
             if (s.Pick is { } pk && _lib.FindById(pk) is { } pick) C.SetPick(pick);
             if (s.CutId is { } ci && _lib.FindById(ci) is { } c)
-                C.LastCut = new CutInfo(c, s.CutPos);
+                C.LastCut = new CutInfo(c, s.CutPos, null);
             // This is only reached when the last save was not a clean exit. It replaces the cut
             // loaded just above, so the interrupted track is what ⌫ resumes.
             if (s.CurId is { } i && _lib.FindById(i) is { } tr2)
             {
-                C.LastCut = new CutInfo(tr2, s.CurPos);
+                C.LastCut = new CutInfo(tr2, s.CurPos, null);
                 // The toast is queued at Loaded priority so it appears once the window has
                 // finished loading, not during restore.
                 Dispatcher.BeginInvoke(new Action(() =>
                     ShowToast($"Lần trước phần mềm tắt đột ngột khi đang phát “{tr2.Name}”. Bấm ⌫ để phát tiếp",
-                        ToastKind.Bad)),
+                        ToastKind.Warn)),
                     DispatcherPriority.Loaded);
             }
         }
@@ -126,14 +126,14 @@ namespace LorveRo
         // TOAST / MODAL HELPERS
         // ================================================================
 
-        public void ToastError(string msg) => ShowToast(msg, ToastKind.Bad);
+        public void ToastError(string msg) => ShowToast(msg, ToastKind.Warn);
 
         private void ShowToast(string msg, ToastKind kind = ToastKind.Normal,
             string? actionText = null, Action? action = null, int? ms = null)
         {
-            // Bad toasts with no action go to the separate warning popup, which has its own
+            // Warn toasts with no action go to the separate warning popup, which has its own
             // deadline (4500 ms by default).
-            if (kind == ToastKind.Bad && action is null)
+            if (kind == ToastKind.Warn && action is null)
             {
                 WarnPopText.Text = msg;
                 WarnPop.Visibility = Visibility.Visible;
@@ -144,7 +144,7 @@ namespace LorveRo
             var (bg, fg) = kind switch
             {
                 ToastKind.Ok => ("ToastOkBg", "ToastOkInk"),
-                ToastKind.Bad => ("ToastWarnBg", "ToastWarnInk"),
+                ToastKind.Warn => ("ToastWarnBg", "ToastWarnInk"),
                 _ => ("ToastBg", "Ink")
             };
             ToastBar.SetResourceReference(Border.BackgroundProperty, bg);

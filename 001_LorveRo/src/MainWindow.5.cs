@@ -1,5 +1,4 @@
 using LorveRo.Controls;
-using LorveRo.Interop;
 using LorveRo.Licensing;
 using LorveRo.Model;
 using LorveRo.Playback;
@@ -14,7 +13,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using static LorveRo.Const;
 
 namespace LorveRo;
 
@@ -49,8 +47,8 @@ public partial class MainWindow : Window
         var entry = Ui.T("Dán key nhận được vào đây (bắt đầu bằng GSP1):", 13, "Ink2");
         entry.Margin = new(0, 14, 0, 6);
         panel.Children.Add(entry);
-        box = new() { Height = 62, FontSize = 13.5, FontFamily = new("Consolas"), TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalContentAlignment = VerticalAlignment.Top, Padding = new(6, 5, 6, 5) };
-        err = Ui.T("", 13, "RedText", FontWeights.SemiBold, wrap: true);
+        TextBox box = new() { Height = 62, FontSize = 13.5, FontFamily = new("Consolas"), TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalContentAlignment = VerticalAlignment.Top, Padding = new(6, 5, 6, 5) };
+        var err = Ui.T("", 13, "RedText", FontWeights.SemiBold, wrap: true);
         err.Margin = new(0, 6, 0, 0);
         err.Visibility = Visibility.Collapsed;
         box.PreviewKeyDown += (_, e) =>
@@ -76,6 +74,21 @@ public partial class MainWindow : Window
         panel.Children.Add(row);
         panel.Children.Add(err);
         return panel;
+
+        // Kích hoạt key trong ô: đúng thì mở khóa, sai thì báo ngay dưới ô.
+        void Activate()
+        {
+            var r = _lic.Activate(box.Text, out var info);
+            if (r == KeyCheck.Ok) { Unlock("Đã kích hoạt bản quyền cho " + info!.Customer + ". Cảm ơn bạn!"); return; }
+            err.Text = r switch
+            {
+                KeyCheck.Empty => "Chưa dán key vào ô",
+                KeyCheck.WrongMachine => "Key này cấp cho máy khác. Gửi đúng mã máy ở trên để nhận key",
+                KeyCheck.NewerFormat => "Key dành cho bản mới hơn: cập nhật phần mềm rồi nhập lại",
+                _ => "Key không đúng. Kiểm tra đã chép đủ cả key chưa",
+            };
+            err.Visibility = Visibility.Visible;
+        }
     }
 
     private FrameworkElement MachineRow(bool big)
@@ -129,9 +142,9 @@ public partial class MainWindow : Window
             return link;
         }
         var card = new StackPanel();
-        card.Children.Add(Gw("Tác giả", new Run(Author) { FontWeight = FontWeights.Bold }));
-        card.Children.Add(Gw("Zalo", Link(ZaloPhone, ZaloUrl, "Mở Zalo nhắn tới 0900000000"), new Run(" (Trần An)")));
-        card.Children.Add(Gw("TikTok", Link(TikTokName, TikTokUrl, "Mở trang TikTok @demo.sound")));
+        card.Children.Add(gw("Tác giả", new Run(Author) { FontWeight = FontWeights.Bold }));
+        card.Children.Add(gw("Zalo", Link(ZaloPhone, ZaloUrl, "Mở Zalo nhắn tới 0900000000"), new Run(" (Trần An)")));
+        card.Children.Add(gw("TikTok", Link(TikTokName, TikTokUrl, "Mở trang TikTok @demo.sound")));
         var wrap = Ui.Card(card, new Thickness(14, 9, 14, 9), "Line2");
         wrap.Margin = new(0, 18, 0, 0);
         return wrap;
@@ -179,7 +192,7 @@ public partial class MainWindow : Window
             DockPanel.SetDock(emg, Dock.Left);
             foot.Children.Add(emg);
         }
-        else if (st.Mode == LicenseMode.EmergencyUsed)
+        else if (st.EmergencyUsed)
         {
             var used = Ui.T("Máy này đã dùng lần mở khẩn cấp.", 13, "Muted");
             DockPanel.SetDock(used, Dock.Left);
@@ -194,7 +207,7 @@ public partial class MainWindow : Window
         // UseShellExecute must be true for a URL to open in the default browser. Without it,
         // Process.Start treats the URL as a file to run.
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Win32Exception) { ShowToast("Không mở được trình duyệt. Zalo: 0900000000", ToastKind.Notice); }
+        catch (Win32Exception) { ShowToast("Không mở được trình duyệt. Zalo: 0900000000", ToastKind.Normal); }
     }
 
     private void SetBanner(string st, string text)
@@ -341,7 +354,7 @@ public partial class MainWindow : Window
 
         // When the item reports no duration (0 or less), the out point is used as the wave length.
         Wave.Dur = p.Item.Dur > 0 ? p.Item.Dur : p.OutP;
-        Wave.InP = p.InP; Wave.OutP = p.OutP; Wave.Pos = p.Pos;
+        Wave.InP = p.InPoint; Wave.OutP = p.OutP; Wave.Pos = p.Pos;
         Wave.FadeIn = p.FadeIn; Wave.FadeOut = p.FadeOut;
         Wave.Dim = p.Paused;
         Wave.Refresh();
@@ -407,7 +420,7 @@ public partial class MainWindow : Window
         BtnFwd.IsEnabled = p != null;
         // While playing, Prev restarts the track if more than 3 s past the in point. Otherwise it
         // needs two history entries. With nothing playing, one entry is enough.
-        BtnPrev.IsEnabled = jb && (p != null ? p.Pos - p.InP > 3 || C.History.Count >= 2 : C.History.Count > 0);
+        BtnPrev.IsEnabled = jb && (p != null ? p.Pos - p.InPoint > 3 || C.History.Count >= 2 : C.History.Count > 0);
         BtnNext.IsEnabled = jb && C.NextUp != null;
         BtnFade.IsEnabled = p != null || C.UserFades().Any();
         BtnStop.IsEnabled = C.Players.Count > 0;
@@ -423,9 +436,9 @@ public partial class MainWindow : Window
         {
             // Fading players are skipped, so their row keeps its last progress.
             if (p.Fading) continue;
-            double span = p.OutP - p.InP;
+            double span = p.OutP - p.InPoint;
             // A zero or negative span reports 0 to avoid dividing by zero.
-            LibGrid.UpdateProgress(p.Item, span > 0 ? (p.Pos - p.InP) / span : 0);
+            LibGrid.UpdateProgress(p.Item, span > 0 ? (p.Pos - p.InPoint) / span : 0);
         }
     }
 

@@ -82,12 +82,6 @@ public partial class MainWindow
         public string Name = "", Tag = "";
     }
 
-    /// <summary>Ảnh hàng đợi trước một lần sửa, để hoàn tác.</summary>
-    sealed partial record PlUndo(List<Track> Queue,
-        List<(Track Track, double A, double? B, double G, double P, double T, int L, (bool On, string Note, bool Loud, bool Dup))> Params,
-        List<(string File, string In, string Out, double Q)> Fx,
-        string GroupKey = null, Group GroupBefore = null, List<Track> GroupAdded = null);
-
     /// <summary>Một mục trong menu.</summary>
     sealed record Mi(string Text, Action Do, string? Icon = null, bool Danger = false);
 }

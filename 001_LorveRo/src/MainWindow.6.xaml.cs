@@ -14,11 +14,6 @@ namespace LorveRo;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// One snapshot carries the queue, each track's settings, the effect slots and one group's
-    /// earlier state with its added tracks together.
-    /// </summary>
-    private sealed record PlUndo(List<Track> Queue, List<(Track T, double V, double? O, double F, double P, double W, int K, (bool A, string S, bool E, bool Q) Pr)> Params, List<(string Reg, string Name, string Color, double Dur)> Fx, string GroupKey, Group GroupBefore, List<Track> GroupAdded);
     private sealed class GroupEd { public required Group G; public required ListBox Left, Right; public required TextBox LeftFind, RightFind; public required ComboBox Source; public required CheckBox HideIn; public required TextBlock Title, LeftHead, RightHead, Status; public required Button AddBtn, RemoveBtn, UpBtn, DownBtn, QueueBtn, ReplaceBtn; public required List<(string File, string Name)> Sources; }
     private sealed record FxView(Button B, TextBlock Name, TextBlock Dur, Border Fill, Border KeyBox);
     private sealed record FxSaved(int Index, string Name, string Color, string File, double Dur);

@@ -31,7 +31,7 @@ public partial class MainWindow
             DockPanel.SetDock(keyText, Dock.Left);
             row.Children.Add(keyText);
             // Added last, so it fills the rest of the row and wraps there.
-            row.Children.Add(Ui.T(what, 13.5, color: "Ink2", wrap: true));
+            row.Children.Add(Ui.T(what, 13.5, brush: "Ink2", wrap: true));
             return row;
         }
 
@@ -135,10 +135,10 @@ public partial class MainWindow
         if (res.NoAudio.Count > 0)
             bits.Add($"{res.NoAudio.Count} video chỉ có hình, không có tiếng ({string.Join(", ", res.NoAudio.Take(2))}" + (res.NoAudio.Count > 2 ? "…" : "") + ")");
 
-        // Good only when something was added and no video lacked sound, otherwise Short. With no
+        // Ok only when something was added and no video lacked sound, otherwise Warn. With no
         // counts at all, the toast says there was nothing to import.
         ShowToast(bits.Count > 0 ? string.Join(" · ", bits) : "Không có bài nào để nạp",
-                  res.Added.Count > 0 && res.NoAudio.Count == 0 ? ToastKind.Good : ToastKind.Short);
+                  res.Added.Count > 0 && res.NoAudio.Count == 0 ? ToastKind.Ok : ToastKind.Warn);
         UpdateImpProgress();
         _needRender = true;
     }
@@ -174,7 +174,7 @@ public partial class MainWindow
         var hint = Ui.T(
             "MP3, WAV, FLAC, M4A và video (chỉ giữ phần tiếng). Ở màn hình nào cũng kéo thả hoặc Ctrl+V được, không cần mở ô này. " +
             "Bài dùng được ngay, tự dọn tên, bỏ bài trùng; bài mới vào “Chưa có nhóm”, kéo bài thả vào chip nhóm để xếp nhóm.",
-            13, color: "Ink2", wrap: true);
+            13, brush: "Ink2", wrap: true);
         hint.TextAlignment = TextAlignment.Center;
         hint.Margin = new Thickness(0, 9, 0, 0);
 
@@ -234,10 +234,10 @@ public partial class MainWindow
             var r = await _lib.ImportAsync(new[] { folder }, new MusicLibrary.ImportOptions { WatchRoot = folder });
             UpdateImpProgress();
             DrawImportMain();
-            ShowToast($"Đã thêm thư mục, nạp {r.Added.Count} bài. Có bài mới trong đó là tự vào kho", ToastKind.Good);
+            ShowToast($"Đã thêm thư mục, nạp {r.Added.Count} bài. Có bài mới trong đó là tự vào kho", ToastKind.Ok);
         });
         var wfRow = Ui.Row(10, addWatch, Ui.T("Không chép file, chỉ ghi nhớ đường dẫn. Hợp với kho nhạc lớn trên máy.",
-                                              13.5, color: "Ink2"));
+                                              13.5, brush: "Ink2"));
         wfRow.Margin = new Thickness(0, 12, 0, 0);
         col.Children.Add(wfRow);
 
@@ -255,12 +255,12 @@ public partial class MainWindow
         row.Children.Add(btn);
         DockPanel.SetDock(title, Dock.Left);
         row.Children.Add(title);
-        var countText = Ui.T(count, 14, color: "Ink2");
+        var countText = Ui.T(count, 14, brush: "Ink2");
         countText.Margin = new Thickness(10, 0, 0, 0);
         DockPanel.SetDock(countText, Dock.Left);
         row.Children.Add(countText);
         // The location text is the undocked last child, so it gets whatever width remains.
-        row.Children.Add(WithMargin(Ui.T(where, 13, color: "Ink2", mono: true), 10, 0, 10, 0));
+        row.Children.Add(WithMargin(Ui.T(where, 13, brush: "Ink2", mono: true), 10, 0, 10, 0));
         var card = (FrameworkElement)Ui.Card(row, new Thickness(10, 7, 10, 7), "Line");
         card.Margin = new Thickness(0, 0, 0, 6);
         return card;
@@ -290,7 +290,7 @@ public partial class MainWindow
             if (Catalog.IsVideo(line.File.FileName)) notes.Add("Video: chỉ giữ phần tiếng");
 
             var cb = new CheckBox { IsChecked = true, VerticalAlignment = VerticalAlignment.Center, ToolTip = line.File.FileName };
-            cb.Click += (_, _) => UpdateGo(src, lines, go);
+            cb.Click += (_, _) => { line.Checked = cb.IsChecked == true; UpdateGo(src, lines, go); };
 
             var box = new TextBox { Text = line.Name, Height = 28, FontSize = 13.5,
                 ToolTip = $"Tên gốc: {line.File.FileName}" };
@@ -305,7 +305,7 @@ public partial class MainWindow
             // Index 0 is the "no group" entry and maps to an empty group. Later indexes are the
             // group names in _groups order.
             tag.SelectionChanged += (_, _) =>
-                line.Group = tag.SelectedIndex == 0 ? "" : (string)tag.SelectedItem;
+                line.Tag = tag.SelectedIndex == 0 ? "" : (string)tag.SelectedItem;
 
             var grid = new Grid { Margin = new Thickness(8, 3, 8, 3), ColumnDefinitions =
             {
@@ -329,7 +329,7 @@ public partial class MainWindow
 
         // Starts from the source's own default for copying files locally.
         var copy = new CheckBox { IsChecked = src.CopyByDefault, Content = Ui.T(
-            "Chép vào máy (rút USB, xóa tin nhắn vẫn phát được)", 13.5, color: "Ink2") };
+            "Chép vào máy (rút USB, xóa tin nhắn vẫn phát được)", 13.5, brush: "Ink2") };
         go.Click += (_, _) =>
         {
             CloseModal();
@@ -337,9 +337,9 @@ public partial class MainWindow
             // names come from the edited boxes, one entry per preview line in list order, and the
             // tracks also go to the queue.
             _ = ImportAndReportAsync(
-                lines.Where(l => l.File.Selected && !Text.CleanName(l.File.FileName).Unusable)
+                lines.Where(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable)
                      .Select(l => l.File.Path),
-                new MusicLibrary.ImportOptions { Names = lines.Select(l => l.Name).ToList(), CopyToLocal = copy.IsChecked == true },
+                new MusicLibrary.ImportOptions { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true },
                 toQueue: true);
         };
         // Sets the Go button's state once before anything is edited.
@@ -350,9 +350,9 @@ public partial class MainWindow
         {
             // This button passes no typed names and does not filter unusable names. It takes every
             // checked file as it is.
-            var take = lines.Where(l => l.File.Selected).Select(l => l.File.Path);
+            var take = lines.Where(l => l.Checked).Select(l => l.File.Path);
             CloseModal();
-            _ = ImportAndReportAsync(take, new MusicLibrary.ImportOptions { CopyToLocal = copy.IsChecked == true }, toQueue: true);
+            _ = ImportAndReportAsync(take, new MusicLibrary.ImportOptions { CopyToLibrary = copy.IsChecked == true }, toQueue: true);
         }), go);
         DockPanel.SetDock(buttons, Dock.Right);
         bar.Children.Add(buttons);
@@ -369,6 +369,15 @@ public partial class MainWindow
             Ui.Card(list, new Thickness(0), "Line"),
             bar);
         ShowModal(col, 920);
+    }
+
+    /// <summary>Nút nạp của hộp xem trước nguồn: ghi số bài sẽ nạp, tắt khi không có bài nào hoặc có bài chưa có tên.</summary>
+    private static void UpdateGo(Source src, List<ImpLine> lines, Button go)
+    {
+        int n = lines.Count(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable);
+        bool blank = lines.Any(l => l.Checked && l.Name.Length == 0);
+        go.Content = blank ? "Còn bài chưa có tên" : n > 0 ? "Nạp " + n + " bài" : "Chưa chọn bài nào";
+        go.IsEnabled = n > 0 && !blank;
     }
 
     // =====================================================================
@@ -389,7 +398,7 @@ public partial class MainWindow
         if (C.Queue.Concat(_lib.Tracks).Any(x => x.Missing))
             items.Add(new Mi("Tìm bài thiếu file", () => DrawMissing(null, () => C.Queue.Concat(_lib.Tracks)), "search"));
         // Delete-all is offered only when the library has tracks.
-        if (_lib.Tracks.Count > 0) items.Add(new Mi("Xóa tất cả bài trong kho…", AskDeleteAllTracks, "trash", danger: true));
+        if (_lib.Tracks.Count > 0) items.Add(new Mi("Xóa tất cả bài trong kho…", AskDeleteAllTracks, "trash", true));
         ShowMenu(BtnListMenu, "DANH SÁCH NHẠC", items);
     }
 

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using LorveRo.Audio;
 using LorveRo.Controls;
-using LorveRo.Core;
 using LorveRo.Licensing;
 using LorveRo.Model;
 using LorveRo.Playback;
@@ -210,7 +209,7 @@ public partial class MainWindow
 
     private async Task ReplaceTrackAsync(Track it, string path)
     {
-        ShowToast("Đang đọc bài mới…", ToastKind.Info);
+        ShowToast("Đang đọc bài mới…", ToastKind.Normal);
         var err = await _lib.ReplaceFileAsync(it, path);
         if (err != null)
         {
@@ -261,13 +260,13 @@ public partial class MainWindow
         IWave.Wave = it.Wave;
         // A zero duration is drawn as 1 s so the wave scale stays finite.
         IWave.Dur = it.Dur > 0 ? it.Dur : 1;
-        IWave.InP = it.InP;
+        IWave.InP = it.InPoint;
         IWave.OutP = it.Out;
         IWave.FadeIn = it.FadeIn;
         IWave.FadeOut = it.FadeOut;
         IWave.Pos = p?.Pos;
         IWave.Refresh();
-        IIn.Text = Text.Fmt(it.InP, true);
+        IIn.Text = Text.Fmt(it.InPoint, true);
         IOut.Text = Text.Fmt(it.Out, true);
         ILen.Text = Text.Fmt(it.Len, true);
         // Delete is blocked while the track is sounding, and Replace while it is playing. These
@@ -276,7 +275,7 @@ public partial class MainWindow
         BtnItemReplace.IsEnabled = !C.IsPlaying(it);
         // Reset is enabled only when a setting differs from the original. AutoTrim alone does not
         // count.
-        BtnItemReset.IsEnabled = it.InP != 0 || it.OutP != null || it.FadeIn != 0 || it.FadeOut != 0 || it.Vol != 0;
+        BtnItemReset.IsEnabled = it.InPoint != 0 || it.OutP != null || it.FadeIn != 0 || it.FadeOut != 0 || it.Vol != 0;
     }
 
     private double IWaveT(System.Windows.Input.MouseEventArgs e)
@@ -292,7 +291,7 @@ public partial class MainWindow
         if (_editItem == null) return;
         var t = IWaveT(e);
         // The click grabs whichever marker is nearer. An exact tie goes to the in point.
-        _iDrag = Math.Abs(t - _editItem.InP) <= Math.Abs(t - _editItem.Out) ? "in" : "out";
+        _iDrag = Math.Abs(t - _editItem.InPoint) <= Math.Abs(t - _editItem.Out) ? "in" : "out";
         IWave.CaptureMouse();
         OnIWaveMove(s, e);
     }
@@ -307,7 +306,7 @@ public partial class MainWindow
         {
             // The in point is kept at least 1 s before Out and never below 0. With Out 60,
             // dragging to 59.5 gives 59. Any manual move of the in point turns off AutoTrim.
-            it.InP = Math.Max(0, Math.Min(t, it.Out - 1));
+            it.InPoint = Math.Max(0, Math.Min(t, it.Out - 1));
             it.AutoTrim = false;
         }
         else
@@ -315,7 +314,7 @@ public partial class MainWindow
             // The out point stays between InP + 1 s and Dur. A value within 0.05 s of the end is
             // stored as null, meaning "play to the end". For example, with Dur 180, dragging to
             // 179.97 gives null, and dragging to 120 gives 120.
-            it.OutP = Math.Min(it.Dur, Math.Max(t, it.InP + 1)) >= it.Dur - 0.05 ? null : Math.Min(it.Dur, Math.Max(t, it.InP + 1));
+            it.OutP = Math.Min(it.Dur, Math.Max(t, it.InPoint + 1)) >= it.Dur - 0.05 ? null : Math.Min(it.Dur, Math.Max(t, it.InPoint + 1));
         }
         ItemChanged();
     }
@@ -341,7 +340,7 @@ public partial class MainWindow
         {
             // Any read failure on the worker thread becomes code 1. The toast is then shown on the
             // UI thread after the await.
-            try { return (0, WavLib.AnalyzeFile(path)); }
+            try { return (AudioEngine.Analyze(path, out var a, null), a); }
             catch { return (1, default(AnalysisResult)); }
         });
         if (code != 0)
@@ -351,13 +350,13 @@ public partial class MainWindow
         }
         // Nothing happens when the leading silence is under 0.05 s or the in point is already at
         // or past it. This means the in point is never moved backwards.
-        if (r.SilenceHeadS < 0.05 || it.InP >= r.SilenceHeadS)
+        if (r.SilenceHeadS < 0.05 || it.InPoint >= r.SilenceHeadS)
         {
-            ShowToast("Đầu đoạn đã không còn khoảng im", ToastKind.Info);
+            ShowToast("Đầu đoạn đã không còn khoảng im", ToastKind.Normal);
             return;
         }
         // The new in point is rounded to hundredths of a second.
-        it.InP = Math.Round(r.SilenceHeadS, 2);
+        it.InPoint = Math.Round(r.SilenceHeadS, 2);
         it.AutoTrim = true;
         ItemChanged();
         ShowToast("Đã bỏ " + Text.Dec(r.SilenceHeadS) + " giây im đầu bài");
@@ -368,7 +367,7 @@ public partial class MainWindow
     {
         var it = _editItem;
         if (it == null) return;
-        it.InP = 0;
+        it.InPoint = 0;
         it.OutP = null;
         it.FadeIn = 0;
         it.FadeOut = 0;

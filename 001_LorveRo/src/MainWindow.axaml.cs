@@ -262,7 +262,7 @@ namespace LorveRo
                 line.Width = Math.Max(0, right.ActualWidth - 4);
                 line.Visibility = Visibility.Visible;
                 // Auto-scroll while dragging runs at most one step every 130 ms.
-                if (NowMs() - lastScroll < 130) return;
+                if (C.NowMs - lastScroll < 130) return;
                 var p = e.GetPosition(right);
                 const double edge = 20;
                 // Scrolling happens only when the pointer is inside the list and within 20 px of
@@ -270,7 +270,7 @@ namespace LorveRo
                 if (p.Y >= 0 && p.Y < right.ActualHeight
                     && (p.Y < edge || p.Y > right.ActualHeight - edge))
                 {
-                    lastScroll = NowMs();
+                    lastScroll = (long)C.NowMs;
                     PickScroll(right, p.Y < edge ? -1 : 1);
                 }
             };
@@ -282,6 +282,13 @@ namespace LorveRo
                 int at = GroupSlot(PickSlotAt(right, e.GetPosition(right)).slot);
                 GroupEdMove(ts, at);
             };
+        }
+
+        /// <summary>Cuộn danh sách một dòng lên (dir &lt; 0) hoặc xuống khi kéo gần mép.</summary>
+        static void PickScroll(ListBox lb, int dir)
+        {
+            if (FindScroller(lb) is not { } sv) return;
+            if (dir < 0) sv.LineUp(); else sv.LineDown();
         }
 
         static (int slot, double line) PickSlotAt(ListBox lb, Point p)
@@ -410,7 +417,7 @@ namespace LorveRo
             foreach (var (key, lbl) in Catalog.Chips)
                 AddChip(key, key == "fav" ? Ui.IconText("star", lbl, 13, 4) : (object)lbl);
             foreach (var g in _groups) AddChip(g.Key, GroupChipContent(g), g);
-            var plus = Ui.Btn("Chip", Ui.IconText("plus", "Nhóm", 12, 3), () => AskNewGroup(), "Tạo nhóm mới. Kéo bài thả vào đây cũng được: tạo nhóm và thêm bài vào luôn");
+            var plus = Ui.Btn("Chip", Ui.IconText("plus", "Nhóm", 12, 3), () => AskNewGroup(null), "Tạo nhóm mới. Kéo bài thả vào đây cũng được: tạo nhóm và thêm bài vào luôn");
             plus.SetResourceReference(ForegroundProperty, "AmberText");
             WireChipDrop(plus, t => AskNewGroup(t));
             // At 12 groups the "+ Nhóm" chip is disabled, drop included, and the tooltip says why.
@@ -434,7 +441,7 @@ namespace LorveRo
                 Margin = new Thickness(0, 0, 5, 0),
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            return Ui.Row(children: new UIElement[]
+            return Ui.Row(0, new UIElement[]
             {
                 dot,
                 new TextBlock { Text = g.Name, MaxWidth = 150, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center },

@@ -191,6 +191,7 @@ public partial class MainWindow : Window
 		// The cast truncates, so the value matches a segment key only when the length is a whole
 		// number.
 		_setFade.Value = ((int)C.FadeLen).ToString();
+		SetFadeLabel(C.FadeLen);
 		_setFade.Picked += v => { C.FadeLen = double.Parse(v); _set.FadeLen = C.FadeLen; _setFade.Value = v; SetFadeLabel(C.FadeLen); _set.Save(); };
 		SetBody.Children.Add(SegRow("Tắt dần trong", _setFade));
 		_setXf = new SegGroup(("0", "Cắt ngay"), ("2", "2 s"), ("3", "3 s"), ("5", "5 s"), ("8", "8 s"));
@@ -358,6 +359,37 @@ public partial class MainWindow : Window
 		// Effects are reloaded only when the new output runs at a different sample rate.
 		if (st.SampleRate != _lastRate) { _lastRate = st.SampleRate; LoadAllFx(); }
 	}
+
+	/// <summary>
+	/// Mở Output lúc khởi động (hoặc sau khi nhập key): cổng đã lưu, chưa lưu thì cổng mặc định.
+	/// </summary>
+	private async Task StartAudioAsync()
+	{
+		_wantDevice ??= _set.DeviceName ?? "";
+		_engine.SetMasterDb(_set.MasterDb);
+		await ReopenOutputAsync();
+	}
+
+	// Nút Tùy chỉnh kiêm chỗ báo Output: tên cổng đang phát, hoặc lỗi.
+	private void UpdateOutPill()
+	{
+		if (_engine.Status.State != OutputState.Running) { PillOutError("Chưa có Output"); return; }
+		// Output chạy lại được thì bỏ cảnh báo và cho phát lại.
+		AlertBar.Visibility = Visibility.Collapsed;
+		if (C.JackLost) C.OnOutputBack();
+		Ui.SetState(BtnSet, "");
+		Tip.SetText(BtnSet, "Tùy chỉnh · Output: " + _engine.OutputName);
+	}
+
+	private void PillOutError(string msg)
+	{
+		Ui.SetState(BtnSet, "warn");
+		Tip.SetText(BtnSet, "Tùy chỉnh · " + msg);
+	}
+
+	// Ghi độ dài tắt dần lên nút Tắt dần.
+	private void SetFadeLabel(double len) =>
+		Tip.SetText(BtnFade, "Tắt dần bài đang phát trong " + len + " s. Bấm lần nữa: tắt nhanh");
 
 	private void ShowOutputFailed()
 	{

@@ -44,7 +44,7 @@ public partial class MainWindow
             SaveFx(); UpdateFxLabels(); DeleteUnusedFxFiles(old);                                        
             string msg=done.Count>0?$"Đã gán {done.Count} hiệu ứng vào phím {KeyList(done)}":"Chưa gán được hiệu ứng nào";
             if(bad.Count>0) msg+=$" · {bad.Count} file không phát được: {string.Join(", ",bad.Take(3))}{(bad.Count>3?"…":"")}";
-            ShowToast(msg,bad.Count>0||done.Count==0?ToastKind.Error:ToastKind.Info);                
+            ShowToast(msg,bad.Count>0||done.Count==0?ToastKind.Warn:ToastKind.Normal);                
         }
         finally { _fxLoading=false; }
     }

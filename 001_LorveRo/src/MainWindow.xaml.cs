@@ -95,6 +95,125 @@ public partial class MainWindow : Window
     private readonly string[] _args;
     private int _sel;
 
+    /// <summary>
+    /// Dựng cửa sổ: kho, tùy chỉnh, máy phát, các phần giao diện, nhịp 33 ms. Output mở khi cửa sổ
+    /// đã hiện, trừ khi bản quyền đang khóa (khi đó hiện màn bản quyền).
+    /// </summary>
+    public MainWindow(string[] args)
+    {
+        _args = args;
+        // File mở từ Explorer lúc khởi động: nạp sau khi cửa sổ đã hiện.
+        _startupFile = args.FirstOrDefault(System.IO.File.Exists);
+        InitializeComponent();
+
+        AppPaths.Ensure();
+        _set = Settings.Load();
+        _store = LibraryStore.Open(AppPaths.Database);
+        _lib = new MusicLibrary(_store, new DispatcherSynchronizationContext(Dispatcher));
+        _engine = AudioEngine.Create();
+        C = new PlayerController(_engine)
+        {
+            Xfade = _set.Xfade,
+            FxFade = _set.FxFade,
+            FadeLen = _set.FadeLen,
+            AutoQueue = _set.AutoQueue,
+            LoopQueue = _set.QueueLoop,
+        };
+        C.SetAutoLoud(_set.AutoLoud);
+        C.SetRemovePlayed(_set.QueueRemovePlayed);
+        _src = new SourceWatcher(_set);
+        _tips = new TipHost(this, Root, () => new FrameworkElement[] { ToastBar, WarnPop, MenuBox });
+
+        C.Toast += (msg, kind) => ShowToast(msg, kind);
+        C.Changed += () => _needRender = true;
+        C.GoDenied += DenyGo;
+        C.GoPressed += FlashNext;
+        // Dừng hết thì bỏ luôn phím đang giữ (⌫ giữ nửa giây sẽ phát lại bài vừa tắt).
+        C.PanicPressed += () => { EndKeyHold(false); StopEscHold(); };
+        _lib.Updated += RelinkMissing;
+        _lib.AnalysisProgress += UpdateImpProgress;
+        // Hai sự kiện của SourceWatcher đến từ luồng nền. Bài mới ở thư mục theo dõi tự vào kho,
+        // như lúc thêm thư mục: chip và dòng đang chọn giữ nguyên.
+        _src.SourcesChanged += () => Dispatcher.BeginInvoke(UpdateBadge);
+        _src.WatchedFileReady += (folder, file) => Dispatcher.BeginInvoke(() =>
+            _lib.ImportAsync(new[] { file }, new MusicLibrary.ImportOptions { WatchRoot = folder }));
+
+        InitLicense();
+        WireInput();
+        WireLibrary();
+        BuildFxGrid();
+        RestoreFx();
+        BuildMaster();
+        BuildSettings();
+        BuildItemEditor();
+        BuildStatusKeys();
+        RestoreSession();
+        RelinkMissing();
+        UpdateImpProgress();
+        SetFadeLabel(C.FadeLen);
+
+        AutoQueueBox.IsChecked = C.AutoQueue;
+        QLoopBox.IsChecked = C.LoopQueue;
+        QRemovePlayedBox.IsChecked = C.RemovePlayed;
+        QLoopBox.Click += (_, _) => { C.LoopQueue = _set.QueueLoop = QLoopBox.IsChecked == true; _set.Save(); _needRender = true; };
+        QRemovePlayedBox.Click += (_, _) => { C.SetRemovePlayed(_set.QueueRemovePlayed = QRemovePlayedBox.IsChecked == true); _set.Save(); };
+        BtnPrev.Click += (_, _) => C.PrevTrack();
+        BtnNext.Click += (_, _) => C.Go(false);
+        BtnBack.Click += (_, _) => C.SeekBy(-10);
+        BtnFwd.Click += (_, _) => C.SeekBy(10);
+        BtnLoop.Click += (_, _) => C.ToggleLoop();
+        BtnPanic.Click += (_, _) => C.Panic();
+        BtnUndo.Click += (_, _) => C.ResumeCut();
+        BtnCancelFade.Click += (_, _) => C.CancelUserFade();
+
+        _timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
+        _timer.Tick += (_, _) =>
+        {
+            _tickCount++;
+            C.Tick();
+            UpdateMeters();
+            UpdateNow();
+            UpdateGo();
+            UpdateTransport();
+            UpdateFx();
+            UpdateRowProgress();
+            UpdateToast();
+            UpdateBadge();
+            if (_editItem != null) DrawItemWave();
+            if (_needRender) { _needRender = false; RenderAll(); }
+            // Khoảng một giây một lần; SaveSession bỏ qua khi không có gì đổi.
+            if (_tickCount % 30 == 0) SaveSession();
+        };
+        _needRender = true;
+        _timer.Start();
+        // Giữ máy và màn hình không ngủ khi phần mềm đang mở.
+        SetThreadExecutionState(EsContinuous | EsSystem | EsDisplay);
+
+        Loaded += async (_, _) =>
+        {
+            Root.Focus();
+            _src.Start();
+            if (_lic.Status.Locked) ShowLicense();
+            else await StartAudioAsync();
+            if (_startupFile != null) OpenExternalFile(_startupFile);
+        };
+    }
+
+    /// <summary>Chip đang chọn ở kho nhạc ("all", "fav", "new", "none" hoặc khóa nhóm) và nút của từng chip.</summary>
+    private string _chip = "all";
+    private readonly Dictionary<string, Button> _chipButtons = new();
+    /// <summary>Các bài kho nhạc đang hiện, theo ô tìm và chip.</summary>
+    private List<Track> _view = [];
+    private readonly FxView[] _fxViews = new FxView[9];
+    /// <summary>Lần cuối hiện nhắc gõ ngoài ô tìm (mili giây, theo C.NowMs).</summary>
+    private double _hintAt;
+    // Khóa của lần vẽ trước: chỉ vẽ lại khi đổi.
+    private string? _lastNowKey, _lastSession, _queueKey;
+    /// <summary>Mức và đỉnh của đồng hồ trái, phải.</summary>
+    private readonly double[] _lvl = new double[2], _peak = new double[2];
+    /// <summary>Đặt true khi kho, hàng chờ cần vẽ lại ở nhịp sau.</summary>
+    private bool _needRender;
+
     private MainWindow.Scrub _scrub;
     private bool? _goReady;
     private bool _lastJackLost;
@@ -349,7 +468,7 @@ public partial class MainWindow : Window
         if (kept > 0)
             msg += " · " + kept + " bài đang phát nên giữ lại";
         // The undo button stays up for the same UndoMs as the commit timer.
-        ShowToast(msg, kept > 0 ? ToastKind.Warn : ToastKind.Info, "Hoàn tác", UndoPendingDelete, UndoMs);
+        ShowToast(msg, kept > 0 ? ToastKind.Warn : ToastKind.Normal, "Hoàn tác", UndoPendingDelete, UndoMs);
     }
 
     private void AskDeleteFx(int idx)
@@ -394,7 +513,7 @@ public partial class MainWindow : Window
         SaveFx();
         UpdateFxLabels();
         ShowToast(count == 1 ? "Đã xóa hiệu ứng “" + lastName + "”" : "Đã xóa " + count + " hiệu ứng",
-            ToastKind.Info, "Hoàn tác", UndoPendingDelete, UndoMs);
+            ToastKind.Normal, "Hoàn tác", UndoPendingDelete, UndoMs);
     }
 
     /// <summary>

@@ -60,13 +60,16 @@ public static class Ui
     /// brush is a resource key, followed dynamically so a theme switch recolours the text.
     /// </summary>
     public static TextBlock T(string text, double size = 14, string brush = "Ink",
-        FontWeight? weight = null, bool trim = false, bool wrap = false)
+        FontWeight? weight = null, bool trim = false, bool wrap = false, bool mono = false, bool italic = false)
     {
         var t = new TextBlock { Text = text, FontSize = size, VerticalAlignment = VerticalAlignment.Center };
         t.SetResourceReference(TextBlock.ForegroundProperty, brush);
         if (weight is { } w) t.FontWeight = w;
         if (trim) t.TextTrimming = TextTrimming.CharacterEllipsis;
         if (wrap) t.TextWrapping = TextWrapping.Wrap;
+        // Chữ đều khổ cho đường dẫn, tên file; như ô mã máy.
+        if (mono) t.FontFamily = new FontFamily("Consolas");
+        if (italic) t.FontStyle = FontStyles.Italic;
         return t;
     }
 

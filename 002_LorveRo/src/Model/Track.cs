@@ -35,8 +35,6 @@ public sealed class Track
 
     /// <summary>Chỗ vào bài, giây.</summary>
     public double InPoint { get; set; }
-    /// <summary>Tên ngắn của InPoint mà cửa sổ dùng.</summary>
-    public double InP { get => InPoint; set => InPoint = value; }
     /// <summary>Chỗ ra bài, giây; null = phát đến hết.</summary>
     public double? OutP { get; set; }
     /// <summary>Chỗ ra bài thực tế: OutP, chưa đặt thì là độ dài bài.</summary>
