@@ -30,9 +30,9 @@ public partial class MainWindow : Window
         {
             ShowEditHint(false);
             if (!e.Data.GetDataPresent(TrackDrag)) return;
-            // Only the track id travels in the drag data; if the track has left the library since,
-            // the drop does nothing.
-            long id = (long)e.Data.GetData(TrackDrag);
+            // The drag data holds the track (library row or queue row); it is looked up again by id,
+            // so if the track has left the library since, the drop does nothing.
+            long id = ((Track)e.Data.GetData(TrackDrag)).Id;
             var t = _lib.Tracks.FirstOrDefault(x => x.Id == id);
             if (t != null) drop(t);
         };

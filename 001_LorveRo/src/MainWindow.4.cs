@@ -248,7 +248,7 @@ public partial class MainWindow : Window
             if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
             Activate();
             if (_lockShown) return;
-            if (Catalog.IsPlaylist(path)) { OpenPlaylistFile(path); return; }
+            if (Catalog.IsPlaylist(path) || Catalog.IsPackage(path)) { OpenPlaylistFile(path); return; }
             ImportAndReportAsync(new[] { path });
         }));
     }

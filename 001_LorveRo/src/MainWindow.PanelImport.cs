@@ -336,6 +336,8 @@ public partial class MainWindow
             // Only checked files whose original name cleans to something usable are imported. The
             // names come from the edited boxes, one entry per preview line in list order, and the
             // tracks also go to the queue.
+            // Bài đã nạp thì bỏ khỏi nguồn (số trên nút Nạp giảm theo), lần sau không hiện lại.
+            _src.ClearSource(src.Key, lines.Where(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable).Select(l => l.File.Path));
             _ = ImportAndReportAsync(
                 lines.Where(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable)
                      .Select(l => l.File.Path),
@@ -352,6 +354,7 @@ public partial class MainWindow
             // checked file as it is.
             var take = lines.Where(l => l.Checked).Select(l => l.File.Path);
             CloseModal();
+            _src.ClearSource(src.Key, take);
             _ = ImportAndReportAsync(take, new MusicLibrary.ImportOptions { CopyToLibrary = copy.IsChecked == true }, toQueue: true);
         }), go);
         DockPanel.SetDock(buttons, Dock.Right);

@@ -251,7 +251,7 @@ namespace LorveRo
             right.DragOver += (_, e) =>
             {
                 e.Handled = true;
-                if (!e.Data.GetDataPresent("gsp-grp"))
+                if (!e.Data.GetDataPresent(PickAdd) && !e.Data.GetDataPresent(PickMove))
                 {
                     e.Effects = DragDropEffects.None;
                     return;
@@ -277,10 +277,13 @@ namespace LorveRo
             right.DragLeave += (_, _) => line.Visibility = Visibility.Collapsed;
             right.Drop += (_, e) =>
             {
-                if (e.Data.GetData("gsp-grp") is not List<Track> ts) return;
+                line.Visibility = Visibility.Collapsed;
+                // Bài kéo từ cột trái thì thêm vào nhóm ngay chỗ thả; kéo trong cột phải thì đổi thứ tự.
+                var add = e.Data.GetData(PickAdd) as List<Track>;
+                if ((add ?? e.Data.GetData(PickMove)) is not List<Track> ts) return;
                 e.Handled = true;
                 int at = GroupSlot(PickSlotAt(right, e.GetPosition(right)).slot);
-                GroupEdMove(ts, at);
+                if (add != null) GroupEdAdd(ts, at); else GroupEdMove(ts, at);
             };
         }
 

@@ -149,6 +149,8 @@ public partial class MainWindow : Window
         BuildStatusKeys();
         RestoreSession();
         RelinkMissing();
+        // Dò bài mất file từ lần trước: có thì kho hiện THIẾU FILE, menu ⋯ có mục tìm bài thiếu file.
+        _ = _lib.CheckMissingAsync();
         UpdateImpProgress();
         SetFadeLabel(C.FadeLen);
 
@@ -181,8 +183,16 @@ public partial class MainWindow : Window
             UpdateBadge();
             if (_editItem != null) DrawItemWave();
             if (_needRender) { _needRender = false; RenderAll(); }
-            // Khoảng một giây một lần; SaveSession bỏ qua khi không có gì đổi.
-            if (_tickCount % 30 == 0) SaveSession();
+            // Khoảng một giây một lần; SaveSession bỏ qua khi không có gì đổi. Flush ghi các bài đã sửa
+            // (_lib.Save chỉ đánh dấu) xuống kho.
+            if (_tickCount % 30 == 0) { SaveSession(); _lib.Flush(); }
+            // Bản quyền kiểm lại mỗi giờ: hết hạn giữa chừng thì khóa như lúc mở.
+            if (_tickCount % 108_000 == 0)
+            {
+                _lic.Refresh(DateTimeOffset.Now);
+                UpdateLicensePill();
+                if (_lic.Status.Locked && !_lockShown) ShowLicense();
+            }
         };
         _needRender = true;
         _timer.Start();
