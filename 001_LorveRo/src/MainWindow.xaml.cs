@@ -186,6 +186,13 @@ public partial class MainWindow : Window
             // Khoảng một giây một lần; SaveSession bỏ qua khi không có gì đổi. Flush ghi các bài đã sửa
             // (_lib.Save chỉ đánh dấu) xuống kho.
             if (_tickCount % 30 == 0) { SaveSession(); _lib.Flush(); }
+            // Output mất giữa chừng (rút dây) hoặc chưa mở được: báo rồi tự thử mở lại, 3 giây một lần.
+            if (_wantDevice != null && !_outputBusy && _engine.Status.State != OutputState.Running && C.NowMs - _lastRetry > 3000)
+            {
+                _lastRetry = C.NowMs;
+                if (!C.JackLost) ShowOutputFailed();
+                _ = ReopenOutputAsync();
+            }
             // Bản quyền kiểm lại mỗi giờ: hết hạn giữa chừng thì khóa như lúc mở.
             if (_tickCount % 108_000 == 0)
             {
