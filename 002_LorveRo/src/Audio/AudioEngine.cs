@@ -14,7 +14,7 @@ public sealed class AudioEngine : IDisposable
   /// </summary>
   private IntPtr _h;
 
-  /// <summary>Mã lỗi: không có thiết bị xuất (-9).</summary>
+  /// <summary>Mã lỗi: video không có tiếng, chỉ có hình (-9).</summary>
   public const int ErrNoAudio = -9;
 
   /// <summary>
