@@ -230,6 +230,37 @@ public partial class MainWindow : Window
         else StBannerText.SetResourceReference(TextBlock.ForegroundProperty, res!);
     }
 
+    // Sóng bài đang phát: kéo để tua (sóng ghost chỉ chỗ sẽ tới), thả ra ngoài sóng thì hủy; bấm đúp tua ngay.
+    private void OnWaveDown(object s, MouseButtonEventArgs e)
+    {
+        if (C.Current() is not { } p) return;
+        if (e.ClickCount == 2) { _scrub = null; C.SeekTo(p, WaveSec(e.GetPosition(Wave).X), true); return; }
+        _scrub = new Scrub(p, e.GetPosition(Wave).X);
+        Wave.CaptureMouse();
+    }
+
+    private void OnWaveMove(object s, MouseEventArgs e)
+    {
+        if (_scrub == null) return;
+        double x = e.GetPosition(Wave).X;
+        if (Math.Abs(x - _scrub.X0) > 3) _scrub.Moved = true;
+        if (_scrub.Moved) { Wave.Ghost = WaveSec(x); Wave.Refresh(); }
+    }
+
+    private void OnWaveUp(object s, MouseButtonEventArgs e)
+    {
+        if (_scrub is not { } sc) return;
+        _scrub = null;
+        Wave.ReleaseMouseCapture();
+        Wave.Ghost = null;
+        var pt = e.GetPosition(Wave);
+        bool inside = pt.X >= 0 && pt.X <= Wave.ActualWidth && pt.Y >= 0 && pt.Y <= Wave.ActualHeight;
+        if (sc.Moved && inside && C.Players.Contains(sc.P)) C.SeekTo(sc.P, WaveSec(pt.X), true);
+        Wave.Refresh();
+    }
+
+    private double WaveSec(double x) => Math.Clamp(x / Math.Max(1, Wave.ActualWidth), 0, 1) * Wave.Dur;
+
     private void UpdateNow()
     {
         var p = C.Current();
