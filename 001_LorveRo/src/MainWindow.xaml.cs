@@ -152,7 +152,6 @@ public partial class MainWindow : Window
         // Dò bài mất file từ lần trước: có thì kho hiện THIẾU FILE, menu ⋯ có mục tìm bài thiếu file.
         _ = _lib.CheckMissingAsync();
         UpdateImpProgress();
-        SetFadeLabel(C.FadeLen);
 
         AutoQueueBox.IsChecked = C.AutoQueue;
         QLoopBox.IsChecked = C.LoopQueue;

@@ -28,9 +28,5 @@ public static class ElementExt
     }
 
     /// <summary>Dồn hàng nút về cuối (mép phải).</summary>
-    public static T End<T>(this T el) where T : FrameworkElement
-    {
-        el.HorizontalAlignment = HorizontalAlignment.Right;
-        return el;
-    }
+    public static T End<T>(this T el) where T : FrameworkElement => el.RightAlign();
 }
