@@ -102,6 +102,21 @@ public sealed class PlaybackTests : IDisposable
     }
 
     [Fact]
+    public void A_crossfade_longer_than_half_the_track_is_capped_and_ends_by_the_out_point()
+    {
+        Track a = Tone("a", 3), b = Tone("b", 3);
+        a.Dur = 3;
+        C.Xfade = 2;
+        C.ReplaceQueue([a, b]);
+        C.Go();
+
+        Run(2.96);   // cross 1.5: b came in at 1.5 and both fades end at 3
+        Assert.Equal(2, C.Players.Count);
+        Assert.True(C.Players[0].Gain < 0.05, $"a still at {C.Players[0].Gain}");
+        Assert.True(C.ActiveP()!.Gain > 0.95, $"b only at {C.ActiveP()!.Gain}");
+    }
+
+    [Fact]
     public void Looping_holds_the_track_and_turning_it_off_lets_the_follow_take_the_next()
     {
         Track a = Tone("a", 1), b = Tone("b", 3);

@@ -739,7 +739,7 @@ public sealed class PlayerController
             // The crossfade is capped at half the region. For example, Xfade 8 s on a 10 s region
             // gives cross 5, so the follow fires at OutP − 5.
             double cross = Math.Min(Xfade, (a.OutP - a.InPoint) / 2);
-            want = (a.Voice, sp.Voice, a.OutP - cross, Xfade);
+            want = (a.Voice, sp.Voice, a.OutP - cross, cross);
         }
         // This is tuple equality, so the engine only hears about the follow when something about
         // it changed.
