@@ -113,16 +113,16 @@ public partial class MainWindow : Window
         if (useFx && pl.Effects != null)
         {
             var extract = new List<(string Entry, string Out)>();
-            // All nine keys are emptied and their samples freed first. Keys with no entry in the
-            // package stay empty.
+            // All nine keys are emptied and their samples freed first. Each effect goes back on its
+            // own key; keys with no entry in the package stay empty.
             for (int i = 0; i < 9; i++) { var f = C.Fx[i]; if (f.Sample != 0) _engine.FreeSample(f.Sample); f.Sample = 0; f.FilePath = null; f.Name = ""; f.Dur = 0; }
             for (int i = 0; i < pl.Effects.Count; i++)
             {
-                var e = pl.Effects[i]; if (string.IsNullOrEmpty(e.Entry)) continue;
+                var e = pl.Effects[i]; var f = C.Fx.FirstOrDefault(s => s.Key == e.Key); if (string.IsNullOrEmpty(e.Entry) || f == null) continue;
                 // Random short name so repeated imports never collide in the effects folder.
                 var dst = System.IO.Path.Combine(AppPaths.FxDir, "nhap_" + System.Guid.NewGuid().ToString("N")[..8] + System.IO.Path.GetExtension(e.Entry));
                 extract.Add((e.Entry, dst));
-                C.Fx[i].Name = e.Name; C.Fx[i].Color = e.Color; C.Fx[i].Dur = e.Dur; C.Fx[i].FilePath = dst;
+                f.Name = e.Name; f.Color = e.Color; f.Dur = e.Dur; f.FilePath = dst;
             }
             try
             {

@@ -42,6 +42,7 @@ public class PlaylistTests : IDisposable
             Note = "ghi chú", AutoTrim = true,
         };
         var b = new Track { FilePath = Write("b.wav", "bbbb"), FileName = "b.wav", Name = "B", Dur = 60 };
+        var c = new Track { FilePath = Write("c.wav", "c"), FileName = "c.wav", Name = "C" };   // not analysed yet
         FxSlot[] fx =
         [
             new() { Index = 1 },
@@ -49,7 +50,7 @@ public class PlaylistTests : IDisposable
             new() { Index = 6, FilePath = _dir.File("gone.wav"), Name = "Mất", Dur = 1, Color = "red" },
         ];
         string dest = _dir.File("out.gsl");
-        PlaylistIO.Export(dest, "Tiệc cưới", [a, b, a], fx, null, CancellationToken.None, new PlaylistGroup("Đám cưới", "#A1B2C3"));
+        PlaylistIO.Export(dest, "Tiệc cưới", [a, b, a, c], fx, null, CancellationToken.None, new PlaylistGroup("Đám cưới", "#A1B2C3"));
         Assert.False(File.Exists(dest + ".tmp"));
 
         var pl = PlaylistIO.Read(dest);
@@ -57,7 +58,7 @@ public class PlaylistTests : IDisposable
         Assert.Equal("Tiệc cưới", pl.Name);
         Assert.NotNull(pl.Exported);
         Assert.Equal(new PlaylistGroup("Đám cưới", "#a1b2c3"), pl.Group);
-        Assert.Equal(3, pl.Items.Count);
+        Assert.Equal(4, pl.Items.Count);
         var x = pl.Items[0];
         Assert.Equal(("Bài A", "Song A.MP3", "music/000001.mp3", "H1", 180.0, 2.5, (double?)170, -12.0 as double?),
             (x.Name, x.File, x.Entry, x.Hash, x.Dur, x.InP, x.OutP, x.Lufs));
@@ -66,9 +67,10 @@ public class PlaylistTests : IDisposable
         // An out point at the end reads back as "to the end"; a repeated track shares its file.
         Assert.Equal(("music/000002.wav", null as double?, null as double?), (pl.Items[1].Entry, pl.Items[1].OutP, pl.Items[1].Lufs));
         Assert.Equal("music/000001.mp3", pl.Items[2].Entry);
-        // Empty pads are left out; a pad whose file is gone keeps its label without a file.
-        Assert.Equal(new (string, string, double, string?)[] { ("Vỗ tay", "gold", 2.0, "fx/05.wav"), ("Mất", "red", 1.0, "") },
-            pl.Effects!.Select(e => (e.Name, e.Color, e.Dur, e.Entry)));
+        Assert.Null(pl.Items[3].OutP);   // exported before analysis: still "to the end"
+        // Empty pads are left out; each effect keeps its key; a pad whose file is gone keeps its label without a file.
+        Assert.Equal(new (string, string, string, double, string?)[] { ("5", "Vỗ tay", "gold", 2.0, "fx/05.wav"), ("7", "Mất", "red", 1.0, "") },
+            pl.Effects!.Select(e => (e.Key, e.Name, e.Color, e.Dur, e.Entry)));
 
         string back = _dir.File("back.mp3");
         PlaylistIO.Extract(dest, [(x.Entry!, back)], null, CancellationToken.None);

@@ -25,7 +25,7 @@ public sealed class PlaylistItem {
 	public bool AutoTrim;
 	public bool Loud = true, Plain;
 }
-public sealed class PlaylistFx { public string Name = ""; public string? Entry; public double Dur; public string Color = "green"; }
+public sealed class PlaylistFx { public string Key = ""; public string Name = ""; public string? Entry; public double Dur; public string Color = "green"; }
 public sealed record PlaylistGroup(string Name, string Color);
 public sealed class Playlist {
 	public string Name = "";

@@ -99,7 +99,7 @@ public static class PlaylistIO
         {
             ["type"] = "file", ["name"] = t.Name, ["file"] = t.FileName, ["entry"] = entry,
             ["hash"] = t.QuickHash, ["dur"] = t.Dur, ["lufs"] = t.Lufs,
-            ["inP"] = t.InPoint, ["outP"] = t.Out, ["fadeIn"] = t.FadeIn, ["fadeOut"] = t.FadeOut,
+            ["inP"] = t.InPoint, ["outP"] = t.OutP, ["fadeIn"] = t.FadeIn, ["fadeOut"] = t.FadeOut,
             ["vol"] = t.Vol, ["warn"] = t.Warn, ["loud"] = t.Loud, ["note"] = t.Note,
         };
         // The reader also requires InP > 0, so a true value with no trim is never kept.
@@ -193,7 +193,7 @@ public static class PlaylistIO
             var col = Str(o["color"], 16);
             fx.Add(new PlaylistFx
             {
-                Name = name, Dur = Num(o["dur"], 3, 0.1, 600),
+                Key = Str(o["key"], 1), Name = name, Dur = Num(o["dur"], 3, 0.1, 600),
                 Color = FxColors.ContainsKey(col) ? col : "green",
                 Entry = Str(o["entry"], 64),
             });
