@@ -7,7 +7,7 @@ namespace LorveRo.Library;
 
 /// <summary>
 /// All writes run in queue order on one background thread. LoadAll and GetKv run on the caller's
-/// thread and use the same connection.
+/// thread and take turns with the writer on the same connection (lock on _db).
 /// </summary>
 public sealed class LibraryStore : IDisposable {
     private readonly SqliteConnection _db;
@@ -56,12 +56,13 @@ public sealed class LibraryStore : IDisposable {
         foreach (var op in _writes.GetConsumingEnumerable()) {
             // A SqliteException is swallowed so one failed write does not stop the writes queued
             // after it.
-            try { op(); } catch (SqliteException) { }
+            try { lock (_db) op(); } catch (SqliteException) { }
         }
     }
 
     public List<Track> LoadAll() {
         var list = new List<Track>();
+        lock (_db)
         using (var c = _db.CreateCommand()) {
             c.CommandText = "SELECT id,path,file_name,name,tags,fav,dur,lufs,true_peak,in_p,out_p,fade_in,fade_out,vol,end_mode,warn,loud,note,edited,junk,auto_trim,last_played,imported,quick_hash,watch_root,wave,analyzed FROM tracks";
             using var r = c.ExecuteReader();
@@ -233,11 +234,13 @@ public sealed class LibraryStore : IDisposable {
     });
 
     public string? GetKv(string key) {
-        using var c = _db.CreateCommand();
-        c.CommandText = "SELECT value FROM kv WHERE key=$k";
-        c.Parameters.AddWithValue("$k", key);
-        // Returns null when the key is missing.
-        return c.ExecuteScalar() as string;
+        lock (_db) {
+            using var c = _db.CreateCommand();
+            c.CommandText = "SELECT value FROM kv WHERE key=$k";
+            c.Parameters.AddWithValue("$k", key);
+            // Returns null when the key is missing.
+            return c.ExecuteScalar() as string;
+        }
     }
 
     public void Dispose() {
