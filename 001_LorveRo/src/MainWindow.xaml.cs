@@ -192,12 +192,13 @@ public partial class MainWindow : Window
                 if (!C.JackLost) ShowOutputFailed();
                 _ = ReopenOutputAsync();
             }
-            // Bản quyền kiểm lại mỗi giờ: hết hạn giữa chừng thì khóa như lúc mở.
+            // Bản quyền kiểm lại mỗi giờ: hết hạn giữa chừng thì khóa như lúc mở: tắt hết tiếng,
+            // đóng Output và không thử mở lại (Unlock mở lại), rồi hiện màn bản quyền.
             if (_tickCount % 108_000 == 0)
             {
                 _lic.Refresh(DateTimeOffset.Now);
                 UpdateLicensePill();
-                if (_lic.Status.Locked && !_lockShown) ShowLicense();
+                if (_lic.Status.Locked && !_lockShown) { C.Panic(); _engine.CloseOutput(); _wantDevice = null!; ShowLicense(); }
             }
         };
         _needRender = true;
