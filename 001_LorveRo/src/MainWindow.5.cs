@@ -334,6 +334,8 @@ public partial class MainWindow : Window
         if (key2 != _lastNowKey)
         {
             _lastNowKey = key2;
+            // Bài vừa bắt đầu phát: lưu LastPlayed xuống kho cho chip "Vừa phát".
+            _lib.Save(p.Item);
             // Sóng ghost chỉ sống trong một lần tua; đổi bài mà sót thì lần tua sau nhảy bài cũ vào đấy
             if (_scrub == null) Wave.Ghost = null;
             NowTagText.Text = p.Paused ? "TẠM DỪNG" : "ĐANG PHÁT";
