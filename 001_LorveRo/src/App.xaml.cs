@@ -45,7 +45,7 @@ public partial class App : Application
         }
     }
 
-    /// <summary>Nghe lần mở sau, mỗi lần một đường dẫn, chạy trên luồng giao diện.</summary>
+    /// <summary>Nghe lần mở sau, mỗi lần một đường dẫn (rỗng: chỉ đưa cửa sổ lên trước), chạy trên luồng giao diện.</summary>
     private static async Task ListenAsync(MainWindow w)
     {
         while (true)
@@ -55,7 +55,7 @@ public partial class App : Application
             await pipe.WaitForConnectionAsync();
             using var r = new StreamReader(pipe);
             var path = await r.ReadLineAsync();
-            if (!string.IsNullOrEmpty(path)) w.OpenExternalFile(path);
+            if (path != null) w.OpenExternalFile(path);
         }
     }
 }

@@ -242,12 +242,12 @@ public partial class MainWindow : Window
     {
         // The work is queued on the window's dispatcher. Restoring from minimized comes before
         // Activate so the window is shown. Activation happens even when _lockShown blocks the
-        // import.
+        // import, and for an empty path, which imports nothing.
         Dispatcher.BeginInvoke(new Action(() =>
         {
             if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
             Activate();
-            if (_lockShown) return;
+            if (_lockShown || path.Length == 0) return;
             if (Catalog.IsPlaylist(path) || Catalog.IsPackage(path)) { OpenPlaylistFile(path); return; }
             ImportAndReportAsync(new[] { path });
         }));
