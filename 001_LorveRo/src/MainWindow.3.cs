@@ -99,12 +99,10 @@ public partial class MainWindow : Window, IComponentConnector
                 new ColumnDefinition(),
             },
         };
-        // Each option's lambda reassigns the captured `target` parameter. The import click reads
-        // `target` only when pressed, so it uses the last option picked. The highlight, the button
-        // label and the effects checkbox default keep the value from when this was drawn.
-        opts.Children.Add(TargetOption("Chỉ thêm vào kho nhạc", "Hàng chờ không đổi", target == "library", () => target = "library").InCol(0));
-        opts.Children.Add(TargetOption("Thêm vào cuối hàng chờ", $"{pl.Items.Count} bài, xếp sau {cur} bài đang chờ", target == "queueAdd", () => target = "queueAdd").InCol(2));
-        opts.Children.Add(TargetOption("Thay hàng chờ", cur > 0 ? $"Bỏ {cur} bài đang chờ" : "Hàng chờ đang trống", target == "queueNew", () => target = "queueNew").InCol(4));
+        // Picking an option redraws the preview for that target.
+        opts.Children.Add(TargetOption("Chỉ thêm vào kho nhạc", "Hàng chờ không đổi", target == "library", () => DrawPreview(pl, "library", useParams)).InCol(0));
+        opts.Children.Add(TargetOption("Thêm vào cuối hàng chờ", $"{pl.Items.Count} bài, xếp sau {cur} bài đang chờ", target == "queueAdd", () => DrawPreview(pl, "queueAdd", useParams)).InCol(2));
+        opts.Children.Add(TargetOption("Thay hàng chờ", cur > 0 ? $"Bỏ {cur} bài đang chờ" : "Hàng chờ đang trống", target == "queueNew", () => DrawPreview(pl, "queueNew", useParams)).InCol(4));
         col.Children.Add(opts);
 
         CheckBox? cbParams = null, cbFx = null;
