@@ -282,7 +282,8 @@ public partial class MainWindow
         var go = Ui.Primary("", null);
         foreach (var line in lines)
         {
-            // Files with an unusable name are marked in bold amber. The Go button leaves them out.
+            // Files with an unusable name are marked in bold amber. The Go button leaves them out
+            // until a usable name is typed in the box.
             bool bad = Text.CleanName(line.File.FileName).Unusable;
             var notes = new List<string>();
             if (bad) notes.Add("Tên file khó đọc: gõ tên mới");
@@ -333,16 +334,14 @@ public partial class MainWindow
         go.Click += (_, _) =>
         {
             CloseModal();
-            // Only checked files whose original name cleans to something usable are imported. The
-            // names come from the edited boxes, one entry per preview line in list order, and the
-            // tracks also go to the queue.
+            // Only checked files whose typed name is usable are imported. The names come from the
+            // edited boxes, one entry per preview line in list order.
             // Bài đã nạp thì bỏ khỏi nguồn (số trên nút Nạp giảm theo), lần sau không hiện lại.
-            _src.ClearSource(src.Key, lines.Where(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable).Select(l => l.File.Path));
+            _src.ClearSource(src.Key, lines.Where(l => l.Checked && !Text.CleanName(l.Name).Unusable).Select(l => l.File.Path));
             _ = ImportAndReportAsync(
-                lines.Where(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable)
+                lines.Where(l => l.Checked && !Text.CleanName(l.Name).Unusable)
                      .Select(l => l.File.Path),
-                new MusicLibrary.ImportOptions { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true },
-                toQueue: true);
+                new MusicLibrary.ImportOptions { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true });
         };
         // Sets the Go button's state once before anything is edited.
         UpdateGo(src, lines, go);
@@ -350,12 +349,12 @@ public partial class MainWindow
         var bar = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
         var buttons = Ui.Row(8, Ui.Secondary("Nạp và xếp vào hàng chờ", () =>
         {
-            // This button passes no typed names and does not filter unusable names. It takes every
-            // checked file as it is.
+            // This button does not filter unusable names. It takes every checked file, with the
+            // typed names and groups, and also puts the tracks in the queue.
             var take = lines.Where(l => l.Checked).Select(l => l.File.Path);
             CloseModal();
             _src.ClearSource(src.Key, take);
-            _ = ImportAndReportAsync(take, new MusicLibrary.ImportOptions { CopyToLibrary = copy.IsChecked == true }, toQueue: true);
+            _ = ImportAndReportAsync(take, new MusicLibrary.ImportOptions { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true }, toQueue: true);
         }), go);
         DockPanel.SetDock(buttons, Dock.Right);
         bar.Children.Add(buttons);
@@ -377,7 +376,7 @@ public partial class MainWindow
     /// <summary>Nút nạp của hộp xem trước nguồn: ghi số bài sẽ nạp, tắt khi không có bài nào hoặc có bài chưa có tên.</summary>
     private static void UpdateGo(Source src, List<ImpLine> lines, Button go)
     {
-        int n = lines.Count(l => l.Checked && !Text.CleanName(l.File.FileName).Unusable);
+        int n = lines.Count(l => l.Checked && !Text.CleanName(l.Name).Unusable);
         bool blank = lines.Any(l => l.Checked && l.Name.Length == 0);
         go.Content = blank ? "Còn bài chưa có tên" : n > 0 ? "Nạp " + n + " bài" : "Chưa chọn bài nào";
         go.IsEnabled = n > 0 && !blank;
