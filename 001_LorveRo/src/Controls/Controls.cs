@@ -203,7 +203,7 @@ public sealed class LevelMeter : FrameworkElement
 
         var grad = new LinearGradientBrush
         {
-            MappingMode = BrushMappingMode.Absolute,
+            MappingMode = BrushMappingMode.RelativeToBoundingBox,
             StartPoint = new Point(0, 1), EndPoint = new Point(0, 0),
             GradientStops =
             [
