@@ -257,7 +257,7 @@ namespace LorveRo
                     return;
                 }
                 e.Effects = DragDropEffects.Move;
-                (double y, double h) = PickSlotAt(right, e.GetPosition(right));
+                double y = PickSlotAt(right, e.GetPosition(right)).line;
                 line.Margin = new Thickness(2, y - 1, 2, 0);
                 line.Width = Math.Max(0, right.ActualWidth - 4);
                 line.Visibility = Visibility.Visible;
