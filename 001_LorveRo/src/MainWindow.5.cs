@@ -264,8 +264,8 @@ public partial class MainWindow : Window
     private void UpdateNow()
     {
         var p = C.Current();
-        // Only user-started fades are listed; other fade reasons are not named.
-        var fading = C.Players.Where(q => q.Fade == FadeReason.User).ToList();
+        // Only crossfades are listed; user fades have their own banner.
+        var fading = C.Players.Where(q => q.Fade == FadeReason.Replace).ToList();
         FadingInfo.Text = fading.Count > 0 ? "Đang chuyển bài: " + string.Join(", ", fading.Select(q => q.Name + " nhỏ dần")) : "";
         var anyJack = C.Players.Any(q => q.JackPaused);
         var anyUser = C.Players.Any(q => q.Paused);
