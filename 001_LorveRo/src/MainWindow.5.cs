@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         var fading = C.Players.Where(q => q.Fade == FadeReason.Replace).ToList();
         FadingInfo.Text = fading.Count > 0 ? "Đang chuyển bài: " + string.Join(", ", fading.Select(q => q.Name + " nhỏ dần")) : "";
         var anyJack = C.Players.Any(q => q.JackPaused);
-        var anyUser = C.Players.Any(q => q.Paused);
+        var anyUser = !C.JackLost && C.Players.Any(q => q.Paused);
         var fd = C.UserFades().FirstOrDefault();
         // Hạ nhạc trượt dần để không nhảy bậc
         double duckTarget = C.DuckOn ? 1 : 0;
