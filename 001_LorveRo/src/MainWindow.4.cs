@@ -413,9 +413,9 @@ public partial class MainWindow : Window
         // Chỉ dựng lại danh sách khi nội dung hàng chờ thật sự đổi.
         var firstUp = C.Pick is null ? C.NextQ() : null;
                               int at = C.QueueAtIndex;
-        // The key covers every field a row displays, including the played mark (i <= at). A change
-        // to any of them rebuilds the list.
-        string key = string.Join("|", C.Queue.Select((t, i) => $"{t.Id}:{t.Name}:{t.Len:F1}:{t.Missing}:{ReferenceEquals(t, firstUp)}:{C.IsPlaying(t)}:{(i <= at)}"));
+        // The key covers every field a row displays, including the played mark (i <= at), and the
+        // output state the play buttons follow. A change to any of them rebuilds the list.
+        string key = C.JackLost + "|" + string.Join("|", C.Queue.Select((t, i) => $"{t.Id}:{t.Name}:{t.Len:F1}:{t.Missing}:{ReferenceEquals(t, firstUp)}:{C.IsPlaying(t)}:{(i <= at)}"));
         if (key == _queueKey && QList.Children.Count > 0) return;
         _queueKey = key;
 
