@@ -119,7 +119,7 @@ public partial class MainWindow
             // DoDragDrop blocks until the drop finishes. The start point is cleared first, so
             // moves after it returns cannot start a second drag without a new press.
             dragFrom = null;
-            DragDrop.DoDragDrop(row, new DataObject(TrackDrag, it), DragDropEffects.Move);
+            DragDrop.DoDragDrop(row, new DataObject(TrackDrag, it), DragDropEffects.Move | DragDropEffects.Copy);
         };
         row.PreviewMouseLeftButtonUp += (_, _) => dragFrom = null;
         r.Cursor = System.Windows.Input.Cursors.SizeNS;
