@@ -123,9 +123,9 @@ public partial class MainWindow
         if (toQueue)
             foreach (var t in res.Added)
                 if (!C.Queue.Contains(t)) C.Queue.Add(t);
-        // When anything was added, switch to the "new" chip and put the selection on its first row
-        // so the new tracks are in view.
-        if (res.Added.Count > 0) { _chip = "new"; _sel = 0; }
+        // When anything was added, switch to the "new" chip on its first page and put the selection
+        // on its first row so the new tracks are in view.
+        if (res.Added.Count > 0) { _chip = "new"; _sel = 0; RenderLib(true); }
 
         var bits = new List<string>();
         if (res.Added.Count > 0) bits.Add($"Đã nạp {res.Added.Count} bài vào kho" + (toQueue ? " và xếp vào hàng chờ" : ""));
