@@ -331,6 +331,8 @@ public partial class MainWindow
         // Starts from the source's own default for copying files locally.
         var copy = new CheckBox { IsChecked = src.CopyByDefault, Content = Ui.T(
             "Chép vào máy (rút USB, xóa tin nhắn vẫn phát được)", 13.5, brush: "Ink2") };
+        // Both import buttons take the typed names and chosen groups.
+        MusicLibrary.ImportOptions Typed() => new() { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true };
         go.Click += (_, _) =>
         {
             CloseModal();
@@ -341,7 +343,7 @@ public partial class MainWindow
             _ = ImportAndReportAsync(
                 lines.Where(l => l.Checked && !Text.CleanName(l.Name).Unusable)
                      .Select(l => l.File.Path),
-                new MusicLibrary.ImportOptions { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true });
+                Typed());
         };
         // Sets the Go button's state once before anything is edited.
         UpdateGo(src, lines, go);
@@ -354,7 +356,7 @@ public partial class MainWindow
             var take = lines.Where(l => l.Checked).Select(l => l.File.Path);
             CloseModal();
             _src.ClearSource(src.Key, take);
-            _ = ImportAndReportAsync(take, new MusicLibrary.ImportOptions { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true }, toQueue: true);
+            _ = ImportAndReportAsync(take, Typed(), toQueue: true);
         }), go);
         DockPanel.SetDock(buttons, Dock.Right);
         bar.Children.Add(buttons);
