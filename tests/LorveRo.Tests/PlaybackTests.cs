@@ -188,6 +188,18 @@ public sealed class PlaybackTests : IDisposable
     }
 
     [Fact]
+    public void SeekTo_stops_half_a_second_before_the_end_and_plays_on_from_there()
+    {
+        C.PlayItem(Tone("a", 3));
+        Run(0.1);
+        var p = Assert.Single(C.Players);
+        C.SeekTo(p, 2.6, false);
+        Assert.Equal(2.5, p.Pos);
+        Run(0.6);
+        Assert.Empty(C.Players);   // it ended by itself
+    }
+
+    [Fact]
     public void TogglePause_holds_the_position_in_silence_and_resumes_from_it()
     {
         C.PlayItem(Tone("a", 3));
