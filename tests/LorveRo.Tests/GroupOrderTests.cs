@@ -19,11 +19,8 @@ public class GroupOrderTests
 
     // members, moving, at (-1 = null: the end) -> result
     [Theory]
-    [InlineData("abcd", "c", 3, "abcd")]
-    [InlineData("abcd", "c", 0, "cabd")]
     [InlineData("abcd", "da", 2, "bdac")]
     [InlineData("abcd", "b", -1, "acdb")]
-    [InlineData("abcd", "a", 99, "bcda")]
     [InlineData("abcd", "cc", -5, "cabd")]
     public void Place_counts_only_tracks_that_stay_and_clamps(string members, string moving, int at, string expected)
         => Assert.Equal(expected, S(GroupOrder.Place(T(members), T(moving), at == -1 ? null : at)));

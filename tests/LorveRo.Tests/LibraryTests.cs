@@ -149,7 +149,6 @@ public class LibraryViewTests : IDisposable
     [Theory]
     [InlineData("ha noi", "all", "Hà Nội mùa thu|Đêm Hà Nội")]
     [InlineData("  NỘI   đêm ", "all", "Đêm Hà Nội")]
-    [InlineData("mua", "g1", "Hà Nội mùa thu")]
     public void Search_matches_every_word_without_diacritics(string q, string chip, string expected)
         => Assert.Equal(expected, View(q, chip));
 

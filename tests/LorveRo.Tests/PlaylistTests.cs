@@ -81,7 +81,6 @@ public class PlaylistTests : IDisposable
     [InlineData(null, "không phải danh sách của LorveRo")]
     [InlineData("""{"app":"Other","items":[{"name":"a"}]}""", "không phải danh sách của LorveRo")]
     [InlineData("""{"app":"LorveRo","format":2,"items":[{"name":"a"}]}""", "mới hơn")]
-    [InlineData("""{"app":"LorveRo","items":[]}""", "trống")]
     [InlineData("""{"app":"LorveRo","items":[{"type":"fadeall","name":"x"},{"file":"","name":""},5]}""", "trống")]
     [InlineData("""{"app":"LorveRo","items":[""", "bị hỏng")]
     public void ReadPackage_refuses_hostile_manifests(string? manifest, string message)

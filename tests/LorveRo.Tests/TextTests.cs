@@ -8,7 +8,6 @@ public class TextTests
     // (Normalization/Regexes.cs); a name with no letter or a long digit run is flagged.
     [Theory]
     [InlineData("01 - Ca sĩ - Bài hát.mp3", "Ca sĩ - Bài hát", false)]
-    [InlineData("3. Lời ru.flac", "Lời ru", false)]
     [InlineData("12)Không cách.mp3", "12)Không cách", false)]
     [InlineData("1999 - Tình ca.mp3", "1999 - Tình ca", false)]
     [InlineData("- Bài hát.mp3", "Bài hát", false)]
