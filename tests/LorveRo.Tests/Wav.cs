@@ -8,7 +8,7 @@ static class Wav
     public const int Rate = 48000;
 
     /// <summary>Writes <paramref name="silenceS"/> of silence then <paramref name="toneS"/> of a 997 Hz sine at amplitude <paramref name="amp"/>.</summary>
-    public static string Write(string path, double toneS, double silenceS = 0, double amp = 0.5, double freq = 997)
+    public static string Write(string path, double toneS, double silenceS = 0, double amp = 0.5)
     {
         int head = (int)(silenceS * Rate), n = head + (int)(toneS * Rate);
         using var w = new BinaryWriter(File.Create(path));
@@ -17,7 +17,7 @@ static class Wav
         w.Write("data"u8); w.Write(n * 4);
         for (int i = 0; i < n; i++)
         {
-            short s = i < head ? (short)0 : (short)Math.Round(amp * 32767 * Math.Sin(2 * Math.PI * freq * (i - head) / Rate));
+            short s = i < head ? (short)0 : (short)Math.Round(amp * 32767 * Math.Sin(2 * Math.PI * 997 * (i - head) / Rate));
             w.Write(s); w.Write(s);
         }
         return path;
