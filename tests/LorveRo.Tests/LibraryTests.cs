@@ -100,6 +100,34 @@ public class LibraryStoreTests : IDisposable
         Assert.Equal(new[] { "b" }, Reload().Select(x => x.Name));
     }
 
+    // As the window deletes: Detach at once, Reattach on undo, Delete once the undo has passed.
+    [Fact]
+    public async Task Delete_with_undo_detaches_reattaches_then_deletes_the_rows_and_only_a_copied_file()
+    {
+        AppPaths.Ensure();
+        string copied = Path.Combine(AppPaths.MusicDir, $"chep-{Path.GetFileName(_dir.Path)}.mp3"), outside = _dir.File("ngoai.mp3");
+        File.WriteAllText(copied, "x");
+        File.WriteAllText(outside, "x");
+        using (var s = LibraryStore.Open(Db))
+        {
+            s.Insert([.. new[] { copied, outside }.Select(p => new Track
+            {
+                FilePath = p, FileName = Path.GetFileName(p), Name = Path.GetFileNameWithoutExtension(p), Analyzed = true,
+            })]);
+            using var lib = new MusicLibrary(s, null);
+            var all = lib.View("", "all");
+            lib.Detach(all);
+            Assert.Empty(lib.View("", "all"));
+            Assert.Equal(all, lib.Reattach(all));
+            Assert.Equal(all, lib.View("", "all"));
+            lib.Detach(all);
+            await lib.Delete(all);
+        }
+        Assert.Empty(Reload());
+        Assert.False(File.Exists(copied));
+        Assert.True(File.Exists(outside));
+    }
+
     [Fact]
     public void Kv_stores_replaces_and_reads_missing_keys_as_null()
     {
