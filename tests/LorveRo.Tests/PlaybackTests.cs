@@ -122,6 +122,30 @@ public sealed class PlaybackTests : IDisposable
     }
 
     [Fact]
+    public void Without_loop_GO_stops_after_the_last_track_and_remove_played_sends_played_tracks_to_the_back()
+    {
+        Track a = Tone("a", 1), b = Tone("b", 1);
+        C.LoopQueue = false;
+        C.ReplaceQueue([a, b]);
+        C.Go();
+        Run(2.2);   // a, b on the follow, then nothing
+        Assert.Empty(C.Players);
+        Assert.Equal([a, b], C.History);
+        _clock += 1000;
+        C.Go();
+        Assert.Empty(C.Players);
+        Assert.StartsWith("Đã phát hết hàng chờ", _toasts[^1].Msg);
+
+        // Looping with remove-played on: the walked tracks and each played one go to the back.
+        C.LoopQueue = true;
+        C.SetRemovePlayed(true);
+        _clock += 1000;
+        C.Go();
+        Assert.Same(a, C.ActiveP()!.Item);
+        Assert.Equal([b, a], C.Queue);
+    }
+
+    [Fact]
     public void Fade_out_ends_the_voice_and_ResumeCut_brings_it_back_from_where_it_stopped()
     {
         var a = Tone("a", 5);
