@@ -86,6 +86,23 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(1, t.Dur, 0.1);   // decoded through ffmpeg
     }
 
+    // As the Zalo/USB preview imports: typed names and groups; a line left as it is keeps its file name and stays Junk.
+    [Fact]
+    public async Task Typed_names_and_groups_go_to_the_tracks_and_a_named_file_is_no_longer_Junk()
+    {
+        string named = Wav.Write(_dir.File("AUD-230101-WA0003.wav"), 0.5), unnamed = Wav.Write(_dir.File("0042.wav"), 0.6);
+        var typed = new Dictionary<string, string> { [named] = "Bài hát mới" };
+
+        var r = await Lib.ImportAsync([named, unnamed], new MusicLibrary.ImportOptions
+        {
+            NameOverride = p => typed.GetValueOrDefault(p, Path.GetFileNameWithoutExtension(p)),
+            TagOverride = p => typed.ContainsKey(p) ? ["g1"] : [],
+        });
+
+        Assert.Equal(new (string, bool, string)[] { ("Bài hát mới", false, "g1"), ("0042", true, "") },
+            r.Added.Select(t => (t.Name, t.Junk, string.Join(' ', t.Tags))));
+    }
+
     [Fact]
     public async Task Analysis_marks_a_file_the_engine_cannot_decode_missing()
     {
