@@ -137,6 +137,30 @@ public sealed class PlaybackTests : IDisposable
     }
 
     [Fact]
+    public void Without_loop_GO_stops_after_the_last_track_and_remove_played_sends_played_tracks_to_the_back()
+    {
+        Track a = Tone("a", 1), b = Tone("b", 1);
+        C.LoopQueue = false;
+        C.ReplaceQueue([a, b]);
+        C.Go();
+        Run(2.2);   // a, b on the follow, then nothing
+        Assert.Empty(C.Players);
+        Assert.Equal([a, b], C.History);
+        _clock += 1000;
+        C.Go();
+        Assert.Empty(C.Players);
+        Assert.StartsWith("Đã phát hết hàng chờ", _toasts[^1].Msg);
+
+        // Looping with remove-played on: the walked tracks and each played one go to the back.
+        C.LoopQueue = true;
+        C.SetRemovePlayed(true);
+        _clock += 1000;
+        C.Go();
+        Assert.Same(a, C.ActiveP()!.Item);
+        Assert.Equal([b, a], C.Queue);
+    }
+
+    [Fact]
     public void Fade_out_ends_the_voice_and_ResumeCut_brings_it_back_from_where_it_stopped()
     {
         var a = Tone("a", 5);
@@ -200,6 +224,18 @@ public sealed class PlaybackTests : IDisposable
         Assert.False(C.DuckOn);
         Assert.Same(b, C.LastCut!.Item);
         Assert.Equal(0, Run(0.1));
+    }
+
+    [Fact]
+    public void SeekTo_stops_half_a_second_before_the_end_and_plays_on_from_there()
+    {
+        C.PlayItem(Tone("a", 3));
+        Run(0.1);
+        var p = Assert.Single(C.Players);
+        C.SeekTo(p, 2.6, false);
+        Assert.Equal(2.5, p.Pos);
+        Run(0.6);
+        Assert.Empty(C.Players);   // it ended by itself
     }
 
     [Fact]
