@@ -206,11 +206,13 @@ public sealed class PlaybackTests : IDisposable
         C.ReplaceQueue([a, b]);
         C.Go();
         Run(0.5);
+        int cut = C.Players[0].Voice;
         C.StopNow();
         Assert.Empty(C.Players);
         Assert.Same(a, C.LastCut!.Item);
         Assert.InRange(C.LastCut.Pos, 0.48, 0.52);
         Assert.Equal(0, Run(0.1));
+        Assert.Equal(VoiceState.Invalid, _engine.GetInfo(cut).State);   // drained, then released
 
         _clock += 1000;
         C.Go();

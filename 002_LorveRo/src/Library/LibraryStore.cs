@@ -114,6 +114,7 @@ public sealed class LibraryStore : IDisposable {
         // Snapshot the values on the calling (UI) thread so the writer never reads mutable Track state.
         var rows = tracks.Select(Snapshot).ToList();
         using var done = new ManualResetEventSlim();
+        SqliteException? error = null;
         _writes.Add(() => {
             try {
                 using var tx = _db.BeginTransaction();
@@ -136,9 +137,11 @@ public sealed class LibraryStore : IDisposable {
                     tracks[i].Id = Convert.ToInt64(c.ExecuteScalar(), CultureInfo.InvariantCulture);
                 }
                 tx.Commit();
-            } finally { done.Set(); }
+            } catch (SqliteException ex) { error = ex; } finally { done.Set(); }
         });
         done.Wait();
+        // A failed insert reaches the caller, so tracks left at Id 0 are not taken as saved.
+        if (error != null) throw error;
     }
 
     private static void Bind(SqliteCommand c, Row r) {
@@ -248,8 +251,8 @@ public sealed class LibraryStore : IDisposable {
         // dirty tracks would be lost.
         Flush();
         _writes.CompleteAdding();
-        // Waits at most five seconds for queued writes, then closes the connection either way.
-        _writer.Join(TimeSpan.FromSeconds(5));
+        // Waits for every queued write, so the connection is never closed under the writer.
+        _writer.Join();
         _db.Dispose();
     }
 

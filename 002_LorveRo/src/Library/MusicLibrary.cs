@@ -169,6 +169,7 @@ public sealed class MusicLibrary : IDisposable
 
         var added = new List<Track>();
         int duplicates = 0, skipped = cleanSkipped;
+        bool relinked = false;
         var seen = new HashSet<string>(); // 2 đường dẫn khác nhau mà cùng nội dung — nhận 1 lần
         long now = DateTimeOffset.Now.ToUnixTimeMilliseconds();
         foreach (var x in cleanAudio)
@@ -189,7 +190,11 @@ public sealed class MusicLibrary : IDisposable
                     ok = await Task.Run(() => ExtractInto(existing, path)) == 0;
                 }
                 else existing.FilePath = x.path;
-                if (ok) { existing.Missing = false; _store.Touch(existing); }
+                if (ok)
+                {
+                    existing.Missing = false; _store.Touch(existing); relinked = true;
+                    if (!existing.Analyzed && !existing.Analyzing) EnqueueAnalysis(existing);
+                }
                 continue;
             }
             // This catches the same content arriving under two paths in one batch. Only the first
@@ -233,7 +238,7 @@ public sealed class MusicLibrary : IDisposable
             {
                 foreach (var t in added)
                 {
-                    if (!t.FilePath.StartsWith(AppPaths.MusicDir, StringComparison.OrdinalIgnoreCase))
+                    if (!AppPaths.IsInside(t.FilePath, AppPaths.MusicDir))
                         try { string dest = UniquePath(AppPaths.MusicDir, Text.SafeFileName(t.FileName)); File.Copy(t.FilePath, dest); t.FilePath = dest; }
                         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
                 }
@@ -244,8 +249,8 @@ public sealed class MusicLibrary : IDisposable
             // The store insert comes before the tracks join Tracks and _byHash.
             await Task.Run(() => _store.Insert(added));
             foreach (var t in added) { Tracks.Add(t); _byHash[t.QuickHash] = t; EnqueueAnalysis(t); }
-            Updated?.Invoke();
         }
+        if (added.Count > 0 || relinked) Updated?.Invoke();
         return new ImportResult(added, duplicates, skipped, videoOnly);
     }
 
@@ -487,13 +492,14 @@ public sealed class MusicLibrary : IDisposable
         var snapshot = Tracks.ToList();
         var missing = await Task.Run(() => snapshot.Where(t => !File.Exists(t.FilePath)).ToHashSet());
         int n = 0;
+        bool changed = false;
         foreach (var t in snapshot)
         {
             bool b = missing.Contains(t);
             if (b) n++;
-            if (t.Missing != b) t.Missing = b; // không gán lại nếu giữ nguyên
+            if (t.Missing != b) { t.Missing = b; changed = true; } // không gán lại nếu giữ nguyên
         }
-        if (n > 0) Updated?.Invoke();
+        if (changed) Updated?.Invoke();
         // The result counts every missing track, not only newly missing ones.
         return n;
     }

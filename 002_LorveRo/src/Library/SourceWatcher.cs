@@ -155,17 +155,17 @@ public sealed class SourceWatcher : IDisposable
             {
                 // A watch folder wins over Zalo: a path under both is reported for playback and
                 // never listed.
-                watchFolder = _settings.WatchFolders.FirstOrDefault(f =>
-                    path.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+                watchFolder = _settings.WatchFolders.FirstOrDefault(f => AppPaths.IsInside(path, f));
                 // Dismissed or already listed paths are skipped, so repeated events can't
                 // duplicate an entry.
                 if (watchFolder is null && _sources.TryGetValue("zalo", out var zalo)
-                    && path.StartsWith(zalo.Where, StringComparison.OrdinalIgnoreCase)
+                    && AppPaths.IsInside(path, zalo.Where)
                     && !_dismissed.Contains(path)
                     && !zalo.Files.Any(f => f.Path.Equals(path, StringComparison.OrdinalIgnoreCase)))
                 {
-                    zalo.Files.Add(new SourceFile { Path = path, Size = new FileInfo(path).Length });
-                    changed = true;
+                    // A file that went away since it settled is not listed.
+                    try { zalo.Files.Add(new SourceFile { Path = path, Size = new FileInfo(path).Length }); changed = true; }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 }
             }
             if (watchFolder is not null) WatchedFileReady?.Invoke(watchFolder, path);

@@ -609,6 +609,8 @@ public sealed class PlayerController
     // Release every voice prepared ahead and drop the armed follow.
     public void ReleasePrepared()
     {
+        // Disarm first, so the engine never follows into a released voice.
+        if (_armed is { } a) _engine.Unfollow(a.FromVoice);
         foreach (var (_, (v, _)) in _prepared) _engine.Release(v);
         _prepared.Clear();
         _armed = null;
