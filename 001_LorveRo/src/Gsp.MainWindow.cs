@@ -423,9 +423,13 @@ public partial class MainWindow
                 double d; var s = _engine.LoadSample(path, 600, out d);
                 if (s == 0) return;
                 // The new sample is put in place before the old one is freed. A failed load keeps
-                // whatever the key already had.
-                IntPtr old = slot.Sample; slot.Sample = s; slot.Dur = d;
-                if (old != 0) _engine.FreeSample(old);
+                // whatever the key already had, and a key given another file meanwhile keeps that.
+                Dispatcher.BeginInvoke(() =>
+                {
+                    if (slot.FilePath != path) { _engine.FreeSample(s); return; }
+                    IntPtr old = slot.Sample; slot.Sample = s; slot.Dur = d;
+                    if (old != 0) _engine.FreeSample(old);
+                });
             });
         }
     }

@@ -50,8 +50,12 @@ public partial class MainWindow : Window
             {
                 var ext = System.IO.Path.GetExtension(it.Entry!);
                 // UniquePath keeps an existing library file from being overwritten. The name comes
-                // from the item's File and the extension from the packaged entry.
-                var dst = MusicLibrary.UniquePath(AppPaths.MusicDir, Text.SafeFileName(System.IO.Path.GetFileNameWithoutExtension(it.File)) + ext);
+                // from the item's File and the extension from the packaged entry. Two entries with
+                // the same name get the next free number, as nothing is on disk before Extract.
+                var stem = Text.SafeFileName(System.IO.Path.GetFileNameWithoutExtension(it.File));
+                var dst = MusicLibrary.UniquePath(AppPaths.MusicDir, stem + ext);
+                for (int n = 2; entryToPath.Values.Contains(dst, StringComparer.OrdinalIgnoreCase); n++)
+                    dst = MusicLibrary.UniquePath(AppPaths.MusicDir, $"{stem} ({n}){ext}");
                 entryToPath[it.Entry!] = dst; extract.Add((it.Entry!, dst));
             }
             if (extract.Count > 0)
@@ -98,11 +102,12 @@ public partial class MainWindow : Window
             else if (!it.Plain)
             {
                 // True for a track this package just extracted. Its params come from the file
-                // unconditionally, and no old values exist to undo.
+                // unconditionally, and no old values exist to undo. A track listed twice keeps the
+                // values from before its first overwrite.
                 bool mine = entryToPath.Count > 0 && it.Entry != null && entryToPath.ContainsKey(it.Entry); // file do chính file này chép vào
                 if (mine || (overwrite && !LorveRo.Library.PlaylistIO.SameParams(t, it)))
                 {
-                    if (!mine) undo.Params.Add((t, t.InPoint, t.OutP, t.FadeIn, t.FadeOut, t.Vol, t.Warn, (t.Loud, t.Note, t.Edited, t.AutoTrim)));
+                    if (!mine && !undo.Params.Any(x => x.T == t)) undo.Params.Add((t, t.InPoint, t.OutP, t.FadeIn, t.FadeOut, t.Vol, t.Warn, (t.Loud, t.Note, t.Edited, t.AutoTrim)));
                     LorveRo.Library.PlaylistIO.ApplyParams(t, it); _lib.Save(t); C.SyncItem(t);
                 }
             }
@@ -131,7 +136,12 @@ public partial class MainWindow : Window
                 LoadAllFx(); SaveFx(); UpdateFxLabels(); fxChanged = true;
             }
             catch (Exception ex) when (ex is System.IO.IOException or System.IO.InvalidDataException or LorveRo.Library.PlaylistException)
-            { ShowToast("Không lấy được bảng hiệu ứng trong file", ToastKind.Warn); }
+            {
+                // The keys go back to the effects they had before, loaded again.
+                for (int i = 0; i < 9; i++) (C.Fx[i].Name, C.Fx[i].Color, C.Fx[i].FilePath, C.Fx[i].Dur) = undo.Fx![i];
+                LoadAllFx(); UpdateFxLabels();
+                ShowToast("Không lấy được bảng hiệu ứng trong file", ToastKind.Warn);
+            }
         }
         string gNote = "";
         if (useGroup && pl.Group != null && inFile.Count > 0)

@@ -358,7 +358,8 @@ public partial class MainWindow
         // The new in point is rounded to hundredths of a second.
         it.InPoint = Math.Round(r.SilenceHeadS, 2);
         it.AutoTrim = true;
-        ItemChanged();
+        // Saved through the analysed track: the editor may have closed or moved to another one.
+        it.Edited = true; C.SyncItem(it); _lib.Save(it); _needRender = true;
         ShowToast("Đã bỏ " + Text.Dec(r.SilenceHeadS) + " giây im đầu bài");
     }
 

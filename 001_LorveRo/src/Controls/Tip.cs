@@ -123,7 +123,8 @@ public sealed class TipHost
             {
                 for (DependencyObject? d = r.VisualHit; d != null && !ReferenceEquals(d, _root); d = VisualTreeHelper.GetParent(d))
                     if (d is FrameworkElement fe && Tip.GetText(fe) is not null) { found = fe; break; }
-                return HitTestResultBehavior.Continue;
+                // Hits come topmost first: the first tipped element wins over the ones below it.
+                return found is null ? HitTestResultBehavior.Continue : HitTestResultBehavior.Stop;
             }, new PointHitTestParameters(p));
         return found;
     }
