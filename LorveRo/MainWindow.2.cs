@@ -37,7 +37,7 @@ public partial class MainWindow
         long bytes = PlaylistIO.EstimateBytes(tracks, C.Fx);
 
         string curName = FindGroup(_chip)?.Name
-            ?? Catalog.Chips.FirstOrDefault(c => c.Key == _chip).label ?? "";
+            ?? Catalog.Chips.FirstOrDefault(c => c.Key == _chip).Label ?? "";
         // Default name follows what is actually being shown, including a search.
         bool searching = SearchBox.Text.Trim().Length > 0;
         string viewName = searching ? "Kết quả tìm" : _chip == "all" ? "Cả kho nhạc" : curName;

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
     /// </summary>
     bool NameTaken(string name, Group? except = null)
         => _groups.Any(x => x != except && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)) ||
-           Catalog.Chips.Any(c => string.Equals(c.label, name, StringComparison.OrdinalIgnoreCase));
+           Catalog.Chips.Any(c => string.Equals(c.Label, name, StringComparison.OrdinalIgnoreCase));
 
     Group? CreateGroup(string name)
     {

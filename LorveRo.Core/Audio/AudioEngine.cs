@@ -47,7 +47,7 @@ public sealed class AudioEngine : IDisposable
     return new AudioEngine(h);
   }
 
-  /// <summary>Render offline frames frame (interleaved stereo).</summary>
+  /// <summary>Render <paramref name="frames"/> frames offline (interleaved stereo).</summary>
   public void Render(float[] output, int frames) => Native.gs_engine_render(_h, output, frames);
 
   /// <summary>Danh sách thiết bị phát (tên, mặc định).</summary>
@@ -69,7 +69,7 @@ public sealed class AudioEngine : IDisposable
   }
 
   /// <summary>Mở output theo tên thiết bị; exclusive = thử chế độ exclusive.</summary>
-  public int OpenOutput(string? deviceName, bool exclusive) => Native.gs_output_open(_h, Z(deviceName), exclusive ? 1 : 0);
+  public int OpenOutput(string? deviceName, bool exclusive) => Native.gs_output_open(_h, ToNativeUtf8(deviceName), exclusive ? 1 : 0);
 
   /// <summary>Đóng output.</summary>
   public void CloseOutput() => Native.gs_output_close(_h);
@@ -107,7 +107,7 @@ public sealed class AudioEngine : IDisposable
   }
 
   /// <summary>Tạo voice từ file với tham số cho trước.</summary>
-  public int CreateVoice(string path, in VoiceParams p) => Native.gs_voice_create(_h, Z(path), p);
+  public int CreateVoice(string path, in VoiceParams p) => Native.gs_voice_create(_h, ToNativeUtf8(path), p);
 
   /// <summary>Phát voice với fade-in (giây).</summary>
   public void Play(int v, double fadeIn) => Native.gs_voice_play(_h, v, fadeIn);
@@ -160,7 +160,7 @@ public sealed class AudioEngine : IDisposable
   public void Unfollow(int v) => Native.gs_voice_unfollow(_h, v);
 
   /// <summary>Decode file thành sample trong bộ nhớ để SFX dùng lại.</summary>
-  public IntPtr LoadSample(string path, double maxSeconds, out double duration) => Native.gs_sample_load(_h, Z(path), maxSeconds, out duration);
+  public IntPtr LoadSample(string path, double maxSeconds, out double duration) => Native.gs_sample_load(_h, ToNativeUtf8(path), maxSeconds, out duration);
 
   /// <summary>Giải phóng sample đã load.</summary>
   public void FreeSample(IntPtr s) => Native.gs_sample_free(s);
@@ -170,10 +170,10 @@ public sealed class AudioEngine : IDisposable
 
   /// <summary>Phân tích file không tạo engine. Trả gs_err; wave = null nếu không cần.</summary>
   public static int Analyze(string path, out AnalysisResult r, float[]? wave)
-    => Native.gs_analyze_file(Z(path), out r, wave, wave?.Length ?? 0, 0);
+    => Native.gs_analyze_file(ToNativeUtf8(path), out r, wave, wave?.Length ?? 0, 0);
 
   /// <summary>Tách tiếng video ra m4a. Trả gs_err.</summary>
-  public static int ExtractAudio(string videoPath, string m4aPath) => Native.gs_extract_audio(Z(videoPath), Z(m4aPath));
+  public static int ExtractAudio(string videoPath, string m4aPath) => Native.gs_extract_audio(ToNativeUtf8(videoPath), ToNativeUtf8(m4aPath));
 
   /// <summary>Đọc tag title của file; "" nếu không có/không đọc được.</summary>
   public static string ReadTitle(string path)
@@ -181,7 +181,7 @@ public sealed class AudioEngine : IDisposable
     // A 1024-byte buffer caps the title at 1023 decoded bytes. A cut multi-byte character decodes
     // as a replacement character.
     var buf = new byte[1024];
-    var len = Native.gs_read_title(Z(path), buf, buf.Length);
+    var len = Native.gs_read_title(ToNativeUtf8(path), buf, buf.Length);
     // A zero or negative length means no title or an error. Both return an empty string before any
     // decode.
     if (len <= 0)
@@ -191,7 +191,7 @@ public sealed class AudioEngine : IDisposable
 
   /// <summary>Chuỗi cho native: UTF-8 có NUL kết thúc; null giữ null.</summary>
   [return: NotNullIfNotNull(nameof(s))]
-  private static byte[]? Z(string? s) => s is null ? null : Encoding.UTF8.GetBytes(s + "\0");
+  private static byte[]? ToNativeUtf8(string? s) => s is null ? null : Encoding.UTF8.GetBytes(s + "\0");
 
   /// <summary>Giải phóng engine.</summary>
   public void Dispose()

@@ -159,7 +159,7 @@ public sealed class MusicLibrary : IDisposable
             {
                 try
                 {
-                    string? meta = Text.CleanName(Path.GetFileName(path)).Item2 ? AudioEngine.ReadTitle(path) : null;
+                    string? meta = Text.CleanName(Path.GetFileName(path)).Unusable ? AudioEngine.ReadTitle(path) : null;
                     clean.Add((path, QuickHash(path), false, meta));
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { clean.Add((path, "", true, null)); }
@@ -186,8 +186,7 @@ public sealed class MusicLibrary : IDisposable
                 bool ok = true;
                 if (Catalog.IsVideo(x.path))
                 {
-                    string path = x.path;
-                    ok = await Task.Run(() => ExtractInto(existing, path)) == 0;
+                    ok = await Task.Run(() => ExtractInto(existing, x.path)) == 0;
                 }
                 else existing.FilePath = x.path;
                 if (ok)
@@ -225,9 +224,9 @@ public sealed class MusicLibrary : IDisposable
             foreach (var (track, rc) in failed)
             {
                 added.Remove(track);
-                // A return code of -9 means a video with no audio track. It is reported separately
+                // A return code of ErrNoAudio means a video with no audio track. It is reported separately
                 // instead of counted as skipped.
-                if (rc == -9) videoOnly.Add(track.FileName); // video chỉ có hình
+                if (rc == AudioEngine.ErrNoAudio) videoOnly.Add(track.FileName); // video chỉ có hình
                 else skipped++;
             }
         }
@@ -273,7 +272,7 @@ public sealed class MusicLibrary : IDisposable
         try
         {
             (hash, title) = await Task.Run(() =>
-                (QuickHash(path), Text.CleanName(Path.GetFileName(path)).Item2 ? AudioEngine.ReadTitle(path) : null));
+                (QuickHash(path), Text.CleanName(Path.GetFileName(path)).Unusable ? AudioEngine.ReadTitle(path) : null));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return "Không đọc được file này"; }
         // Both duplicate checks run before any video extraction or analysis.
@@ -284,7 +283,7 @@ public sealed class MusicLibrary : IDisposable
         if (Catalog.IsVideo(path))
         {
             int xrc = await Task.Run(() => ExtractInto(holder, path));
-            if (xrc == -9) return "Video này chỉ có hình, không có tiếng";
+            if (xrc == AudioEngine.ErrNoAudio) return "Video này chỉ có hình, không có tiếng";
             if (xrc != 0) return "Không lấy được phần tiếng của video này";
         }
         var wave = new float[WavePoints];
@@ -316,8 +315,7 @@ public sealed class MusicLibrary : IDisposable
     /// </summary>
     static int ExtractInto(Track t, string videoPath)
     {
-        string dir = AppPaths.MusicDir;
-        string dest = UniquePath(dir, Text.SafeFileName(Path.GetFileNameWithoutExtension(videoPath)) + ".m4a");
+        string dest = UniquePath(AppPaths.MusicDir, Text.SafeFileName(Path.GetFileNameWithoutExtension(videoPath)) + ".m4a");
         int rc = AudioEngine.ExtractAudio(videoPath, dest);
         // t changes only when extraction succeeds.
         if (rc != 0) return rc;

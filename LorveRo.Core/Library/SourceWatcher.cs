@@ -97,16 +97,16 @@ public sealed class SourceWatcher : IDisposable
             IncludeSubdirectories = true,
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
         };
-        w.Created += (_, e) => Track(e.FullPath);
-        w.Renamed += (_, e) => Track(e.FullPath);
+        w.Created += (_, e) => StartSettling(e.FullPath);
+        w.Renamed += (_, e) => StartSettling(e.FullPath);
         // Only Zalo tracks Changed, so a file rewritten in place settles again; watch folders
         // react to Created and Renamed only.
-        w.Changed += (_, e) => Track(e.FullPath);
+        w.Changed += (_, e) => StartSettling(e.FullPath);
         w.EnableRaisingEvents = true;
         _zalo = w;
     }
 
-    private void Track(string path)
+    private void StartSettling(string path)
     {
         if (!Catalog.IsAudio(path)) return;
         // (-1, 0) restarts settling, so every new event for the path resets its count.
@@ -239,8 +239,8 @@ public sealed class SourceWatcher : IDisposable
             IncludeSubdirectories = true,
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
         };
-        w.Created += (_, e) => Track(e.FullPath);
-        w.Renamed += (_, e) => Track(e.FullPath);
+        w.Created += (_, e) => StartSettling(e.FullPath);
+        w.Renamed += (_, e) => StartSettling(e.FullPath);
         w.EnableRaisingEvents = true;
         lock (_lock) _watchers.Add(w);
     }

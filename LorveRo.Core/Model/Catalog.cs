@@ -21,7 +21,7 @@ public static class Catalog
     public static bool IsPackage(string path) => HasExt(path, PackageExts);
 
     /// <summary>Chip có sẵn trước các chip nhóm: khóa (MusicLibrary.InChip) và nhãn.</summary>
-    public static readonly (string Key, string label)[] Chips =
+    public static readonly (string Key, string Label)[] Chips =
     [
         ("all", "Tất cả"),
         ("fav", "Hay dùng"),

@@ -187,8 +187,8 @@ public sealed class PlayerController
     {
         if (JackLost) { Say("Chưa có Output: cắm lại dây jack trước đã", ToastKind.Warn); return; }
         if (it.Missing || !File.Exists(it.FilePath)) { it.Missing = true; Say($"“{it.Name}” thiếu file nên chưa phát được", ToastKind.Warn); Notify(); return; }
-        Took(it);
-        bool hadPlaying = CrossOut();   // after Took: with remove-played on, Took() moves the queue
+        AdvanceQueue(it);
+        bool hadPlaying = CrossOut();   // after AdvanceQueue: with remove-played on, AdvanceQueue() moves the queue
         int? ready = null;    // a voice already made for exactly this take
         // A prepared voice is reused only if the track is unedited. A stale one stays in the map
         // until EnsurePrepared releases it on the next tick.
@@ -207,7 +207,7 @@ public sealed class PlayerController
 
     // Moves the queue on for a track that starts: the marker goes onto it, or with remove-played
     // on it leaves the queue (and goes to the back when the queue loops).
-    private void Took(Track it)
+    private void AdvanceQueue(Track it)
     {
         int i = Queue.IndexOf(it);
         if (i < 0) return;
@@ -300,10 +300,10 @@ public sealed class PlayerController
     // From the undo: put the music back up.
     public void CancelUserFade()
     {
-        var quick = UserFades().ToList();
-        if (LastCut is not null && quick.Any(p => ReferenceEquals(p.Item, LastCut.Item)))
+        var fades = UserFades().ToList();
+        if (LastCut is not null && fades.Any(p => ReferenceEquals(p.Item, LastCut.Item)))
             LastCut = null;   // cancelling the fade also cancels the undo of the cut
-        foreach (var p in quick)
+        foreach (var p in fades)
         {
             p.Fade = FadeReason.None;
             _engine.CancelFade(p.Voice, 0.5);
@@ -388,21 +388,21 @@ public sealed class PlayerController
     // Undo the last cut: play that track again from the exact second it stopped at, fading in over 1 second.
     public void ResumeCut()
     {
-        var L = LastCut;
-        if (L is null) { Say("Chưa có bài nào vừa bị tắt", ToastKind.Warn); return; }
+        var cut = LastCut;
+        if (cut is null) { Say("Chưa có bài nào vừa bị tắt", ToastKind.Warn); return; }
         if (JackLost) { Say("Chưa có Output: cắm lại dây jack trước đã", ToastKind.Warn); return; }   // the send says it; the undo must not go in silent
-        if (L.Item.Missing || !File.Exists(L.Item.FilePath)) { Say($"“{L.Item.Name}” thiếu file nên chưa phát được", ToastKind.Warn); return; }
+        if (cut.Item.Missing || !File.Exists(cut.Item.FilePath)) { Say($"“{cut.Item.Name}” thiếu file nên chưa phát được", ToastKind.Warn); return; }
         // Removed directly rather than through EndPlayer, so no new cut is recorded for these
         // players.
-        foreach (var p in Players.Where(v => ReferenceEquals(v.Item, L.Item)).ToList())
+        foreach (var p in Players.Where(v => ReferenceEquals(v.Item, cut.Item)).ToList())
         { StopThenRelease(p.Voice); Players.Remove(p); }   // the same track stops instead of playing twice on top of itself
         LastCut = null;
         // StartFade records a cut for each track it fades, so after a resume the undo points at
         // what the resume pushed out.
         foreach (var p in Players.Where(p => !p.Fading).ToList()) StartFade(p, 1, FadeReason.Replace);
-        NewPlayer(L.Item, L.Pos, 1, loop: L.Loop);
-        if (!ReferenceEquals(History.LastOrDefault(), L.Item)) PushHistory(L.Item);
-        Say($"Phát lại “{L.Item.Name}” từ {Text.FormatTime(L.Pos - L.Item.InPoint, false)}, lên dần 1 giây", ToastKind.Ok);
+        NewPlayer(cut.Item, cut.Pos, 1, loop: cut.Loop);
+        if (!ReferenceEquals(History.LastOrDefault(), cut.Item)) PushHistory(cut.Item);
+        Say($"Phát lại “{cut.Item.Name}” từ {Text.FormatTime(cut.Pos - cut.Item.InPoint, false)}, lên dần 1 giây", ToastKind.Ok);
         Notify();
     }
 
@@ -536,11 +536,11 @@ public sealed class PlayerController
         {
             // A new in point past the needle, or a new out point less than a second ahead of it,
             // leaves the player's own one in place.
-            double ni = it.InPoint <= p.Pos ? it.InPoint : p.InPoint;
-            double no = (it.Out > p.Pos + 1) ? it.Out : p.OutP;
-            p.Name = it.Name; p.InPoint = ni; p.OutP = no;
+            double newIn = it.InPoint <= p.Pos ? it.InPoint : p.InPoint;
+            double newOut = (it.Out > p.Pos + 1) ? it.Out : p.OutP;
+            p.Name = it.Name; p.InPoint = newIn; p.OutP = newOut;
             p.FadeIn = it.FadeIn; p.FadeOut = it.FadeOut; p.Warn = it.Warn;
-            _engine.SetRegion(p.Voice, ni, no);
+            _engine.SetRegion(p.Voice, newIn, newOut);
             _engine.SetFades(p.Voice, it.FadeIn, it.FadeOut);
             _engine.SetGainDb(p.Voice, TotalGain(it));
         }
@@ -620,11 +620,11 @@ public sealed class PlayerController
         // Voices still draining from a Stop: dropped once the engine has let them go.
         for (int i = _draining.Count - 1; i >= 0; i--)
         {
-            var dst = _engine.GetInfo(_draining[i]).State;
+            var state = _engine.GetInfo(_draining[i]).State;
             // An Invalid voice (the engine no longer holds it) is dropped from the list with no
             // Release call here. Ended and Error voices are released.
-            if (dst == VoiceState.Invalid || dst is VoiceState.Ended or VoiceState.Error)
-            { if (dst != VoiceState.Invalid) _engine.Release(_draining[i]); _draining.RemoveAt(i); }
+            if (state == VoiceState.Invalid || state is VoiceState.Ended or VoiceState.Error)
+            { if (state != VoiceState.Invalid) _engine.Release(_draining[i]); _draining.RemoveAt(i); }
         }
 
         // Players: follow what the engine reports.
@@ -685,9 +685,8 @@ public sealed class PlayerController
         // With a crossfade, the outgoing player counts as a replace fade and becomes the undo.
         // With a hard switch, the engine ends it.
         if (Xfade > 0) { p.Fade = FadeReason.Replace; LastCut = new CutInfo(p.Item, p.Pos, p.Loop); }
-        Took(t);   // move the queue on for the track that took over
-        var np = new Player { Item = t, Voice = nextVoice, Pos = t.InPoint, InPoint = t.InPoint, OutP = t.Out, FadeIn = t.FadeIn, FadeOut = t.FadeOut, Name = t.Name, Warn = t.Warn, Gain = Xfade > 0 ? 0 : 1, StartedAt = _now() };
-        Players.Add(np);
+        AdvanceQueue(t);   // move the queue on for the track that took over
+        Players.Add(new Player { Item = t, Voice = nextVoice, Pos = t.InPoint, InPoint = t.InPoint, OutP = t.Out, FadeIn = t.FadeIn, FadeOut = t.FadeOut, Name = t.Name, Warn = t.Warn, Gain = Xfade > 0 ? 0 : 1, StartedAt = _now() });
         t.LastPlayed = DateTimeOffset.Now.ToUnixTimeMilliseconds();   // a track that started on the engine's own follow still goes on the history log
         PushHistory(t);
         if (ReferenceEquals(Pick, t)) Pick = null;
