@@ -28,8 +28,7 @@ public sealed class SegGroup : Border
 
         foreach (var (v, text) in items)
         {
-            var value = v;
-            var b = Ui.Btn("Seg", text, () => Picked?.Invoke(value));
+            var b = Ui.Btn("Seg", text, () => Picked?.Invoke(v));
             _items.Add((v, b));
             _panel.Children.Add(b);
         }
@@ -142,12 +141,12 @@ public sealed class WaveformView : FrameworkElement
         {
             // The "RA" flag grows leftward so it never clips at the right edge.
             var hd = Ui.Res("WaveHandle"); var ink = Ui.Res("WaveHandleInk");
-            foreach (var (xs, bg2) in new[] { (InP, "VÀO"), (OutP, "RA") })
+            foreach (var (time, text) in new[] { (InP, "VÀO"), (OutP, "RA") })
             {
-                var xx = Math.Round(X(xs));
+                var xx = Math.Round(X(time));
                 g.DrawRectangle(hd, null, new Rect(xx - 1, 0, 3, h));
-                var tag = Label(bg2, ink); var fw = tag.Width + 8;
-                var fx = bg2 == "RA" ? xx - fw + 1 : xx;
+                var tag = LabelText(text, ink); var fw = tag.Width + 8;
+                var fx = text == "RA" ? xx - fw + 1 : xx;
                 g.DrawRectangle(hd, null, new Rect(fx, 0, fw, 16));
                 g.DrawText(tag, new Point(fx + 4, 1));
             }
@@ -158,11 +157,11 @@ public sealed class WaveformView : FrameworkElement
         {
             var gx = Math.Round(X(ghost));
             g.DrawRectangle(fade, null, new Rect(gx - 1, 0, 2, h));
-            var tag = Label(Text.Fmt(ghost, false), Ui.Hex("#1b1407"));
-            var tw2 = tag.Width + 8;
+            var tag = LabelText(Text.Fmt(ghost, false), Ui.Hex("#1b1407"));
+            var tw = tag.Width + 8;
             // The tag flips to the marker's left when it would run past the right edge.
-            var tx = gx + tw2 + 2 > w ? gx - tw2 - 2 : gx + 2;
-            g.DrawRectangle(fade, null, new Rect(tx, 0, tw2, 15));
+            var tx = gx + tw + 2 > w ? gx - tw - 2 : gx + 2;
+            g.DrawRectangle(fade, null, new Rect(tx, 0, tw, 15));
             g.DrawText(tag, new Point(tx + 4, 0));
         }
     }
@@ -170,7 +169,7 @@ public sealed class WaveformView : FrameworkElement
     /// <summary>
     /// Uses this element's DPI so labels stay sharp on scaled displays.
     /// </summary>
-    private FormattedText Label(string s, Brush b) => new(
+    private FormattedText LabelText(string s, Brush b) => new(
         s, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
         Face, 11, b, VisualTreeHelper.GetDpi(this).PixelsPerDip);
 }

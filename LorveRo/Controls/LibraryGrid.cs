@@ -80,10 +80,10 @@ public sealed class LibraryGrid : Panel
         if (TileMode)
         {
             Columns = 3;
-            // Despite its name, this counts the tile rows needed for all items at 3 per row.
+            // This counts the tile rows needed for all items at 3 per row.
             // Height stays within 44..69, so with few items one page shows them all.
-            var cols = Math.Max(1, (int)Math.Ceiling(n / 3.0));
-            _rowH = Math.Min(69, Math.Max(44, Math.Floor((h - 4) / cols)));
+            var rowsNeeded = Math.Max(1, (int)Math.Ceiling(n / 3.0));
+            _rowH = Math.Min(69, Math.Max(44, Math.Floor((h - 4) / rowsNeeded)));
             Rows = Math.Max(1, (int)Math.Floor((h - 4) / _rowH));
         }
         else
@@ -93,8 +93,8 @@ public sealed class LibraryGrid : Panel
             Columns = w >= 1400 ? (int)Math.Floor((w + 14) / 470) : w >= 640 ? 2 : 1;
             var avail = h - 7;
             // Using Max(1, n) keeps the divisor non-zero when Items is empty.
-            var cols = (int)Math.Ceiling(Math.Max(1, n) / (double)Columns);
-            _rowH = Math.Max(25, Math.Min(34, Math.Floor(avail / cols)));
+            var rowsNeeded = (int)Math.Ceiling(Math.Max(1, n) / (double)Columns);
+            _rowH = Math.Max(25, Math.Min(34, Math.Floor(avail / rowsNeeded)));
             Rows = Math.Max(1, (int)Math.Floor(avail / _rowH));
         }
         PageSize = Rows * Columns;

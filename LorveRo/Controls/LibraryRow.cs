@@ -12,15 +12,15 @@ namespace LorveRo.Controls;
 /// </summary>
 public sealed class LibraryRow : Border
 {
-    private readonly Button _star, _edit, _q, _play;
-    private readonly TextBlock _name, _flags, _flags2, _tagText;
+    private readonly Button _star, _edit, _queue, _play;
+    private readonly TextBlock _name, _queueNo, _statusText, _tagText;
     private readonly IconView _cut, _nowIcon;
     private readonly TabularText _dur;
     private readonly Ellipse _dot;
-    private readonly StackPanel _tag, _fact;
-    private readonly Button _ren;
+    private readonly StackPanel _tag, _buttonStrip;
+    private readonly Button _rename;
     private readonly Rectangle _prog;
-    private readonly Grid _g = new();
+    private readonly Grid _grid = new();
 
     /// <summary>
     /// Track is null until the first Bind, and the hover handlers do nothing until then.
@@ -38,13 +38,13 @@ public sealed class LibraryRow : Border
         Background = Brushes.Transparent;
         Cursor = Cursors.Hand;
 
-        _g.ColumnDefinitions.Add(new() { Width = new(26) });              // sao
-        _g.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) }); // tên
-        _g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // đặt tên
-        _g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // badge
-        _g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // nhóm
-        _g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // thời lượng
-        _g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // nút
+        _grid.ColumnDefinitions.Add(new() { Width = new(26) });              // sao
+        _grid.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) }); // tên
+        _grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // đặt tên
+        _grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // badge
+        _grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // nhóm
+        _grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // thời lượng
+        _grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });      // nút
 
         _star = new() { Content = Ui.Icon("star"), Background = Brushes.Transparent, BorderThickness = new(0) };
         _star.SetResourceReference(StyleProperty, "Btn");
@@ -55,7 +55,7 @@ public sealed class LibraryRow : Border
         _star.MouseEnter += (_, _) => { if (!_fav) _star.SetResourceReference(Control.ForegroundProperty, "AmberText"); };
         _star.MouseLeave += (_, _) => _star.SetResourceReference(Control.ForegroundProperty, _fav ? "AmberText" : "StarOff");
         Grid.SetColumn(_star, 0);
-        _g.Children.Add(_star);
+        _grid.Children.Add(_star);
 
         _nowIcon = Ui.Icon("music");
         _nowIcon.SetResourceReference(IconView.ForegroundProperty, "GreenText");
@@ -63,38 +63,38 @@ public sealed class LibraryRow : Border
         // The now-playing icon shares column 0 with the star. The star is collapsed in tile mode,
         // which is the only time this icon shows.
         Grid.SetColumn(_nowIcon, 0);
-        _g.Children.Add(_nowIcon);
+        _grid.Children.Add(_nowIcon);
 
         _name = Ui.T("", 14.5, "Ink", FontWeights.Medium, true);
         Grid.SetColumn(_name, 1);
-        _g.Children.Add(_name);
+        _grid.Children.Add(_name);
 
-        _ren = new()
+        _rename = new()
         {
             Content = Ui.IconText("pencil", "đặt tên", 12.5), FontSize = 12.5,
             Background = Brushes.Transparent, BorderThickness = new(0), Margin = new(5, 0, 0, 0),
             Visibility = Visibility.Collapsed,
         };
-        _ren.SetResourceReference(StyleProperty, "Btn");
-        _ren.SetResourceReference(Control.ForegroundProperty, "AmberText");
-        _ren.Click += (_, _) => Action?.Invoke(this, RowAction.Rename);
-        Grid.SetColumn(_ren, 2);
-        _g.Children.Add(_ren);
+        _rename.SetResourceReference(StyleProperty, "Btn");
+        _rename.SetResourceReference(Control.ForegroundProperty, "AmberText");
+        _rename.Click += (_, _) => Action?.Invoke(this, RowAction.Rename);
+        Grid.SetColumn(_rename, 2);
+        _grid.Children.Add(_rename);
 
-        _flags = Ui.T("", 12.5, "AmberText", FontWeights.Bold);
+        _queueNo = Ui.T("", 12.5, "AmberText", FontWeights.Bold);
         _cut = Ui.Icon("scissors", 13);
         _cut.SetResourceReference(IconView.ForegroundProperty, "AmberText");
         _cut.Margin = new(4, 0, 0, 0);
         _cut.ToolTip = "Đã chỉnh đoạn phát, fade hoặc âm lượng";
-        _flags2 = Ui.T("", 12.5, "AmberText", FontWeights.Bold);
-        _flags2.Margin = new(4, 0, 0, 0);
+        _statusText = Ui.T("", 12.5, "AmberText", FontWeights.Bold);
+        _statusText.Margin = new(4, 0, 0, 0);
 
         var flags = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(5, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        flags.Children.Add(_flags);
+        flags.Children.Add(_queueNo);
         flags.Children.Add(_cut);
-        flags.Children.Add(_flags2);
+        flags.Children.Add(_statusText);
         Grid.SetColumn(flags, 3);
-        _g.Children.Add(flags);
+        _grid.Children.Add(flags);
 
         _dot = new() { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };
         _tagText = Ui.T("", 12.5, "Ink2", null, true);
@@ -103,16 +103,16 @@ public sealed class LibraryRow : Border
         _tag.Children.Add(_dot);
         _tag.Children.Add(_tagText);
         Grid.SetColumn(_tag, 4);
-        _g.Children.Add(_tag);
+        _grid.Children.Add(_tag);
 
         _dur = Ui.Num("", 13, "Ink2");
         _dur.MinWidth = 44;
         _dur.Margin = new(5, 0, 0, 0);
         Grid.SetColumn(_dur, 5);
-        _g.Children.Add(_dur);
+        _grid.Children.Add(_dur);
 
-        _edit = FactBtn("pencil", "Sửa đoạn phát, fade, âm lượng của bài này (Ctrl+E)", RowAction.Edit);
-        _q = FactBtn("list-plus", "Xếp vào hàng chờ", RowAction.Queue);
+        _edit = StripButton("pencil", "Sửa đoạn phát, fade, âm lượng của bài này (Ctrl+E)", RowAction.Edit);
+        _queue = StripButton("list-plus", "Xếp vào hàng chờ", RowAction.Queue);
         _play = new() { Width = 30, Height = 23, Margin = new(1, 0, 1, 0) };
         _play.SetResourceReference(StyleProperty, "Btn");
         Ui.SetRadius(_play, new(4));
@@ -120,27 +120,27 @@ public sealed class LibraryRow : Border
         _play.Click += (_, _) => Action?.Invoke(this, _playing ? RowAction.Stop : RowAction.Play);
         SetPlayButton(false);
 
-        _fact = new() { Orientation = Orientation.Horizontal, Visibility = Visibility.Hidden, Margin = new(5, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        _fact.Children.Add(_edit);
-        _fact.Children.Add(_q);
-        _fact.Children.Add(_play);
-        Grid.SetColumn(_fact, 6);
-        _g.Children.Add(_fact);
+        _buttonStrip = new() { Orientation = Orientation.Horizontal, Visibility = Visibility.Hidden, Margin = new(5, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        _buttonStrip.Children.Add(_edit);
+        _buttonStrip.Children.Add(_queue);
+        _buttonStrip.Children.Add(_play);
+        Grid.SetColumn(_buttonStrip, 6);
+        _grid.Children.Add(_buttonStrip);
 
         // The bar spans all seven columns and ignores hits, so clicks reach the buttons
         // underneath.
         _prog = new() { Height = 2, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Visibility = Visibility.Collapsed, IsHitTestVisible = false };
         _prog.SetResourceReference(Shape.FillProperty, "Green2");
         Grid.SetColumnSpan(_prog, 7);
-        _g.Children.Add(_prog);
+        _grid.Children.Add(_prog);
 
-        Child = _g;
-        MouseEnter += (_, _) => UpdateFact();
-        MouseLeave += (_, _) => UpdateFact();
+        Child = _grid;
+        MouseEnter += (_, _) => UpdateButtonStrip();
+        MouseLeave += (_, _) => UpdateButtonStrip();
     }
 
     /// <summary>Nút cố định ở lề phải — hiện khi rê chuột hoặc đang phát.</summary>
-    private Button FactBtn(string icon, string tip, RowAction a)
+    private Button StripButton(string icon, string tip, RowAction a)
     {
         var b = new Button
         {
@@ -174,14 +174,14 @@ public sealed class LibraryRow : Border
         }
     }
 
-    private void UpdateFact()
+    private void UpdateButtonStrip()
     {
         // Tile mode hides the whole button strip. A playing row keeps the strip so the stop button
         // stays reachable, while edit and queue still need hover, pick or selection. Hidden, not
         // Collapsed, keeps the column width so rows line up.
         var show = IsMouseOver || _pick || _sel;
-        _fact.Visibility = _tile ? Visibility.Collapsed : (show || _playing ? Visibility.Visible : Visibility.Hidden);
-        _edit.Visibility = _q.Visibility = show ? Visibility.Visible : Visibility.Hidden;
+        _buttonStrip.Visibility = _tile ? Visibility.Collapsed : (show || _playing ? Visibility.Visible : Visibility.Hidden);
+        _edit.Visibility = _queue.Visibility = show ? Visibility.Visible : Visibility.Hidden;
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ public sealed class LibraryRow : Border
         SetPlayButton(playing);
         // In tile mode the star is hidden, so column 0 is only opened to show the now-playing
         // icon.
-        _g.ColumnDefinitions[0].Width = new(tile ? (playing ? 26 : 0) : 26);
+        _grid.ColumnDefinitions[0].Width = new(tile ? (playing ? 26 : 0) : 26);
         _name.MaxHeight = tile ? 44 : double.PositiveInfinity;
         _dur.VerticalAlignment = tile ? VerticalAlignment.Bottom : VerticalAlignment.Center;
         _dur.Margin = tile ? new(5, 0, 6, 6) : new(5, 0, 0, 0);
@@ -213,9 +213,9 @@ public sealed class LibraryRow : Border
         _star.Visibility = tile ? Visibility.Collapsed : Visibility.Visible;
 
         // queuePos is zero-based and negative means not queued. 0 shows "#1".
-        _flags.Text = queuePos >= 0 ? "#" + (queuePos + 1) : "";
-        _q.IsEnabled = queuePos < 0;
-        _q.ToolTip = queuePos >= 0 ? "Bài đã ở hàng chờ, thứ " + (queuePos + 1) : "Xếp vào hàng chờ";
+        _queueNo.Text = queuePos >= 0 ? "#" + (queuePos + 1) : "";
+        _queue.IsEnabled = queuePos < 0;
+        _queue.ToolTip = queuePos >= 0 ? "Bài đã ở hàng chờ, thứ " + (queuePos + 1) : "Xếp vào hàng chờ";
         // A playing row always keeps the stop button enabled, even if the file is missing or
         // canPlay is false.
         if (!playing)
@@ -228,9 +228,9 @@ public sealed class LibraryRow : Border
         _cut.Visibility = t.Shaped ? Visibility.Visible : Visibility.Collapsed;
         // Trim drops the trailing space when only analysing, so "… " becomes "…". With both flags
         // the text is "… THIẾU FILE".
-        _flags2.Text = ((t.Analyzing ? "… " : "") + (t.Missing ? "THIẾU FILE" : "")).Trim();
-        _flags2.Visibility = _flags2.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        _ren.Visibility = t.Junk && !tile ? Visibility.Visible : Visibility.Collapsed;
+        _statusText.Text = ((t.Analyzing ? "… " : "") + (t.Missing ? "THIẾU FILE" : "")).Trim();
+        _statusText.Visibility = _statusText.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        _rename.Visibility = t.Junk && !tile ? Visibility.Visible : Visibility.Collapsed;
 
         // Unknown tags map to null and are dropped. If groupOf is null, no group is shown.
         var tags = t.Tags.Select(k => groupOf?.Invoke(k)).OfType<Group>().ToList();
@@ -283,7 +283,7 @@ public sealed class LibraryRow : Border
         // is closed.
         _name.Margin = tile ? new(playing ? 2 : 12, 0, 4, 0) : new(0);
         _prog.Visibility = playing ? Visibility.Visible : Visibility.Collapsed;
-        UpdateFact();
+        UpdateButtonStrip();
     }
 
     /// <summary>

@@ -31,10 +31,10 @@ public sealed class TabularText : FrameworkElement
             if (value == _text) return;
             // If only digits changed in place, e.g. "3:07" to "3:08", the width is unchanged. Such
             // text only needs a redraw, not a new measure.
-            bool shape = value.Length == _text.Length
+            bool sameWidth = value.Length == _text.Length
                 && !value.Where((c, i) => c != _text[i] && (!char.IsDigit(c) || !char.IsDigit(_text[i]))).Any();
             _text = value;
-            if (!shape) InvalidateMeasure();
+            if (!sameWidth) InvalidateMeasure();
             InvalidateVisual();
         }
     }

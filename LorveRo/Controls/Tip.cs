@@ -28,10 +28,10 @@ public static class Tip
 
 public sealed class TipHost
 {
+    private static readonly TimeSpan Delay = TimeSpan.FromMilliseconds(350);
     /// <summary>
     /// After a tip hides, another shows at once within the next 400 ms.
     /// </summary>
-    private static readonly TimeSpan Delay = TimeSpan.FromMilliseconds(350);
     private static readonly TimeSpan Warm = TimeSpan.FromMilliseconds(400);
     private const double Gap = 6, Edge = 4;
 
@@ -42,7 +42,7 @@ public sealed class TipHost
     private readonly Border _kbd;
     private readonly TextBlock _kbdText;
     private readonly System.Windows.Threading.DispatcherTimer _timer;
-    private FrameworkElement? _for;
+    private FrameworkElement? _target;
     private FrameworkElement? _mute;
     private DateTime _warmUntil;
 
@@ -61,12 +61,12 @@ public sealed class TipHost
         };
         _kbd.SetResourceReference(Border.BorderBrushProperty, "Line2");
         DockPanel.SetDock(_kbd, Dock.Right);
-        var stack = new DockPanel { LastChildFill = true };
-        stack.Children.Add(_kbd);
-        stack.Children.Add(_text);
+        var content = new DockPanel { LastChildFill = true };
+        content.Children.Add(_kbd);
+        content.Children.Add(_text);
         _box = new Border
         {
-            Child = stack, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
+            Child = content, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
             Padding = new Thickness(9, 5, 9, 5), MaxWidth = 420, Visibility = Visibility.Collapsed,
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 18, ShadowDepth = 6, Direction = 270, Opacity = 0.35 }
         };
@@ -90,7 +90,7 @@ public sealed class TipHost
         window.PreviewKeyDown += (_, _) => Hide();
         window.MouseLeave += (_, _) => Hide();
         window.Deactivated += (_, _) => Hide();
-        Tip.Changed += d => { if (ReferenceEquals(d, _for) && _box.Visibility == Visibility.Visible) Show(); };
+        Tip.Changed += d => { if (ReferenceEquals(d, _target) && _box.Visibility == Visibility.Visible) Show(); };
     }
 
     private void OnMove(object sender, MouseEventArgs e)
@@ -99,12 +99,12 @@ public sealed class TipHost
         var el = e.LeftButton == MouseButtonState.Pressed || e.RightButton == MouseButtonState.Pressed ? null : Find(e.GetPosition(_root));
         if (_mute is not null && ReferenceEquals(el, _mute)) return;
         _mute = null;
-        if (ReferenceEquals(el, _for)) return;
+        if (ReferenceEquals(el, _target)) return;
         Hide();
         if (el is null) return;
-        _for = el;
+        _target = el;
         // Hide removes this handler again, so each target holds at most one subscription.
-        _for.IsVisibleChanged += OnTargetVisibleChanged;
+        _target.IsVisibleChanged += OnTargetVisibleChanged;
         // Within the Warm window after a tip was hidden, the next one shows without the delay.
         if (DateTime.UtcNow < _warmUntil) { Show(); return; }
         _timer.Start();
@@ -134,14 +134,14 @@ public sealed class TipHost
         _timer.Stop();
         // The warm window only starts when a visible tip is hidden.
         if (_box.Visibility == Visibility.Visible) { _box.Visibility = Visibility.Collapsed; _warmUntil = DateTime.UtcNow + Warm; }
-        if (_for is not null) _for.IsVisibleChanged -= OnTargetVisibleChanged;
-        _for = null;
+        if (_target is not null) _target.IsVisibleChanged -= OnTargetVisibleChanged;
+        _target = null;
     }
 
     private void Show()
     {
         // The tip hides if the target became hidden or its Text was cleared.
-        if (_for is not { IsVisible: true } t || Tip.GetText(t) is not { } s) { Hide(); return; }
+        if (_target is not { IsVisible: true } t || Tip.GetText(t) is not { } s) { Hide(); return; }
         _text.Text = s;
         var k = Tip.GetKey(t);
         _kbdText.Text = k ?? "";
@@ -192,8 +192,8 @@ public sealed class TipHost
     {
         // Hiding first detaches the visibility handler from the previous target.
         Hide();
-        _for = el;
-        _for.IsVisibleChanged += OnTargetVisibleChanged;
+        _target = el;
+        _target.IsVisibleChanged += OnTargetVisibleChanged;
         Show();
     }
 
