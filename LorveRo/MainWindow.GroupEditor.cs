@@ -59,7 +59,7 @@ public partial class MainWindow
     void OpenGroupEditor(Group g)
     {
         var grp=FindGroup(g.Key); if(grp==null)return;
-        double lh=Math.Max(240,ActualHeight-380);
+        double listHeight=Math.Max(240,ActualHeight-380);
         var title=Ui.T("",18,"Ink",FontWeights.Bold,true);title.VerticalAlignment=VerticalAlignment.Center;
         var done=Ui.Btn("Primary",Ui.IconText("check","Xong"),CloseModal);    
         var head=new DockPanel{Margin=new Thickness(0,0,0,4)};DockPanel.SetDock(done,Dock.Right);head.Children.Add(done);head.Children.Add(title);
@@ -73,7 +73,7 @@ public partial class MainWindow
         foreach(var (_,lbl) in sources)src.Items.Add(lbl);src.SelectedIndex=0;
         var (finder,leftFind)=FindBox("Tìm trong kho…");
         var hideIn=new CheckBox{Content="Ẩn bài đã có trong nhóm",FontSize=12.5,Margin=new Thickness(0,6,0,6)};
-        var left=PickList(lh);
+        var left=PickList(listHeight);
         var leftHead=Ui.T("",13,"AmberText",FontWeights.Bold);
         var selRow=new DockPanel{Margin=new Thickness(0,0,0,6),Height=26};
         var leftSel=Ui.Btn("HBtn","Chọn hết",()=>left.SelectAll());DockPanel.SetDock(leftSel,Dock.Right);selRow.Children.Add(leftSel);
@@ -83,7 +83,7 @@ public partial class MainWindow
 
         /* ben phai: bai trong nhom + nut sap xep */
         var (finder2,rightFind)=FindBox("Tìm trong nhóm…");
-        var right=PickList(lh);
+        var right=PickList(listHeight);
         var rightHead=Ui.T("",13,"GreenText",FontWeights.Bold);
         rightHead.VerticalAlignment=VerticalAlignment.Center;
         var upBtn=Ui.IconBtn("HBtn","chev-up",()=>GroupEdShift(-1),"Đưa bài đang chọn lên (Ctrl+↑)");
@@ -195,12 +195,12 @@ public partial class MainWindow
         IEnumerable<Track> pool=src==null
             ?_lib.Tracks.Where(t=>MusicLibrary.InChip(t,srcKey)).OrderBy(t=>t.SearchKey,StringComparer.Ordinal)
             :GroupTracks(src);
-        var left=pool.Where(t=>fu(t,ed.LeftFind.Text)
+        var left=pool.Where(t=>MatchesSearch(t,ed.LeftFind.Text)
                                && !(ed.HideIn.IsChecked==true && t.Tags.Contains(key))).ToList();
         /* cot phai: bai trong nhom kem so thu tu (tinh tren ca nhom, khong theo loc) */
         var inGroup=GroupTracks(ed.G);
         var idx=inGroup.Select((t,i)=>(t,i)).ToDictionary(x=>x.t,x=>x.i+1);
-        var right=inGroup.Where(t=>fu(t,ed.RightFind.Text)).ToList();
+        var right=inGroup.Where(t=>MatchesSearch(t,ed.RightFind.Text)).ToList();
         
         SetPickItems(ed.Left, left.Select(t=>new PickItem{T=t,In=t.Tags.Contains(key)}), null);
         SetPickItems(ed.Right, right.Select(t=>new PickItem{T=t,No=idx[t]}), rightSelect);

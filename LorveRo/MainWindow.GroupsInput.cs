@@ -20,15 +20,15 @@ public partial class MainWindow : Window
         {
             if (!e.Data.GetDataPresent(TrackDrag)) return;
             e.Effects = DragDropEffects.Copy;
-            ShowEditHint(true);
+            ShowDropHint(true);
         };
         // Effects has to be set on every DragOver. Handled stops the event bubbling to the
         // window's own OnDragOver, which would otherwise replace the effect.
         b.DragOver += (_, e) => { if (!e.Data.GetDataPresent(TrackDrag)) return; e.Effects = DragDropEffects.Copy; e.Handled = true; };
-        b.DragLeave += (_, _) => { ShowEditHint(false); };
+        b.DragLeave += (_, _) => { ShowDropHint(false); };
         b.Drop += (_, e) =>
         {
-            ShowEditHint(false);
+            ShowDropHint(false);
             if (!e.Data.GetDataPresent(TrackDrag)) return;
             // The drag data holds the track (library row or queue row); it is looked up again by id,
             // so if the track has left the library since, the drop does nothing.
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Trong lúc kéo bài qua một chip: dải trạng thái nhắc thả vào để xếp bài; rời chip thì trả lại.</summary>
-    void ShowEditHint(bool on)
+    void ShowDropHint(bool on)
     {
         if (on) StatusRight.Text = "Thả chuột để đưa bài vào chip này";
         else UpdateImpProgress();
@@ -76,16 +76,15 @@ public partial class MainWindow : Window
     /// <summary>Menu của một bài: bỏ hoặc thêm vào từng nhóm, thêm vào nhóm mới, xóa khỏi mọi nhóm.</summary>
     void TrackGroupMenu(Track t, FrameworkElement anchor)
     {
-        var items = new List<Mi>();
+        var items = new List<MenuEntry>();
         foreach (var g in _groups)
         {
-            var gg = g;
             items.Add(t.Tags.Contains(g.Key)
-                ? new Mi("Bỏ khỏi nhóm " + g.Name, () => RemoveFromGroup(t, gg.Key), "x")
-                : new Mi("Thêm vào nhóm " + g.Name, () => AddToGroup(t, gg.Key), g.Color));
+                ? new MenuEntry("Bỏ khỏi nhóm " + g.Name, () => RemoveFromGroup(t, g.Key), "x")
+                : new MenuEntry("Thêm vào nhóm " + g.Name, () => AddToGroup(t, g.Key), g.Color));
         }
-        items.Add(new Mi("Nhóm mới…", () => AskNewGroup(t), "plus"));
-        if (t.Tags.Count > 0) items.Add(new Mi("Bỏ khỏi mọi nhóm", () => ClearGroups(t), "x"));
+        items.Add(new MenuEntry("Nhóm mới…", () => AskNewGroup(t), "plus"));
+        if (t.Tags.Count > 0) items.Add(new MenuEntry("Bỏ khỏi mọi nhóm", () => ClearGroups(t), "x"));
         // Names longer than 34 characters keep 33 of them plus an ellipsis, so the title is at
         // most 34 characters.
         string nm = t.Name.Length > 34 ? t.Name[..33] + "…" : t.Name;
@@ -150,7 +149,7 @@ public partial class MainWindow : Window
     /// <summary>Menu một nhóm: sửa danh sách, xếp vào hàng chờ, đổi tên, màu, xóa.</summary>
     void GroupMenu(FrameworkElement anchor, Group g)
     {
-        var items = new List<Mi>
+        var items = new List<MenuEntry>
         {
             new("Sửa danh sách nhóm…", () => OpenGroupEditor(g), "music"),
             new("Xếp cả nhóm vào hàng chờ", () => QueueGroup(g, false), "list-plus"),
@@ -167,12 +166,11 @@ public partial class MainWindow : Window
                 ReplaceGroup(g, g with { Name = v });
             }), "pencil"),
         };
-        foreach (var (fx, col) in Catalog.FxColors)
+        foreach (var (key, col) in Catalog.FxColors)
         {
-            string c = col;
-            items.Add(new Mi("Màu " + ColorName(fx), () => ReplaceGroup(g, g with { Color = c }), col));
+            items.Add(new MenuEntry("Màu " + ColorName(key), () => ReplaceGroup(g, g with { Color = col }), col));
         }
-        items.Add(new Mi("Xóa nhóm…", () => AskDeleteGroup(g), "trash", true));
+        items.Add(new MenuEntry("Xóa nhóm…", () => AskDeleteGroup(g), "trash", true));
         ShowMenu(anchor, "NHÓM " + g.Name.ToUpperInvariant(), items);
     }
 
@@ -228,7 +226,7 @@ public partial class MainWindow : Window
 
     // ---------- playlist có nhóm → nhóm trong app ----------
 
-    (string report, string? key, Group? before, List<Track> members) ApplyPlaylistGroup(PlaylistGroup pg, List<Track> tracks)
+    (string report, string? key, Group? before, List<Track> added) ApplyPlaylistGroup(PlaylistGroup pg, List<Track> tracks)
     {
         var same = _groups.FirstOrDefault(x => string.Equals(x.Name, pg.Name, StringComparison.OrdinalIgnoreCase));
         // Copies Order so the returned snapshot keeps the old order after SetGroupOrder below.
@@ -263,12 +261,12 @@ public partial class MainWindow : Window
 
     string QueueGroup(Group g, bool replace)
     {
-        var gg = FindGroup(g.Key);
-        if (gg == null) return "";
-        var list = GroupTracks(gg);
+        var current = FindGroup(g.Key);
+        if (current == null) return "";
+        var list = GroupTracks(current);
         if (list.Count == 0)
         {
-            string nt = "Nhóm " + gg.Name + " chưa có bài nào";
+            string nt = "Nhóm " + current.Name + " chưa có bài nào";
             ShowToast(nt, ToastKind.Warn);
             return nt;
         }
@@ -280,21 +278,21 @@ public partial class MainWindow : Window
             C.ReplaceQueue(refillable);
             C.LockGo(1500);
             FlashNext();
-            string r0 = "Hàng chờ giờ là nhóm " + gg.Name + ", " + refillable.Count + " bài" + skip;
+            string r0 = "Hàng chờ giờ là nhóm " + current.Name + ", " + refillable.Count + " bài" + skip;
             ShowToast(r0, ToastKind.Ok);
             return r0;
         }
         var add = refillable.Where(t => !C.Queue.Contains(t)).ToList();
         if (add.Count == 0)
         {
-            string r0 = "Cả nhóm " + gg.Name + " đã ở trong hàng chờ" + skip;
+            string r0 = "Cả nhóm " + current.Name + " đã ở trong hàng chờ" + skip;
             ShowToast(r0);
             return r0;
         }
         C.ReplaceQueue([.. C.Queue, .. add]);
         // Example: 5 eligible tracks with 3 newly added means 2 were already queued.
         int dup = refillable.Count - add.Count;
-        string r = "Đã xếp " + add.Count + " bài nhóm " + gg.Name + " vào cuối hàng chờ" +
+        string r = "Đã xếp " + add.Count + " bài nhóm " + current.Name + " vào cuối hàng chờ" +
                    (dup > 0 ? ", " + dup + " bài đã có sẵn" : "") + skip;
         ShowToast(r, ToastKind.Ok);
         return r;

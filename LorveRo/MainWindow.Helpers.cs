@@ -33,17 +33,17 @@ public partial class MainWindow
     /// must appear somewhere in SearchKey, in any order. Matching is ordinal, so a word matches
     /// only where SearchKey holds the same form Text.Vn produces.
     /// </summary>
-    internal static bool fu(Track t, string q) => Text.Vn(q.Trim()).Split(' ', StringSplitOptions.RemoveEmptyEntries).All(w => t.SearchKey.Contains(w, StringComparison.Ordinal));
+    internal static bool MatchesSearch(Track t, string q) => Text.Vn(q.Trim()).Split(' ', StringSplitOptions.RemoveEmptyEntries).All(w => t.SearchKey.Contains(w, StringComparison.Ordinal));
 
     /// <summary>Các quyền lợi khi mua key.</summary>
     static readonly string[] Perks =
         ["Cập nhật miễn phí mọi bản mới", "Hỗ trợ cài đặt, sử dụng qua Zalo", "Mỗi key dùng cho một máy"];
 
     /// <summary>Cảnh báo khi đang có nhạc: phải giữ ⌫ nửa giây.</summary>
-    void gb() => ShowToast("Đang có nhạc: giữ ⌫ nửa giây mới phát lại bài vừa tắt", ToastKind.Warn);
+    void WarnHoldToUndo() => ShowToast("Đang có nhạc: giữ ⌫ nửa giây mới phát lại bài vừa tắt", ToastKind.Warn);
 
     /// <summary>Một dòng nhãn–giá trị: nhãn bên trái rộng 70, giá trị phía sau.</summary>
-    internal static FrameworkElement gw(string label, params Inline[] value)
+    internal static FrameworkElement LabelRow(string label, params Inline[] value)
     {
         // The fixed width of 70 keeps values lined up across stacked rows.
         var l = Ui.T(label, 13, "Ink2"); l.Width = 70;
@@ -68,7 +68,7 @@ public partial class MainWindow
         /// <summary>Vị trí trong hàng đợi lúc xoá, kèm chỉ mục.</summary>
         public List<(int Index, Track T)> QueuePos = [];
         /// <summary>Các ô Hiệu ứng trước khi xoá.</summary>
-        public List<(int Slot, string File, string In, string Out, double Q, nint H)> Fx = [];
+        public List<(int Index, string Name, string Color, string File, double Dur, nint Sample)> Fx = [];
     }
 
     /// <summary>Một dòng trong hộp thoại nhập: tick, tên, nhãn.</summary>
@@ -83,5 +83,5 @@ public partial class MainWindow
     }
 
     /// <summary>Một mục trong menu.</summary>
-    sealed record Mi(string Text, Action Do, string? Icon = null, bool Danger = false);
+    sealed record MenuEntry(string Text, Action Do, string? Icon = null, bool Danger = false);
 }

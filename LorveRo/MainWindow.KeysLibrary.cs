@@ -218,8 +218,7 @@ public partial class MainWindow : Window
     private void PasteFiles()
     {
         if (!Clipboard.ContainsFileDropList()) return;
-        var list = Clipboard.GetFileDropList();
-        HandleIncoming(list.Cast<string>().ToArray());
+        HandleIncoming(Clipboard.GetFileDropList().Cast<string>().ToArray());
     }
 
     private void HandleIncoming(string[] files)
@@ -435,8 +434,8 @@ public partial class MainWindow : Window
             var t = C.Queue[i];
             // A row counts as just played when it sits at or before QueueAtIndex and is neither
             // next up nor playing.
-            bool vuaphat = i <= at && t != up && !C.IsPlaying(t);
-            QList.Children.Add(MakeQueueRow(i, t, t == up, vuaphat));
+            bool played = i <= at && t != up && !C.IsPlaying(t);
+            QList.Children.Add(MakeQueueRow(i, t, t == up, played));
         }
     }
 }

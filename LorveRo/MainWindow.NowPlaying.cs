@@ -142,9 +142,9 @@ public partial class MainWindow : Window
             return link;
         }
         var card = new StackPanel();
-        card.Children.Add(gw("Tác giả", new Run(Author) { FontWeight = FontWeights.Bold }));
-        card.Children.Add(gw("Zalo", Link(ZaloPhone, ZaloUrl, "Mở Zalo nhắn tới 0900000000"), new Run(" (Trần An)")));
-        card.Children.Add(gw("TikTok", Link(TikTokName, TikTokUrl, "Mở trang TikTok @demo.sound")));
+        card.Children.Add(LabelRow("Tác giả", new Run(Author) { FontWeight = FontWeights.Bold }));
+        card.Children.Add(LabelRow("Zalo", Link(ZaloPhone, ZaloUrl, "Mở Zalo nhắn tới 0900000000"), new Run(" (Trần An)")));
+        card.Children.Add(LabelRow("TikTok", Link(TikTokName, TikTokUrl, "Mở trang TikTok @demo.sound")));
         var wrap = Ui.Card(card, new Thickness(14, 9, 14, 9), "Line2");
         wrap.Margin = new(0, 18, 0, 0);
         return wrap;
@@ -448,16 +448,16 @@ public partial class MainWindow : Window
     private void UpdateTransport()
     {
         var p = C.ActiveP();
-        bool jb = !C.JackLost, hasP = C.Players.Count > 0;
+        bool hasOutput = !C.JackLost, hasP = C.Players.Count > 0;
         BtnBack.IsEnabled = p != null;
         BtnFwd.IsEnabled = p != null;
         // While playing, Prev restarts the track if more than 3 s past the in point. Otherwise it
         // needs two history entries. With nothing playing, one entry is enough.
-        BtnPrev.IsEnabled = jb && (p != null ? p.Pos - p.InPoint > 3 || C.History.Count >= 2 : C.History.Count > 0);
-        BtnNext.IsEnabled = jb && C.NextUp != null;
+        BtnPrev.IsEnabled = hasOutput && (p != null ? p.Pos - p.InPoint > 3 || C.History.Count >= 2 : C.History.Count > 0);
+        BtnNext.IsEnabled = hasOutput && C.NextUp != null;
         BtnFade.IsEnabled = p != null || C.UserFades().Any();
         BtnStop.IsEnabled = C.Players.Count > 0;
-        BtnPause.IsEnabled = jb && p != null;
+        BtnPause.IsEnabled = hasOutput && p != null;
         BtnDuck.IsEnabled = hasP || C.DuckOn;
         BtnLoop.IsEnabled = p != null;
         BtnPanic.IsEnabled = hasP || C.Fx.Any(f => f.Playing) || C.DuckOn;

@@ -196,10 +196,8 @@ public partial class MainWindow
             col.Children.Add(Ui.H3("CÓ SẴN ĐỂ NẠP"));
             foreach (var src in sources)
             {
-                // Each "Xem và nạp" button keeps the source for its own row.
-                var srcLocal = src;
                 col.Children.Add(ImpRow(Ui.T(src.Title, 14, "Ink", FontWeights.Bold), $"{src.Files.Count} bài", src.Where,
-                    Ui.Primary("Xem và nạp", () => DrawSource(srcLocal))));
+                    Ui.Primary("Xem và nạp", () => DrawSource(src))));
             }
         }
 
@@ -209,12 +207,11 @@ public partial class MainWindow
         // watching, saves, then redraws the whole dialog.
         foreach (var wf in _set.WatchFolders.ToList())
         {
-            var wfLocal = wf;
             // Counting matches WatchRoot by exact, case-sensitive equality, while adding a folder
             // checks case-insensitively.
-            int n = _lib.Tracks.Count(t => t.WatchRoot == wfLocal);
+            int n = _lib.Tracks.Count(t => t.WatchRoot == wf);
             col.Children.Add(ImpRow(Ui.T(wf, 14, "Ink", FontWeights.Bold, mono: true), $"{n} bài", "",
-                Ui.Secondary("Bỏ theo dõi", () => { _set.WatchFolders.Remove(wfLocal); _src.UnwatchFolder(wfLocal); _set.Save(); DrawImportMain(); })));
+                Ui.Secondary("Bỏ theo dõi", () => { _set.WatchFolders.Remove(wf); _src.UnwatchFolder(wf); _set.Save(); DrawImportMain(); })));
         }
         var addWatch = Ui.Btn("Secondary", Ui.IconText("plus", "Thêm thư mục"), async () =>
         {
@@ -261,7 +258,7 @@ public partial class MainWindow
         row.Children.Add(countText);
         // The location text is the undocked last child, so it gets whatever width remains.
         row.Children.Add(WithMargin(Ui.T(where, 13, brush: "Ink2", mono: true), 10, 0, 10, 0));
-        var card = (FrameworkElement)Ui.Card(row, new Thickness(10, 7, 10, 7), "Line");
+        var card = Ui.Card(row, new Thickness(10, 7, 10, 7), "Line");
         card.Margin = new Thickness(0, 0, 0, 6);
         return card;
     }
@@ -277,12 +274,12 @@ public partial class MainWindow
         }
 
         var rows = new StackPanel();
-        // Go is created before the rows because their handlers need it. Its text and state are set
-        // by UpdateGo.
-        var go = Ui.Primary("", null);
+        // The import button is created before the rows because their handlers need it. Its text and
+        // state are set by UpdateImportButton.
+        var importBtn = Ui.Primary("", null);
         foreach (var line in lines)
         {
-            // Files with an unusable name are marked in bold amber. The Go button leaves them out
+            // Files with an unusable name are marked in bold amber. The import button leaves them out
             // until a usable name is typed in the box.
             bool bad = Text.CleanName(line.File.FileName).Unusable;
             var notes = new List<string>();
@@ -291,12 +288,12 @@ public partial class MainWindow
             if (Catalog.IsVideo(line.File.FileName)) notes.Add("Video: chỉ giữ phần tiếng");
 
             var cb = new CheckBox { IsChecked = true, VerticalAlignment = VerticalAlignment.Center, ToolTip = line.File.FileName };
-            cb.Click += (_, _) => { line.Checked = cb.IsChecked == true; UpdateGo(src, lines, go); };
+            cb.Click += (_, _) => { line.Checked = cb.IsChecked == true; UpdateImportButton(src, lines, importBtn); };
 
             var box = new TextBox { Text = line.Name, Height = 28, FontSize = 13.5,
                 ToolTip = $"Tên gốc: {line.File.FileName}" };
-            // The name is trimmed on every keystroke and the Go button is recomputed each time.
-            box.TextChanged += (_, _) => { line.Name = box.Text.Trim(); UpdateGo(src, lines, go); };
+            // The name is trimmed on every keystroke and the import button is recomputed each time.
+            box.TextChanged += (_, _) => { line.Name = box.Text.Trim(); UpdateImportButton(src, lines, importBtn); };
 
             // Nhóm để luôn có một ô hiển thị rõ ở mỗi dòng.
             var tag = new ComboBox { Height = 28, FontSize = 13 };
@@ -333,7 +330,7 @@ public partial class MainWindow
             "Chép vào máy (rút USB, xóa tin nhắn vẫn phát được)", 13.5, brush: "Ink2") };
         // Both import buttons take the typed names and chosen groups.
         MusicLibrary.ImportOptions Typed() => new() { NameOverride = p => lines.First(l => l.File.Path == p).Name, TagOverride = p => _groups.Where(g => g.Name == lines.First(l => l.File.Path == p).Tag).Select(g => g.Key).ToList(), CopyToLibrary = copy.IsChecked == true };
-        go.Click += (_, _) =>
+        importBtn.Click += (_, _) =>
         {
             CloseModal();
             // Only checked files whose typed name is usable are imported. The names come from the
@@ -345,8 +342,8 @@ public partial class MainWindow
                      .Select(l => l.File.Path),
                 Typed());
         };
-        // Sets the Go button's state once before anything is edited.
-        UpdateGo(src, lines, go);
+        // Sets the import button's state once before anything is edited.
+        UpdateImportButton(src, lines, importBtn);
 
         var bar = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
         var buttons = Ui.Row(8, Ui.Secondary("Nạp và xếp vào hàng chờ", () =>
@@ -357,7 +354,7 @@ public partial class MainWindow
             CloseModal();
             _src.ClearSource(src.Key, take);
             _ = ImportAndReportAsync(take, Typed(), toQueue: true);
-        }), go);
+        }), importBtn);
         DockPanel.SetDock(buttons, Dock.Right);
         bar.Children.Add(buttons);
         bar.Children.Add(copy);
@@ -376,12 +373,12 @@ public partial class MainWindow
     }
 
     /// <summary>Nút nạp của hộp xem trước nguồn: ghi số bài sẽ nạp, tắt khi không có bài nào hoặc có bài chưa có tên.</summary>
-    private static void UpdateGo(Source src, List<ImpLine> lines, Button go)
+    private static void UpdateImportButton(Source src, List<ImpLine> lines, Button importBtn)
     {
         int n = lines.Count(l => l.Checked && !Text.CleanName(l.Name).Unusable);
         bool blank = lines.Any(l => l.Checked && l.Name.Length == 0);
-        go.Content = blank ? "Còn bài chưa có tên" : n > 0 ? "Nạp " + n + " bài" : "Chưa chọn bài nào";
-        go.IsEnabled = n > 0 && !blank;
+        importBtn.Content = blank ? "Còn bài chưa có tên" : n > 0 ? "Nạp " + n + " bài" : "Chưa chọn bài nào";
+        importBtn.IsEnabled = n > 0 && !blank;
     }
 
     // =====================================================================
@@ -390,19 +387,19 @@ public partial class MainWindow
 
     private void OnListMenu(object s, RoutedEventArgs e)
     {
-        var items = new List<Mi>
+        var items = new List<MenuEntry>
         {
             new("Nhập từ file…",   () => DrawPlaylistPick(),           "download"),
             new("Xuất ra file…",   () => DrawExport(),                 "upload"),
         };
         // Undo is offered only while an earlier import's undo state is held.
-        if (_plUndo != null) items.Add(new Mi("Trở lại trước khi nhập", () => PlaylistUndo(), "undo"));
+        if (_plUndo != null) items.Add(new MenuEntry("Trở lại trước khi nhập", () => PlaylistUndo(), "undo"));
         // Checks both the queue and the library. The search gets a lambda, so it re-reads both
         // lists each time it runs.
         if (C.Queue.Concat(_lib.Tracks).Any(x => x.Missing))
-            items.Add(new Mi("Tìm bài thiếu file", () => DrawMissing(null, () => C.Queue.Concat(_lib.Tracks)), "search"));
+            items.Add(new MenuEntry("Tìm bài thiếu file", () => DrawMissing(null, () => C.Queue.Concat(_lib.Tracks)), "search"));
         // Delete-all is offered only when the library has tracks.
-        if (_lib.Tracks.Count > 0) items.Add(new Mi("Xóa tất cả bài trong kho…", AskDeleteAllTracks, "trash", true));
+        if (_lib.Tracks.Count > 0) items.Add(new MenuEntry("Xóa tất cả bài trong kho…", AskDeleteAllTracks, "trash", true));
         ShowMenu(BtnListMenu, "DANH SÁCH NHẠC", items);
     }
 

@@ -32,7 +32,7 @@ public partial class MainWindow
         var missing = tracks.Where(t => t.Missing || !File.Exists(t.FilePath)).ToList();
         // Deduplicated by path only for the song count shown; the full list, duplicates included,
         // goes to the estimate and the export.
-        var tracks2 = tracks.DistinctBy(t => t.FilePath).ToList();
+        var distinctTracks = tracks.DistinctBy(t => t.FilePath).ToList();
         var usedFx = C.Fx.Where(f => !f.Empty).ToList();
         long bytes = PlaylistIO.EstimateBytes(tracks, C.Fx);
 
@@ -65,7 +65,7 @@ public partial class MainWindow
         Grid.SetColumn(optQ, 2);
         pick.Children.Add(optCur); pick.Children.Add(optQ);
 
-        string inFile = tracks2.Count + " bài nhạc · " + usedFx.Count + " hiệu ứng · đủ thông số từng bài"
+        string inFile = distinctTracks.Count + " bài nhạc · " + usedFx.Count + " hiệu ứng · đủ thông số từng bài"
                         + (group != null ? " · nhóm “" + group.Name + "” đúng thứ tự" : "");
         var contents = Ui.Col(
             Ui.T(inFile, 14.5, "Ink", FontWeights.Bold, wrap: true),

@@ -15,7 +15,6 @@ using LorveRo.Playback;
 using Microsoft.Win32;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using D = LorveRo.Controls.Ui;
 
 namespace LorveRo;
 
@@ -220,7 +219,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async void LinkFound(HashSet<string> want, string[] picked, Action? after)
     {
-        var found = await Task.Run(() => MusicLibrary.Expand(picked).Item1
+        var found = await Task.Run(() => MusicLibrary.Expand(picked).audio
             .Where(f => want.Contains(Text.Vn(System.IO.Path.GetFileNameWithoutExtension(f)))).ToList());
         if (found.Count == 0) { ShowToast("Không thấy file nào trùng tên bài thiếu", ToastKind.Warn); return; }
         await _lib.ImportAsync(found);
@@ -254,11 +253,11 @@ public partial class MainWindow : Window
                 Children = { LorveRo.Controls.Ui.T("THIẾU FILE", 12.5, "RedText", System.Windows.FontWeights.Bold).Dock(System.Windows.Controls.Dock.Right),
                     LorveRo.Controls.Ui.T((i + 1).ToString("00") + "  " + names[i], 13.5, "RedText", null, true) } });
         var bottom = new DockPanel { Margin = new System.Windows.Thickness(0, 12, 0, 0), Children = {
-            D.Row(8, D.Secondary("Tìm trong thư mục…", () => FindMissing(names, true, () => DrawMissing(then, scope))), D.Primary("Chọn file…", () => FindMissing(names, false, () => DrawMissing(then, scope)))).Dock(System.Windows.Controls.Dock.Right),
-            D.T("Tìm thấy file nào, mục đó tự phát được.", 13.5, "Ink2") } };
+            Ui.Row(8, Ui.Secondary("Tìm trong thư mục…", () => FindMissing(names, true, () => DrawMissing(then, scope))), Ui.Primary("Chọn file…", () => FindMissing(names, false, () => DrawMissing(then, scope)))).Dock(System.Windows.Controls.Dock.Right),
+            Ui.T("Tìm thấy file nào, mục đó tự phát được.", 13.5, "Ink2") } };
         // Caps the list at 40% of window height so the buttons stay visible.
         var scroll = new ScrollViewer { MaxHeight = ActualHeight * 0.4, Content = panel, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, Focusable = false };
-        ShowModal(D.Col(HeadRow("Còn " + names.Count + " bài thiếu file", CloseBtn("Đóng (Esc)", CloseModal)),
+        ShowModal(Ui.Col(HeadRow("Còn " + names.Count + " bài thiếu file", CloseBtn("Đóng (Esc)", CloseModal)),
             LorveRo.Controls.Ui.Card(scroll, new System.Windows.Thickness(0), "Line"), bottom), 720);
     }
     private void OnFxFolder(object s, System.Windows.RoutedEventArgs e) => PickFxFolder();
@@ -270,7 +269,7 @@ public partial class MainWindow : Window
     private void AskFxFiles(IReadOnlyList<string> paths)
     {
         if (_fxLoading) { ShowToast("Đang nạp hiệu ứng, chờ xong đã", ToastKind.Warn); return; }
-        var files = MusicLibrary.Expand(paths).Item1.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var files = MusicLibrary.Expand(paths).audio.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // Natural order, so fx2 sorts before fx10 and keys follow the numbering.
         files.Sort((a, b) => StrCmpLogicalW(a, b));
         if (files.Count == 0) { ShowToast("Không thấy file nhạc nào ở đây (mp3, wav, m4a…)", ToastKind.Warn); return; }
@@ -286,12 +285,12 @@ public partial class MainWindow : Window
         var names = files.Take(9).Select(f => Text.FxName(System.IO.Path.GetFileName(f)));
         var body = files.Count + " file, xếp theo tên: " + string.Join(", ", names) + (files.Count > 9 ? "… Chỉ lấy 9 file đầu." : ".") +
             "\n\nBảng đang có " + (9 - free.Count) + " phím đã gán" + (free.Count > 0 ? ", còn " + free.Count + " phím trống." : ", không còn phím trống.");
-        var btns = new List<UIElement> { D.Secondary("Hủy", CloseModal) };
-        if (free.Count > 0) btns.Add(D.Primary("Điền vào " + free.Count + " phím trống", () => { CloseModal(); FillFxAsync(files, free, false); }));
-        btns.Add(D.Btn("Danger", "Thay cả bảng hiệu ứng", () => { CloseModal(); FillFxAsync(files, all, true); }));
-        ShowModal(D.Col(
+        var btns = new List<UIElement> { Ui.Secondary("Hủy", CloseModal) };
+        if (free.Count > 0) btns.Add(Ui.Primary("Điền vào " + free.Count + " phím trống", () => { CloseModal(); FillFxAsync(files, free, false); }));
+        btns.Add(Ui.Btn("Danger", "Thay cả bảng hiệu ứng", () => { CloseModal(); FillFxAsync(files, all, true); }));
+        ShowModal(Ui.Col(
             WithMargin(LorveRo.Controls.Ui.T((folder != null ? "Gán hiệu ứng từ thư mục “" + folder + "”" : "Gán " + files.Count + " hiệu ứng"), 17, "Ink", System.Windows.FontWeights.Bold, wrap: true), 0, 0, 0, 10),
             LorveRo.Controls.Ui.T(body, 14, "Ink2", wrap: true),
-            WithMargin(D.Row(8, btns.ToArray()).End(), 0, 18, 0, 0)), 560);
+            WithMargin(Ui.Row(8, btns.ToArray()).End(), 0, 18, 0, 0)), 560);
     }
 }

@@ -39,12 +39,12 @@ public partial class MainWindow : Window, IComponentConnector
         for (int i = 0; i < pl.Items.Count; i++)
         {
             PlaylistItem x = pl.Items[i];
-            bool None = !HasAudio(x);
-            bool Known = FindInLib(x) != null;
+            bool noAudio = !HasAudio(x);
+            bool inLib = FindInLib(x) != null;
             // A missing file takes priority: an item both in the library and without audio shows
             // as missing.
-            string ok = None ? "THIẾU FILE" : Known ? "Có sẵn" : "Bài mới";
-            TextBlock nameT = Ui.T(x.Name, 13.5, None ? "RedText" : "Ink", None ? FontWeights.Bold : null, true);
+            string status = noAudio ? "THIẾU FILE" : inLib ? "Có sẵn" : "Bài mới";
+            TextBlock nameT = Ui.T(x.Name, 13.5, noAudio ? "RedText" : "Ink", noAudio ? FontWeights.Bold : null, true);
             nameT.ToolTip = x.File;
             // The duration column shows the played span. For example, Dur 240, InP 10 and no OutP
             // gives 240 - 10 = 230. It is blank when Dur is 0 or less.
@@ -64,7 +64,7 @@ public partial class MainWindow : Window, IComponentConnector
                     Ui.T((i + 1).ToString("00"), 13.5, "Ink2"),
                     nameT.InCol(1),
                     Ui.T(x.Dur > 0 ? Text.Fmt((x.OutP ?? x.Dur) - x.InP, false) : "", 13.5, "Ink2").InCol(2),
-                    Ui.T(ok, 12.5, None ? "RedText" : "GreenText", FontWeights.SemiBold)
+                    Ui.T(status, 12.5, noAudio ? "RedText" : "GreenText", FontWeights.SemiBold)
                         .RightAlign().InCol(3),
                 },
             };
@@ -129,21 +129,21 @@ public partial class MainWindow : Window, IComponentConnector
             Group existing = _groups.FirstOrDefault(g => string.Equals(g.Name, pl.Group.Name, StringComparison.OrdinalIgnoreCase));
             // The 12-group limit only blocks creating a new group. Updating a matching existing
             // group is still allowed.
-            bool dijo = existing == null && _groups.Count >= 12;
-            string line2 = dijo
+            bool atGroupLimit = existing == null && _groups.Count >= 12;
+            string line2 = atGroupLimit
                 ? "Đã đủ " + 12 + " nhóm nên không tạo được nhóm “" + pl.Group.Name +
                     "”. Muốn có nhóm thì xóa bớt nhóm không dùng rồi nhập lại"
                 : existing != null
                     ? $"Cập nhật nhóm “{existing.Name}” đã có: các bài trong file đứng đầu nhóm theo đúng thứ tự trong file, bài khác của nhóm xếp sau"
                     : $"Tạo nhóm “{pl.Group.Name}” với các bài trong file, đúng thứ tự trong file";
-            // When the limit is hit, the box is unchecked and disabled, so `keepGroup` is passed
+            // When the limit is hit, the box is unchecked and disabled, so `useGroup` is passed
             // as false.
             col.Children.Add(cbGroup = new CheckBox
             {
-                IsChecked = !dijo,
-                IsEnabled = !dijo,
+                IsChecked = !atGroupLimit,
+                IsEnabled = !atGroupLimit,
                 Margin = new Thickness(0, 8, 0, 0),
-                Content = Ui.T(line2, 13.5, dijo ? "AmberText" : "Ink2", wrap: true)
+                Content = Ui.T(line2, 13.5, atGroupLimit ? "AmberText" : "Ink2", wrap: true)
             });
         }
 

@@ -80,7 +80,7 @@ public partial class MainWindow
         up.IsEnabled = k > 0;
         dn.IsEnabled = k < C.Queue.Count - 1;
         var x = QBtn("x", "Bỏ khỏi hàng chờ", () => { C.RemoveQueueAt(k); ShowToast("Đã bỏ “" + it.Name + "” khỏi hàng chờ"); });
-        foreach (var fx in new[] { up, dn, x }) fx.Width = 26;
+        foreach (var btn in new[] { up, dn, x }) btn.Width = 26;
         x.Margin = new Thickness(8, 0, 0, 0);
         // Ba nút bên phải chỉ để đó cho đỡ rối; rê vào dòng thì đủ rõ.
         var extra = new StackPanel { Orientation = Orientation.Horizontal, Visibility = Visibility.Collapsed };
@@ -218,7 +218,7 @@ public partial class MainWindow
     }
     #endregion
 
-    #region Hiệu ứng 2
+    #region Hiệu ứng
 
     void OnAutoQueue(object s, RoutedEventArgs e)
     {
@@ -305,7 +305,7 @@ public partial class MainWindow
     void FxMenu(Button anchor, int idx)
     {
         var f = C.Fx[idx];
-        var items = new List<Mi>
+        var items = new List<MenuEntry>
         {
             new(f.Empty ? "Chọn file…" : "Đổi file…", () => PickFxFile(idx), "music", false),
             new("Chọn cả thư mục hiệu ứng…", PickFxFolder, "folder", false),
@@ -362,9 +362,9 @@ public partial class MainWindow
                 if (isVideo) return AudioEngine.ExtractAudio(path, dest);
                 File.Copy(path, dest, true); return 0;
             });
-            // -9 from ExtractAudio gets the no-sound message. Any other non-zero code gets the
+            // ErrNoAudio from ExtractAudio gets the no-sound message. Any other non-zero code gets the
             // general one.
-            if (rc != 0) return rc == -9 ? "Video này chỉ có hình, không có tiếng" : "Không lấy được phần tiếng của video này";
+            if (rc != 0) return rc == AudioEngine.ErrNoAudio ? "Video này chỉ có hình, không có tiếng" : "Không lấy được phần tiếng của video này";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { return "Không đọc được file này"; }

@@ -14,7 +14,7 @@ namespace LorveRo;
 
 public partial class MainWindow : Window
 {
-    private sealed class GroupEd { public required Group G; public required ListBox Left, Right; public required TextBox LeftFind, RightFind; public required ComboBox Source; public required CheckBox HideIn; public required TextBlock Title, LeftHead, RightHead, Status; public required Button AddBtn, RemoveBtn, UpBtn, DownBtn, QueueBtn, ReplaceBtn; public required List<(string File, string Name)> Sources; }
+    private sealed class GroupEd { public required Group G; public required ListBox Left, Right; public required TextBox LeftFind, RightFind; public required ComboBox Source; public required CheckBox HideIn; public required TextBlock Title, LeftHead, RightHead, Status; public required Button AddBtn, RemoveBtn, UpBtn, DownBtn, QueueBtn, ReplaceBtn; public required List<(string Key, string Name)> Sources; }
     private sealed record FxView(Button B, TextBlock Name, TextBlock Dur, Border Fill, Border KeyBox);
     private sealed record FxSaved(int Index, string Name, string Color, string File, double Dur);
     /// <summary>

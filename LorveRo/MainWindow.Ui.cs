@@ -278,18 +278,17 @@ public partial class MainWindow
         BtnItemReset.IsEnabled = it.InPoint != 0 || it.OutP != null || it.FadeIn != 0 || it.FadeOut != 0 || it.Vol != 0;
     }
 
-    private double IWaveT(System.Windows.Input.MouseEventArgs e)
+    private double IWaveSec(System.Windows.Input.MouseEventArgs e)
     {
-        var it = _editItem;
         // The width is floored at 1 so the division cannot blow up before layout. Callers must
         // already have checked _editItem, because it is dereferenced without a test.
-        return Math.Clamp(e.GetPosition(IWave).X / Math.Max(1, IWave.ActualWidth), 0, 1) * it!.Dur;
+        return Math.Clamp(e.GetPosition(IWave).X / Math.Max(1, IWave.ActualWidth), 0, 1) * _editItem!.Dur;
     }
 
     private void OnIWaveDown(object s, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (_editItem == null) return;
-        var t = IWaveT(e);
+        var t = IWaveSec(e);
         // The click grabs whichever marker is nearer. An exact tie goes to the in point.
         _iDrag = Math.Abs(t - _editItem.InPoint) <= Math.Abs(t - _editItem.Out) ? "in" : "out";
         IWave.CaptureMouse();
@@ -301,7 +300,7 @@ public partial class MainWindow
         if (_iDrag == null || _editItem == null) return;
         var it = _editItem;
         // Drag positions snap to tenths of a second, so 12.34 becomes 12.3.
-        var t = Math.Round(IWaveT(e) * 10) / 10;
+        var t = Math.Round(IWaveSec(e) * 10) / 10;
         if (_iDrag == "in")
         {
             // The in point is kept at least 1 s before Out and never below 0. With Out 60,
@@ -330,10 +329,10 @@ public partial class MainWindow
     {
         var it = _editItem;
         if (it == null) return;
-        _ = BoSilenceAsync(it);
+        _ = TrimSilenceAsync(it);
     }
 
-    private async Task BoSilenceAsync(Track it)
+    private async Task TrimSilenceAsync(Track it)
     {
         var path = it.FilePath;
         var (code, r) = await Task.Run(() =>

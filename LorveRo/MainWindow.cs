@@ -64,7 +64,7 @@ public partial class MainWindow : Window
 	// Menu bật ra cạnh nút, không vượt mép layout
 	// ======================================================================
 
-	private void ShowMenu(FrameworkElement anchor, string title, IEnumerable<Mi> items)
+	private void ShowMenu(FrameworkElement anchor, string title, IEnumerable<MenuEntry> items)
 	{
 		MenuBody.Children.Clear();
 		var head = Ui.T(title, 11.5, "Ink2", FontWeights.ExtraBold, false, false);
@@ -282,11 +282,10 @@ public partial class MainWindow : Window
 		_devFilling = true;
 		_devBox.Items.Clear();
 		string cur = _engine.OutputName;
-		foreach (var (name, hasLoop) in _engine.ListDevices())
+		foreach (var (name, _) in _engine.ListDevices())
 		{
-			string label = name;
-			_devBox.Items.Add(label);
-			if (label == cur) _devBox.SelectedItem = label;
+			_devBox.Items.Add(name);
+			if (name == cur) _devBox.SelectedItem = name;
 		}
 		_devFilling = false;
 	}

@@ -292,9 +292,9 @@ public partial class MainWindow : Window
             // sample was loaded.
             foreach (var (_, _, _, _, _, sample) in p.Fx)
                 if (sample != 0) _engine.FreeSample(sample);
-            // Item4 is the file path. Null paths drop out through OfType, and files still in use
-            // are skipped in DeleteUnusedFxFiles.
-            DeleteUnusedFxFiles(p.Fx.Select(f => f.Item4).OfType<string>());
+            // Null paths drop out through OfType, and files still in use are skipped in
+            // DeleteUnusedFxFiles.
+            DeleteUnusedFxFiles(p.Fx.Select(f => f.File).OfType<string>());
         }
     }
 
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         // Example: removing 1 and 3 from [a,b,c,d,e] leaves [a,c,e]; b goes in at 1, then d at 3,
         // giving [a,b,c,d,e]. Math.Min clamps the index when the queue has shrunk since the
         // delete.
-        foreach (var (pos, t) in p.QueuePos.OrderBy(x => x.Item1))
+        foreach (var (pos, t) in p.QueuePos.OrderBy(x => x.Index))
         {
             if (back.Contains(t) && !C.Queue.Contains(t))
                 C.InsertQueue(Math.Min(pos, C.Queue.Count), t);
@@ -380,18 +380,18 @@ public partial class MainWindow : Window
     {
         // Names longer than 40 characters become 39 characters plus an ellipsis, 40 in all.
         string head = t.Name.Length > 40 ? t.Name.Substring(0, 39) + "…" : t.Name;
-        var items = new List<Mi>
+        var items = new List<MenuEntry>
         {
-            new Mi("Sửa bài", () => OpenItemEd(t), "pencil", false),
-            new Mi("Xếp vào hàng chờ", () => C.Enqueue(t), "list-plus", false),
-            new Mi("Nhóm…", () => TrackGroupMenu(t, anchor), "folder", false),
+            new MenuEntry("Sửa bài", () => OpenItemEd(t), "pencil", false),
+            new MenuEntry("Xếp vào hàng chờ", () => C.Enqueue(t), "list-plus", false),
+            new MenuEntry("Nhóm…", () => TrackGroupMenu(t, anchor), "folder", false),
         };
         // Removal from a group is offered only while a group chip is active and the track carries
         // that group's tag.
         var g = FindGroup(_chip);
         if (g is not null && t.Tags.Contains(g.Key))
-            items.Add(new Mi("Bỏ khỏi nhóm " + g.Name, () => RemoveFromGroup(t, g.Key), "x", false));
-        items.Add(new Mi("Xóa khỏi kho nhạc…", () => AskDeleteTrack(t), "trash", true));
+            items.Add(new MenuEntry("Bỏ khỏi nhóm " + g.Name, () => RemoveFromGroup(t, g.Key), "x", false));
+        items.Add(new MenuEntry("Xóa khỏi kho nhạc…", () => AskDeleteTrack(t), "trash", true));
         ShowMenu(anchor, head.ToUpperInvariant(), items);
     }
 
@@ -464,7 +464,7 @@ public partial class MainWindow : Window
         if (_plUndo != null)
         {
             _plUndo.Queue.RemoveAll(del.Contains);
-            _plUndo.Params.RemoveAll(p => del.Contains(p.Item1));
+            _plUndo.Params.RemoveAll(p => del.Contains(p.T));
         }
 
         // Queue positions and the pick must be read before C.Forget removes the tracks from them.
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
         // Paths still used by any slot or held by _plUndo are spared. Comparison ignores case,
         // matching Windows paths.
         var keep = C.Fx.Select(f => f.FilePath)
-            .Concat(_plUndo?.Fx?.Select(f => f.Item3) ?? Enumerable.Empty<string>())
+            .Concat(_plUndo?.Fx?.Select(f => f.File) ?? Enumerable.Empty<string>())
             .OfType<string>()
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Only files inside FxDir are deleted. Distinct stops a file shared by two slots from
